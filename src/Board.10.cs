@@ -4,11 +4,7 @@ using BepInEx;
 using FistVR;
 using HarmonyLib;
 using Sodalite.Api;
-using Sodalite.Fonts;
-using Sodalite.Ui;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace StashBoard
 {
@@ -252,7 +248,7 @@ namespace StashBoard
 
             StashBoardPlugin.Store.Save();
             RefreshCountText(t);
-            StartCoroutine(RefitLater(disp, 0.1f));
+            StartCoroutine(RefitLater(disp, 0.1f, false));
             // Example: 5 held with room for 3 flashes "(2 over)".
             Flash(NameOf(t) + ":  " + DataCount(t) + (eaten < add ? "  (" + (add - eaten) + " over)" : string.Empty));
         }
@@ -323,7 +319,7 @@ namespace StashBoard
             StashBoardPlugin.Store.Save();
             RefreshCountText(d.Entry);
             MarkDirty();
-            StartCoroutine(RefitLater(d, 0.1f));
+            StartCoroutine(RefitLater(d, 0.1f, false));
         }
 
         // Places a loose round on the table with its footprint's top-left cell at (or clamped near) cx/cy.

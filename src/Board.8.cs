@@ -511,7 +511,7 @@ namespace StashBoard
             PlaceCardHit(d);
             // Items that arrive while a panel is open are locked straight away like the others.
             if (_modal != ModalKind.None) LockItem(o);
-            SetSlot(e, lossy ? SlotState.MissingParts : SlotState.Shown);
+            SetSlot(e, lossy ? SlotState.MissingParts : SlotState.Loaded);
             if (o is FVRFireArmRound) RefreshCountText(e);
             SetCardTextDepth(e, d.FrontZ);
             UpdateCaliber(e, o);

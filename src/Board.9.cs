@@ -567,12 +567,12 @@ namespace StashBoard
             }
             else
             {
-                // Board drag: only this grab's own axis survives - Height moves
+                // Board drag: only this grab's own axis survives - MoveY moves
                 // the board along its up, anything else along its right.
                 disp = HandPoint(hand) - _dragStartHand;
                 HideLaser(hs);
             }
-            Vector3 moveAxis = mode == HandleMode.Height ? _dragUp : _dragRight;
+            Vector3 moveAxis = mode == HandleMode.MoveY ? _dragUp : _dragRight;
             // Only the part of the hand motion along one axis moves the board.
             transform.position = _dragStartPos + moveAxis * Vector3.Dot(disp, moveAxis);
         }

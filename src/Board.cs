@@ -273,7 +273,7 @@ namespace StashBoard
         private const float WellDepth = 0.2f;
         private const float HousingDepth = 0.22f;
         private const float FrameMidZ = -0.006f;
-        private static readonly string[] FaceOrder;
+        private static readonly string[] FaceOrder = { "+Z", "-Z", "+X", "-X", "+Y", "-Y" };
         private static Shader? _ghostShader;
         private static readonly HashSet<string> _loggedSizes = new HashSet<string>();
         private static readonly HashSet<string> _loggedNested = new HashSet<string>();
@@ -306,7 +306,7 @@ namespace StashBoard
         private const float OptRowH = 0.075f;
         private const float OptBtnH = 0.065f;
         private const int SetRowsVisible = 7;
-        private static readonly Color ShownSetColor;
+        private static readonly Color ShownSetColor = new Color(0.45f, 0.85f, 1f, 1f);
         private const float OptMinusX = -0.08f;
         private const float OptValX = 0.08f;
         private const float OptPlusX = 0.24f;
@@ -315,8 +315,19 @@ namespace StashBoard
         private const int ShownRoundsMax = 5;
         private const int ShownBigRoundsMax = 3;
         private const float BigRoundMm = 24f;
-        private static readonly string[] KeyRows;
-        private static readonly Dictionary<string, string> PrettyCalibers;
+        private static readonly string[] KeyRows = { "1234567890", "QWERTYUIOP", "ASDFGHJKL-", "ZXCVBNM_.#" };
+        private static readonly Dictionary<string, string> PrettyCalibers = new Dictionary<string, string>
+        {
+            { "a22_LR", ".22 LR" }, { "a380_ACP", ".380 ACP" }, { "a9_19_Parabellum", "9x19mm Parabellum" },
+            { "a9_18_Makarov", "9x18mm Makarov" }, { "a45_ACP", ".45 ACP" }, { "a40_SW", ".40 S&W" },
+            { "a10mmAuto", "10mm Auto" }, { "a357_Magnum", ".357 Magnum" }, { "a44_Magnum", ".44 Magnum" },
+            { "a762_25_Tokarev", "7.62x25mm Tokarev" }, { "a545_39_Soviet", "5.45x39mm" },
+            { "a556_45_Nato", "5.56x45mm NATO" }, { "a762_39_Soviet", "7.62x39mm" }, { "a300Blackout", ".300 Blackout" },
+            { "a308_Winchester", ".308 Winchester" }, { "a762_51_Nato", "7.62x51mm NATO" },
+            { "a762_54_Mosin", "7.62x54mmR" }, { "a3006_Springfield", ".30-06 Springfield" }, { "a338Lapua", ".338 Lapua" },
+            { "a50_BMG", ".50 BMG" }, { "a127_108_AntiMaterial", "12.7x108mm" }, { "a145_114_AntiMaterial", "14.5x114mm" },
+            { "a12g_Shotgun", "12 Gauge" }, { "a20g_Shotgun", "20 Gauge" }, { "a40_46_Grenade", "40x46mm" },
+        };
 
         public static void Toggle()
         {

@@ -4,7 +4,6 @@ using BepInEx;
 using FistVR;
 using Sodalite.Api;
 using UnityEngine;
-using Valve.VR.InteractionSystem;
 
 namespace StashBoard
 {

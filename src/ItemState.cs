@@ -8,7 +8,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Debug = UnityEngine.Debug;
 using System.Reflection;
-using Valve.VR.InteractionSystem;
 using System.Linq;
 
 namespace StashBoard

@@ -6,9 +6,6 @@ using Sodalite.Api;
 using System;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
-using Valve.VR.InteractionSystem;
 
 namespace StashBoard
 {
