@@ -84,5 +84,17 @@ namespace StashBoard.Tests
             MoveHandAway(hand);
             Frames(3);
         }
+
+        /// <summary>Touches the given button (one without a name, such as a page arrow) and pulls the trigger for one frame.</summary>
+        public static void Press(Board.BoardButton b, FVRViveHand hand)
+        {
+            MoveHand(hand, b.LocalPos + new Vector3(0f, 0f, -0.01f));
+            Frames(1);
+            hand.Input.TriggerDown = true;
+            Frames(1);
+            hand.Input.TriggerDown = false;
+            MoveHandAway(hand);
+            Frames(2);
+        }
     }
 }
