@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using Example;
@@ -60,6 +61,13 @@ namespace StashBoard.Tests
             new Harmony(StashBoardPlugin.Guid).UnpatchAll(StashBoardPlugin.Guid);
             Board.CancelPendingOpen();
             Engine.Reset();
+            // The board's own statics (last marker read, pointer reach, cached profiles, log-once sets) start afresh.
+            foreach (FieldInfo f in typeof(Board).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (f.IsLiteral) continue;
+                if (!f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                else if (f.GetValue(null) is HashSet<string> once) once.Clear();
+            }
             GM.Reset();
             WristMenuAPI.Buttons.Clear();
             SteamVR_LoadLevel.loading = false;
