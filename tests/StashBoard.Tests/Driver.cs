@@ -57,14 +57,7 @@ namespace StashBoard.Tests
         /// <summary>Touches the named button with the hand and pulls the trigger for one frame.</summary>
         public static void Press(string name, FVRViveHand hand)
         {
-            Board.BoardButton b = Button(name);
-            MoveHand(hand, b.LocalPos + new Vector3(0f, 0f, -0.01f));
-            Frames(1);
-            hand.Input.TriggerDown = true;
-            Frames(1);
-            hand.Input.TriggerDown = false;
-            MoveHandAway(hand);
-            Frames(2);
+            Press(Button(name), hand);
         }
 
         /// <summary>A new item of the registered kind, spawned in the scene.</summary>

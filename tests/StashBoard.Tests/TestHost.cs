@@ -68,6 +68,8 @@ namespace StashBoard.Tests
                 if (!f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
                 else if (f.GetValue(null) is HashSet<string> once) once.Clear();
             }
+            // The start's flag from the 12 x 8 config step would otherwise resize every later test's sets.
+            typeof(StashBoardPlugin).GetField("_keepOldGrid", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             GM.Reset();
             WristMenuAPI.Buttons.Clear();
             SteamVR_LoadLevel.loading = false;
