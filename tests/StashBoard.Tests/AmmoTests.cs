@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Example;
@@ -78,20 +77,6 @@ namespace StashBoard.Tests
             return restored;
         }
 
-        private static void HoldOver(FVRViveHand hand, FVRPhysicalObject item, int x, int y)
-        {
-            hand.Grab(item);
-            Driver.MoveHand(hand, Driver.CellsCenter(x, y));
-            Driver.Frames(2);
-        }
-
-        private static void LetGo(FVRViveHand hand)
-        {
-            hand.Release();
-            Driver.MoveHandAway(hand);
-            Driver.Frames(3);
-        }
-
         /// <summary>Rounds lying loose in the scene (not held, not on the board, not prefabs).</summary>
         private static int Loose()
         {
@@ -104,7 +89,7 @@ namespace StashBoard.Tests
         /// <summary>Round counts of the first page's entries as saved in stash.json.</summary>
         private static int[] SavedCounts(TestHost host)
         {
-            StashData d = JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath));
+            StashData d = host.Saved;
             return d.Groups[0].Pages[0].Entries.Select(e => 1 + e.Proxies.Count).ToArray();
         }
 
@@ -172,10 +157,10 @@ namespace StashBoard.Tests
             {
                 FVRViveHand hand = host.Hand(1);
                 Driver.PutOnCells(hand, Stack("R9", 7), 0, 0);
-                HoldOver(hand, Stack("R9", 5), 0, 0);
+                Driver.HoldOver(hand, Stack("R9", 5), 0, 0);
                 Assert.Equal("ADD TO STACK", Host.BoardText("HeadTitle"));
                 Assert.EndsWith(":  7 + 5 -> 10 / 10   (2 fall out)", Host.BoardText("HeadSub"));
-                LetGo(hand);
+                Driver.LetGo(hand);
 
                 StashEntry e = Entries(host).Single();
                 Assert.Equal(new[] { 10 }, SavedCounts(host));
@@ -184,9 +169,9 @@ namespace StashBoard.Tests
                 Assert.Equal(2, Loose());
 
                 // A full stack refuses: the handful is not taken and the game lets its rounds fall.
-                HoldOver(hand, Stack("R9", 3), 0, 0);
+                Driver.HoldOver(hand, Stack("R9", 3), 0, 0);
                 Assert.Contains("Stack is full (10/10)", Host.BoardText("HeadSub"));
-                LetGo(hand);
+                Driver.LetGo(hand);
                 Assert.Equal(new[] { 10 }, SavedCounts(host));
                 Assert.Equal(5, Loose());
             }
@@ -199,7 +184,7 @@ namespace StashBoard.Tests
             {
                 FVRViveHand hand = host.Hand(1);
                 FVRFireArmMagazine mag = Mag(FireArmRoundType.a9_19_Parabellum, 10);
-                HoldOver(hand, mag, 2, 1);
+                Driver.HoldOver(hand, mag, 2, 1);
                 for (int i = 0; i < 2; i++) Assert.True(Press(hand));
                 mag.LoadedRounds[mag.m_numRounds - 1].LR_ObjectWrapper = null;   // the round type's prefab stands in
                 Assert.True(Press(hand));
@@ -229,7 +214,7 @@ namespace StashBoard.Tests
                 Driver.PutOnCells(hand, Stack("R45", 2), 0, 0);
                 Driver.PutOnCells(hand, Stack("R9", 10), 2, 0);
                 FVRFireArmMagazine mag = Mag(FireArmRoundType.a9_19_Parabellum, 5);
-                HoldOver(hand, mag, 0, 0);
+                Driver.HoldOver(hand, mag, 0, 0);
                 Press(hand);
                 Driver.MoveHand(hand, Driver.CellsCenter(2, 0));
                 Driver.Frames(1);
@@ -250,7 +235,7 @@ namespace StashBoard.Tests
                 Driver.PutOnCells(hand, Stack("R9", 3), 0, 0);
 
                 FVRFireArmRound handful = Stack("R9", 3);
-                HoldOver(hand, handful, 0, 0);
+                Driver.HoldOver(hand, handful, 0, 0);
                 Assert.True(Press(hand));                 // one round onto the stack; the game drops none
                 Assert.Single(handful.ProxyRounds);
                 Assert.Equal(new[] { 4 }, SavedCounts(host));
@@ -289,9 +274,9 @@ namespace StashBoard.Tests
                 Assert.Equal(new[] { 7 }, SavedCounts(host));
                 Driver.PutOnCells(hand, Stack("R9", 5), 1, 1);
                 Assert.Equal(new[] { 12 }, SavedCounts(host));
-                HoldOver(hand, Mag(FireArmRoundType.a9_19_Parabellum, 10), 1, 1);
+                Driver.HoldOver(hand, Mag(FireArmRoundType.a9_19_Parabellum, 10), 1, 1);
                 for (int i = 0; i < 3; i++) Press(hand);
-                LetGo(hand);
+                Driver.LetGo(hand);
                 Assert.Equal(new[] { 15 }, SavedCounts(host));
 
                 // Shown again from the page: five rounds on the card, all fifteen counted.

@@ -67,15 +67,28 @@ namespace StashBoard.Tests
             return go.GetComponent<FVRPhysicalObject>();
         }
 
-        /// <summary>Holds the item in the hand over the given cells, then lets go.</summary>
-        public static void PutOnCells(FVRViveHand hand, FVRPhysicalObject item, int x, int y, int w = 1, int h = 1)
+        /// <summary>Takes the item into the hand and holds it over the given cells for two frames.</summary>
+        public static void HoldOver(FVRViveHand hand, FVRPhysicalObject item, int x, int y, int w = 1, int h = 1)
         {
             hand.Grab(item);
             MoveHand(hand, CellsCenter(x, y, w, h));
-            Frames(3);
+            Frames(2);
+        }
+
+        /// <summary>Lets go of what the hand holds where it is and takes the hand away.</summary>
+        public static void LetGo(FVRViveHand hand)
+        {
             hand.Release();
             MoveHandAway(hand);
             Frames(3);
+        }
+
+        /// <summary>Holds the item in the hand over the given cells, then lets go.</summary>
+        public static void PutOnCells(FVRViveHand hand, FVRPhysicalObject item, int x, int y, int w = 1, int h = 1)
+        {
+            HoldOver(hand, item, x, y, w, h);
+            Frames(1);
+            LetGo(hand);
         }
 
         /// <summary>Touches the given button (one without a name, such as a page arrow) and pulls the trigger for one frame.</summary>

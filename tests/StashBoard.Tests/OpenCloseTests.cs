@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using Example;
 using FistVR;
 using StashBoard;
@@ -56,11 +55,11 @@ namespace StashBoard.Tests
                 // The left arrow: the page shown is saved a second later, CLOSE does not wait for it.
                 Driver.Press(Driver.Field<List<Board.BoardButton>>("_pageBarButtons")[2], host.Hand(0));
                 Assert.Equal("PAGE 1 / 2", Host.BoardText("HeadSub"));
-                Assert.Equal(1, JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath)).Groups[1].LastPage);
+                Assert.Equal(1, host.Saved.Groups[1].LastPage);
                 Driver.Press("CLOSE", host.Hand(0));
 
                 Assert.Null(Board.Current);
-                Assert.Equal(0, JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath)).Groups[1].LastPage);
+                Assert.Equal(0, host.Saved.Groups[1].LastPage);
                 Driver.Open();
                 Assert.Equal("PAGE 1 / 2", Host.BoardText("HeadSub"));
             }

@@ -60,11 +60,6 @@ namespace StashBoard.Tests
             hand.transform.rotation = t.rotation;
         }
 
-        private static StashData Saved(TestHost host)
-        {
-            return JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath));
-        }
-
         private static string Modal() { return Driver.Field<object>("_modal").ToString(); }
 
         private static FVRPhysicalObject StoreCrate(FVRViveHand hand, int x, int y)
@@ -93,7 +88,7 @@ namespace StashBoard.Tests
                 Assert.Equal(new[] { "Set1", "Set2", "Set3" }, Driver.Field<List<Board.BoardButton>>("_buttons").Where(b => b.Layer == 1).Select(b => b.Name));
                 Tap(hand, "Set2");
 
-                Assert.Equal(1, Saved(host).CurrentGroup);
+                Assert.Equal(1, host.Saved.CurrentGroup);
                 Assert.Equal("SET2", Host.BoardText("HeadTitle"));
                 Assert.Equal("Set2", Driver.Field<Board.BoardButton>("_groupButton").Label.text);
                 Assert.DoesNotContain(Driver.Field<List<Board.BoardButton>>("_buttons"), b => b.Layer == 1);
@@ -112,12 +107,12 @@ namespace StashBoard.Tests
                 Assert.Equal("Set2_", Host.BoardText("KbField"));
                 Tap(hand, "CLEAR", "SHIFT", "A", "SHIFT", "m", "x", "DEL", "SPACE", "7", "OK");
 
-                Assert.Equal(new[] { "Set1", "Am 7", "Set3" }, Saved(host).Groups.Select(g => g.Name));
+                Assert.Equal(new[] { "Set1", "Am 7", "Set3" }, host.Saved.Groups.Select(g => g.Name));
                 Assert.Null(Host.BoardText("KbField"));           // back on the set list
 
                 Tap(hand, "RENAME", "CLEAR", "SPACE", "OK");
                 Assert.Equal("Enter a name.", Host.BoardText("Message"));
-                Assert.Equal("Am 7", Saved(host).Groups[1].Name);
+                Assert.Equal("Am 7", host.Saved.Groups[1].Name);
             }
         }
 
@@ -136,7 +131,7 @@ namespace StashBoard.Tests
                 Assert.Equal(8, Driver.Field<int>("_cols"));       // nothing changes before APPLY
                 Tap(hand, "APPLY");
 
-                StashGroup g = Saved(host).Groups[0];
+                StashGroup g = host.Saved.Groups[0];
                 Assert.Equal(new[] { 10, 7, 95 }, new[] { g.Cols, g.Rows, g.ScalePercent });
                 Assert.NotSame(before, Driver.Board);
                 Assert.Equal(10, Driver.Field<int>("_cols"));
@@ -160,13 +155,13 @@ namespace StashBoard.Tests
                 Tap(hand, "APPLY");
 
                 Assert.Equal("In the way: Small Crate (page 1). Move it first.", Host.BoardText("Message"));
-                Assert.Equal(0, Saved(host).Groups[0].Cols);
+                Assert.Equal(0, host.Saved.Groups[0].Cols);
                 Assert.Equal(8, Driver.Field<int>("_cols"));
 
                 Driver.Press(Find("+", 0), hand);                            // back to 8 columns, one more row: it fits
                 Driver.Press(Find("+", 1), hand);
                 Tap(hand, "APPLY");
-                Assert.Equal(7, Saved(host).Groups[0].Rows);
+                Assert.Equal(7, host.Saved.Groups[0].Rows);
             }
         }
 
@@ -181,13 +176,13 @@ namespace StashBoard.Tests
                 Tap(hand, "OPTIONS", "TABLE", "ON");
                 Driver.Frames(1);
 
-                Assert.Equal(-1, Saved(host).Groups[0].TableOn);
+                Assert.Equal(-1, host.Saved.Groups[0].TableOn);
                 Assert.Null(Driver.Field<GameObject>("_table"));
                 Assert.True(table == null);
                 Assert.Equal("OFF", Find("OFF").Label.text);
 
                 Tap(hand, "OFF");
-                Assert.Equal(1, Saved(host).Groups[0].TableOn);
+                Assert.Equal(1, host.Saved.Groups[0].TableOn);
                 Assert.NotNull(Driver.Field<GameObject>("_table"));
             }
         }
@@ -208,7 +203,7 @@ namespace StashBoard.Tests
                 Driver.Press(Find("-", 2), hand);    // height down: drop 2.03 -> 2
                 Driver.Press(Find("+", 3), hand);    // forward 2.03 -> 2
 
-                StashGroup g = Saved(host).Groups[0];
+                StashGroup g = host.Saved.Groups[0];
                 Assert.Equal(-1, g.TableLengthCm);
                 Assert.StartsWith("AUTO (", Host.BoardText("OptValue_Length"));
                 Assert.Equal(100, g.TableDepthCm);
@@ -217,10 +212,10 @@ namespace StashBoard.Tests
                 Assert.Equal(2f, Driver.Field<float>("_tableDrop"));
 
                 Driver.Press(Find("-", 1), hand);
-                Assert.Equal(95, Saved(host).Groups[0].TableDepthCm);
+                Assert.Equal(95, host.Saved.Groups[0].TableDepthCm);
 
                 Tap(hand, "AMMO", "EFT LIKE");
-                Assert.Equal(new[] { 1, 0 }, Saved(host).Groups.Select(x => x.AmmoMode));
+                Assert.Equal(new[] { 1, 0 }, host.Saved.Groups.Select(x => x.AmmoMode));
                 Assert.True(Find("EFT LIKE").Lit);
             }
         }
@@ -259,10 +254,10 @@ namespace StashBoard.Tests
                 FVRViveHand hand = host.Hand(1);
                 FVRPhysicalObject crate = StoreCrate(hand, 1, 1);
                 Tap(hand, "OPTIONS", "PAGE SETS", "ADD SET", "TriUp");
-                Assert.Equal(new[] { "Set1", "Set2", "Set4", "Set3" }, Saved(host).Groups.Select(g => g.Name));
+                Assert.Equal(new[] { "Set1", "Set2", "Set4", "Set3" }, host.Saved.Groups.Select(g => g.Name));
                 Tap(hand, "Set1", "TriDown");
-                Assert.Equal(new[] { "Set2", "Set1", "Set4", "Set3" }, Saved(host).Groups.Select(g => g.Name));
-                Assert.Equal(1, Saved(host).CurrentGroup);           // the shown set is followed
+                Assert.Equal(new[] { "Set2", "Set1", "Set4", "Set3" }, host.Saved.Groups.Select(g => g.Name));
+                Assert.Equal(1, host.Saved.CurrentGroup);           // the shown set is followed
 
                 Tap(hand, "DELETE");
                 Assert.Equal("Confirm", Modal());
@@ -270,7 +265,7 @@ namespace StashBoard.Tests
                 Assert.Equal(4, host.Data.Groups.Count);
                 Tap(hand, "DELETE", "DELETE");
                 Driver.Frames(2);
-                Assert.Equal(new[] { "Set2", "Set4", "Set3" }, Saved(host).Groups.Select(g => g.Name));
+                Assert.Equal(new[] { "Set2", "Set4", "Set3" }, host.Saved.Groups.Select(g => g.Name));
                 Assert.True(crate == null);
                 Assert.Equal("SET4", Host.BoardText("HeadTitle"));   // the next set is shown
                 Assert.True(host.Logged("Deleted page set Set1."));
@@ -279,7 +274,7 @@ namespace StashBoard.Tests
                 Assert.Single(host.Data.Groups);
                 Tap(hand, "DELETE");
                 Assert.Equal("The last set cannot be deleted.", Host.BoardText("Message"));
-                Assert.Single(Saved(host).Groups);
+                Assert.Single(host.Saved.Groups);
             }
         }
 
@@ -298,7 +293,7 @@ namespace StashBoard.Tests
                 p0 = Driver.Board.transform.position;
                 Drag(Handle("HandleRight"), hand, new Vector3(-0.15f, 0.1f, 0f), Quaternion.identity);
                 Assert.Equal(0f, (Driver.Board.transform.position - p0 - new Vector3(-0.15f, 0f, 0f)).magnitude, 3);
-                Assert.True(Saved(host).Groups[0].TableHeightSet);
+                Assert.True(host.Saved.Groups[0].TableHeightSet);
 
                 // The table's height box: raising the hand 10 cm raises the table.
                 Board.BoardButton box = Driver.Field<Board.BoardButton>("_tableKnob");
@@ -311,7 +306,7 @@ namespace StashBoard.Tests
                 Driver.Frames(1);
                 hand.Input.GripPressed = false;
                 Driver.Frames(1);
-                Assert.Equal(-0.04f, Saved(host).Groups[0].TableHeight, 3);
+                Assert.Equal(-0.04f, host.Saved.Groups[0].TableHeight, 3);
 
                 Driver.MoveHandAway(hand);
                 Host.ClickWristButton();

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Example;
@@ -12,7 +11,6 @@ namespace StashBoard.Tests
 {
     public class PagesTrashTests
     {
-        private static StashData Saved(TestHost host) { return JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath)); }
 
         private static void Arrow(bool right, FVRViveHand hand)
         {
@@ -50,7 +48,7 @@ namespace StashBoard.Tests
                 Driver.Press("+PAGE", hand);
                 Assert.Equal("PAGE 3 / 3", Sub());
                 Assert.EndsWith("  3 / 3", Host.BoardText("PageText"));
-                Assert.Equal(3, Saved(host).Groups[0].Pages.Count);
+                Assert.Equal(3, host.Saved.Groups[0].Pages.Count);
 
                 Arrow(true, hand);                      // nothing past the last page
                 Assert.Equal("PAGE 3 / 3", Sub());
@@ -64,9 +62,9 @@ namespace StashBoard.Tests
                 Driver.Press("-PAGE", hand);            // empty: deleted at once
                 Assert.Equal("PAGE 2 / 2", Sub());
                 Assert.Equal("Page deleted", Host.BoardText("InfoText"));
-                Assert.Equal(2, Saved(host).Groups[0].Pages.Count);
+                Assert.Equal(2, host.Saved.Groups[0].Pages.Count);
                 Driver.Frames(100);                     // the page shown is saved a second later
-                Assert.Equal(1, Saved(host).Groups[0].LastPage);
+                Assert.Equal(1, host.Saved.Groups[0].LastPage);
                 Assert.Empty(Engine.Errors);
             }
         }
@@ -90,7 +88,7 @@ namespace StashBoard.Tests
                 Assert.True(host.Logged("Trash: deleted Crate (dropped on the bin)."));
 
                 FVRPhysicalObject shown = Store(host, 2);
-                Assert.Single(Saved(host).Groups[0].Pages[0].Entries);
+                Assert.Single(host.Saved.Groups[0].Pages[0].Entries);
                 Driver.Press("TRASH MODE", hand);
                 Assert.True(Driver.Button("TRASH MODE").Lit);
                 Assert.Equal("TRASH MODE", Host.BoardText("HeadTitle"));
@@ -106,7 +104,7 @@ namespace StashBoard.Tests
 
                 Assert.True(shown == null);
                 Assert.Empty(host.Data.Groups[0].Pages[0].Entries);
-                Assert.Empty(Saved(host).Groups[0].Pages[0].Entries);
+                Assert.Empty(host.Saved.Groups[0].Pages[0].Entries);
                 Assert.Empty(Engine.Errors);
             }
         }
@@ -141,7 +139,7 @@ namespace StashBoard.Tests
                 Driver.Press("DELETE", hand);           // the only page: its items go, it stays
                 Assert.True(shown == null);
                 Assert.Null(Driver.Button("DELETE"));
-                Assert.Empty(Saved(host).Groups[0].Pages.Single().Entries);
+                Assert.Empty(host.Saved.Groups[0].Pages.Single().Entries);
                 Assert.EndsWith("  1 / 1", Host.BoardText("PageText"));
                 Assert.Empty(Engine.Errors);
             }
@@ -160,13 +158,13 @@ namespace StashBoard.Tests
                 // The page changes while the prompt is up: its DELETE no longer matches.
                 typeof(Board).GetMethod("ChangePage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Driver.Board, new object[] { -1 });
                 Driver.Press("DELETE", hand);
-                Assert.Equal(2, Saved(host).Groups[0].Pages.Count);
+                Assert.Equal(2, host.Saved.Groups[0].Pages.Count);
                 Assert.Single(host.Data.Groups[0].Pages[1].Entries);
 
                 Arrow(true, hand);
                 Driver.Press("-PAGE", hand);
                 Driver.Press("DELETE", hand);
-                Assert.Empty(Saved(host).Groups[0].Pages.Single().Entries);
+                Assert.Empty(host.Saved.Groups[0].Pages.Single().Entries);
                 Assert.True(host.Logged("Trash: deleted page 2 of Set1 with 1 item(s)."));
                 Assert.Empty(Engine.Errors);
             }

@@ -45,7 +45,7 @@ namespace StashBoard.Tests
                 Assert.Equal(6, StashBoardPlugin.Rows.Value);
                 Assert.Equal(8, StashBoardPlugin.ConfigVersion.Value);
                 Assert.Contains("ConfigVersion = 8", File.ReadAllText(host.ConfigFile));
-                StashData saved = JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath));
+                StashData saved = host.Saved;
                 Assert.Equal(new[] { 12, 5 }, saved.Groups.Select(g => g.Cols));
                 Assert.Equal(new[] { 8, 4 }, saved.Groups.Select(g => g.Rows));
             }
@@ -116,7 +116,7 @@ namespace StashBoard.Tests
 
                 Assert.True(File.Exists(other + ".merged"));
                 Assert.True(File.Exists(host.StashPath + ".bak"));
-                StashData shared = JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath));
+                StashData shared = host.Saved;
                 Assert.Equal(new[] { "Mine", "Set1 (p2)" }, shared.Groups.Select(g => g.Name));
             }
         }

@@ -25,7 +25,7 @@ namespace StashBoard.Tests
                 Driver.Open();
                 FVRPhysicalObject item = Driver.Spawn("Knife");
                 FVRViveHand hand = host.Hand(1);
-                Hold(hand, item, 1, 1, 2);
+                Driver.HoldOver(hand, item, 1, 1, 2);
 
                 Assert.Equal("Camp Knife", Host.BoardText("HeadTitle"));
                 Assert.Equal("2 x 1   25 x 5 cm", Host.BoardText("HeadSub"));
@@ -170,7 +170,7 @@ namespace StashBoard.Tests
                     ("Prop", "Cannot store (not saveable)"), ("Modded", "Cannot store (no spawner ID)") })
                 {
                     FVRPhysicalObject item = Driver.Spawn(id);
-                    Hold(hand, item, 0, 0, id == "Knife" ? 2 : 1);
+                    Driver.HoldOver(hand, item, 0, 0, id == "Knife" ? 2 : 1);
                     Assert.EndsWith("   - " + reason, Host.BoardText("HeadSub"));
                     Assert.False(FootprintGreen());
                     hand.Release();
@@ -317,10 +317,7 @@ namespace StashBoard.Tests
 
         private static List<StashEntry> Page(TestHost host) { return host.Data.Groups[0].Pages[0].Entries; }
 
-        private static List<StashEntry> SavedPage(TestHost host)
-        {
-            return JsonUtility.FromJson<StashData>(File.ReadAllText(host.StashPath)).Groups[0].Pages[0].Entries;
-        }
+        private static List<StashEntry> SavedPage(TestHost host) { return host.Saved.Groups[0].Pages[0].Entries; }
 
         /// <summary>The items shown on the open board (its children).</summary>
         private static List<FVRPhysicalObject> Shown() { return Driver.Board.GetComponentsInChildren<FVRPhysicalObject>(true).ToList(); }
@@ -328,13 +325,6 @@ namespace StashBoard.Tests
         private static List<string> Texts(string name)
         {
             return Driver.Board.GetComponentsInChildren<TextMesh>(true).Where(t => t.gameObject.name == name).Select(t => t.text).ToList();
-        }
-
-        private static void Hold(FVRViveHand hand, FVRPhysicalObject item, int x, int y, int w)
-        {
-            hand.Grab(item);
-            Driver.MoveHand(hand, Driver.CellsCenter(x, y, w, 1));
-            Driver.Frames(2);
         }
 
         private static bool FootprintGreen()
@@ -347,7 +337,7 @@ namespace StashBoard.Tests
         private static string HeaderWhileHeld(TestHost host, string itemId)
         {
             FVRPhysicalObject item = Driver.Spawn(itemId);
-            Hold(host.Hand(1), item, 0, 0, 1);
+            Driver.HoldOver(host.Hand(1), item, 0, 0, 1);
             string sub = Host.BoardText("HeadSub");
             Driver.MoveHandAway(host.Hand(1));
             Driver.Frames(1);

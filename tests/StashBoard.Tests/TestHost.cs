@@ -37,6 +37,8 @@ namespace StashBoard.Tests
         public string DataDir { get { return Path.Combine(Application.persistentDataPath, "StashBoard"); } }
         public string StashPath { get { return Path.Combine(DataDir, "stash.json"); } }
         public StashData Data { get { return StashBoardPlugin.Store.Data; } }
+        /// <summary>The stash as written in stash.json.</summary>
+        public StashData Saved { get { return JsonUtility.FromJson<StashData>(File.ReadAllText(StashPath)); } }
         public FVRViveHand Hand(int i) { return GM.CurrentMovementManager.Hands[i]; }
 
         /// <summary>Loads the plug-in and runs a frame.</summary>
