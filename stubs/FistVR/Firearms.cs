@@ -286,7 +286,6 @@ namespace FistVR
     public class FVRFireArmAttachment : FVRPhysicalObject
     {
         public FVRFireArmAttachmentMount curMount;
-        public FVRFireArmAttachmentInterface AttachmentInterface;
 
         /// <summary>Puts this on the mount (keeping its pose) and registers it with the mount's item.</summary>
         public void AttachToMount(FVRFireArmAttachmentMount m, bool playSound)

@@ -34,7 +34,6 @@ namespace FistVR
     public class HandInput
     {
         public bool TriggerDown;
-        public bool TriggerPressed;
         public bool GripDown;
         public bool GripPressed;
         public bool BYButtonDown;

@@ -371,17 +371,6 @@ namespace UnityEngine
             Engine.Advance(co);
             return co;
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.Done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine co in Engine.Coroutines)
-                if (co.Owner == this) co.Done = true;
-        }
     }
 
     public class ScriptableObject : Object

@@ -88,7 +88,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 
     public struct RaycastHit
@@ -120,33 +119,12 @@ namespace UnityEngine
 
         /// <summary>The layer's name, or an empty string for an unnamed layer.</summary>
         public static string LayerToName(int layer) { return Names.TryGetValue(layer, out string n) ? n : string.Empty; }
-
-        public static int NameToLayer(string layerName)
-        {
-            foreach (var kv in Names)
-                if (kv.Value == layerName) return kv.Key;
-            return -1;
-        }
     }
 
     public static class Physics
     {
-        private static readonly HashSet<int> Ignored = new HashSet<int>();
-
-        private static int Pair(int a, int b) { return Math.Min(a, b) * 32 + Math.Max(a, b); }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (ignore) Ignored.Add(Pair(layer1, layer2));
-            else Ignored.Remove(Pair(layer1, layer2));
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return Ignored.Contains(Pair(layer1, layer2)); }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
+        /// <summary>Unity's default collision matrix: every layer collides with every other.</summary>
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return false; }
 
         /// <summary>
         /// The nearest hit on the enabled box colliders of active objects whose layer is in the mask;

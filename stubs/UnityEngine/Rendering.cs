@@ -141,7 +141,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { m_Props[name] = value; }
         public Color GetColor(string name) { return m_Props.TryGetValue(name, out object v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f); }
         public void SetFloat(string name, float value) { m_Props[name] = value; }
-        public float GetFloat(string name) { return m_Props.TryGetValue(name, out object v) && v is float f ? f : 0f; }
         public void SetVector(string name, Vector4 value) { m_Props[name] = value; }
         public void SetTexture(string name, Texture value) { m_Props[name] = value; }
         public Texture GetTexture(string name) { return m_Props.TryGetValue(name, out object v) ? v as Texture : null; }
@@ -182,7 +181,8 @@ namespace UnityEngine
         internal const int DefaultSize = 16;
         private Material m_Material;
 
-        public static event Action<Font> textureRebuilt;
+        /// <summary>Nothing is drawn, so the font's texture never rebuilds and no handler is kept.</summary>
+        public static event Action<Font> textureRebuilt { add { } remove { } }
 
         public Material material
         {
@@ -203,7 +203,6 @@ namespace UnityEngine
             return true;
         }
 
-        internal static void RaiseTextureRebuilt(Font font) { textureRebuilt?.Invoke(font); }
     }
 
     [RequireComponent(typeof(MeshRenderer))]
@@ -389,7 +388,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) { m_Positions[index] = position; }
-        public Vector3 GetPosition(int index) { return m_Positions[index]; }
 
         internal override Bounds ComputeBounds()
         {
