@@ -116,6 +116,7 @@ namespace StashBoard
         private StashEntry? _tooltipEntry;
         private Vector3 _tooltipLocal;
         private int _tooltipFrame = -10;
+        private int _lastPressFrame = -1;
         private readonly List<BoardButton> _buttons = new List<BoardButton>();
         private readonly List<BoardButton> _handles = new List<BoardButton>();
         private readonly List<BoardButton> _pageBarButtons = new List<BoardButton>();

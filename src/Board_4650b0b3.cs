@@ -647,12 +647,13 @@ namespace StashBoard
             else if (hand.Input.TriggerDown) Press(button, hand);
         }
 
-        // At most one press per button and frame; a press elsewhere on the main layer closes the dropdown.
+        // At most one press per frame, even when the first press rebuilds the window and another path
+        // finds the new button at the same spot; a press elsewhere on the main layer closes the dropdown.
         void Press(BoardButton b, FVRViveHand hand)
         {
-            // Two hands or several pointables on one button in the same frame give a single press.
-            if (b.LastPressFrame == Time.frameCount) return;
-            b.LastPressFrame = Time.frameCount;
+            // Two hands, the touch and the pointer, or several pointables in the same frame give a single press.
+            if (b.LastPressFrame == Time.frameCount || _lastPressFrame == Time.frameCount) return;
+            b.LastPressFrame = _lastPressFrame = Time.frameCount;
             // The group button is left out so it can toggle the dropdown itself.
             if (_dropdownOpen && b.Layer == 0 && !ReferenceEquals(b, _groupButton)) CloseDropdown();
             // A failing handler is logged so the pointer update goes on.

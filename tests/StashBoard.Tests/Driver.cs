@@ -91,10 +91,10 @@ namespace StashBoard.Tests
             LetGo(hand);
         }
 
-        /// <summary>Touches the given button (one without a name, such as a page arrow) and pulls the trigger for one frame.</summary>
-        public static void Press(Board.BoardButton b, FVRViveHand hand)
+        /// <summary>Touches the given button (one without a name, such as a page arrow) from gap metres in front and pulls the trigger for one frame.</summary>
+        public static void Press(Board.BoardButton b, FVRViveHand hand, float gap = 0.01f)
         {
-            MoveHand(hand, b.LocalPos + new Vector3(0f, 0f, -0.01f));
+            MoveHand(hand, b.LocalPos + new Vector3(0f, 0f, -gap));
             Frames(1);
             hand.Input.TriggerDown = true;
             Frames(1);

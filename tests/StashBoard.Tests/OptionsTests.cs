@@ -279,6 +279,23 @@ namespace StashBoard.Tests
         }
 
         [Fact]
+        public void OnePull_InFrontOfAWindowButton_PressesOnce_WithTheGamePointerOn()
+        {
+            using (var host = new TestHost())
+            {
+                Driver.Open();
+                FVRViveHand hand = host.Hand(1);
+                Tap(hand, "OPTIONS", "PAGE SETS");
+                Driver.Press(Find("ADD SET"), hand, 0.03f);   // touched and pointed at in one frame
+                Assert.Equal(4, host.Saved.Groups.Count);
+                string added = host.Saved.Groups.Select(g => g.Name).Single(n => !new[] { "Set1", "Set2", "Set3" }.Contains(n));
+                Tap(hand, added);
+                Driver.Press(Find("DELETE"), hand, 0.03f);
+                Assert.Equal(new[] { "Set1", "Set2", "Set3" }, host.Saved.Groups.Select(g => g.Name));
+            }
+        }
+
+        [Fact]
         public void Handles_MoveAlongTheirOwnAxis_AndTheTablePlaceIsSavedAndUsedAtTheNextOpen()
         {
             using (var host = new TestHost())
