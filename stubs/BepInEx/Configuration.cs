@@ -15,9 +15,8 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
-        // Values read from the file, by "Section\nKey"; kept for keys not bound yet and written back.
-        private readonly Dictionary<string, string> _stored = new Dictionary<string, string>();
-        private readonly List<(string Section, string Key)> _storedOrder = new List<(string, string)>();
+        // Values read from the file, by section and key in file order; kept for keys not bound yet and written back.
+        private readonly OrderedDictionary<(string Section, string Key), string> _stored = new OrderedDictionary<(string, string), string>();
 
         public ConfigFile(string path, bool saveOnInit)
         {
@@ -37,7 +36,7 @@ namespace BepInEx.Configuration
             }
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             _entries.Add(entry);
-            if (_stored.TryGetValue(section + "\n" + key, out string text)) entry.SetFromText(text);
+            if (_stored.TryGetValue((section, key), out string text)) entry.SetFromText(text);
             else Save();
             return entry;
         }
@@ -46,7 +45,6 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             _stored.Clear();
-            _storedOrder.Clear();
             string section = string.Empty;
             foreach (string raw in File.ReadAllLines(ConfigFilePath))
             {
@@ -59,14 +57,11 @@ namespace BepInEx.Configuration
                 }
                 int eq = line.IndexOf('=');
                 if (eq <= 0) continue;
-                string key = line.Substring(0, eq).Trim();
-                string id = section + "\n" + key;
-                if (!_stored.ContainsKey(id)) _storedOrder.Add((section, key));
-                _stored[id] = line.Substring(eq + 1).Trim();
+                _stored[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
             foreach (ConfigEntryBase e in _entries)
             {
-                if (_stored.TryGetValue(e.Section + "\n" + e.Key, out string text)) e.SetFromText(text);
+                if (_stored.TryGetValue((e.Section, e.Key), out string text)) e.SetFromText(text);
             }
         }
 
@@ -85,15 +80,15 @@ namespace BepInEx.Configuration
                 if (!string.IsNullOrEmpty(description)) sb.Append("## ").Append(description).AppendLine();
                 sb.Append(key).Append(" = ").Append(value).AppendLine().AppendLine();
             }
-            var bound = new HashSet<string>();
+            var bound = new HashSet<(string, string)>();
             foreach (ConfigEntryBase e in _entries)
             {
-                bound.Add(e.Section + "\n" + e.Key);
+                bound.Add((e.Section, e.Key));
                 Add(e.Section, e.Key, e.ToText(), e.Description);
             }
-            foreach ((string section, string key) in _storedOrder)
+            foreach (KeyValuePair<(string Section, string Key), string> kv in _stored)
             {
-                if (!bound.Contains(section + "\n" + key)) Add(section, key, _stored[section + "\n" + key], null);
+                if (!bound.Contains(kv.Key)) Add(kv.Key.Section, kv.Key.Key, kv.Value, null);
             }
             var all = new StringBuilder();
             foreach (string section in sections) all.Append('[').Append(section).Append(']').AppendLine().AppendLine().Append(lines[section]);

@@ -129,19 +129,13 @@ namespace FistVR
         public static IEnumerator SpawnVaultFileRoutine(VaultFile f, Transform currentSpawnPoint, bool spawnRelative,
             bool lockOnSpawn, Vector3 spawnOffset, Action<List<FVRPhysicalObject>> callback, int onlyObjectIndex)
         {
-            return Spawn(f, currentSpawnPoint, spawnRelative, lockOnSpawn, spawnOffset, callback, onlyObjectIndex);
-        }
-
-        private static IEnumerator Spawn(VaultFile f, Transform spawnPoint, bool spawnRelative, bool lockOnSpawn,
-            Vector3 spawnOffset, Action<List<FVRPhysicalObject>> callback, int onlyObjectIndex)
-        {
             List<FVRPhysicalObject> spawned = new List<FVRPhysicalObject>();
             s_loading++;
             GM.IsLoadingVaultFile = true;
             try
             {
                 yield return null;
-                if (f != null && f.Objects != null) SpawnNow(f, spawnPoint, spawnRelative, lockOnSpawn, spawnOffset, onlyObjectIndex, spawned);
+                if (f != null && f.Objects != null) SpawnNow(f, currentSpawnPoint, spawnRelative, lockOnSpawn, spawnOffset, onlyObjectIndex, spawned);
             }
             finally
             {

@@ -50,10 +50,7 @@ namespace UnityEngine
 
         public void RecalculateBounds()
         {
-            if (m_Vertices.Length == 0) { bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
-            Vector3 lo = m_Vertices[0], hi = m_Vertices[0];
-            foreach (Vector3 v in m_Vertices) Renderer.Grow(ref lo, ref hi, v);
-            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+            bounds = m_Vertices.Length == 0 ? new Bounds(Vector3.zero, Vector3.zero) : Renderer.Around(m_Vertices);
         }
 
         /// <summary>The built-in primitive meshes used here: unit cube, 1 x 1 quad in x/y, cylinder of
@@ -333,16 +330,22 @@ namespace UnityEngine
         /// <summary>The axis-aligned box around the eight corners of the local box min..max moved by m.</summary>
         internal static Bounds WorldBox(Matrix4x4 m, Vector3 min, Vector3 max)
         {
-            Vector3 lo = Vector3.one * float.MaxValue, hi = Vector3.one * float.MinValue;
+            var corners = new Vector3[8];
             for (int i = 0; i < 8; i++)
-                Grow(ref lo, ref hi, m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z)));
-            return new Bounds((lo + hi) * 0.5f, hi - lo);
+                corners[i] = m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z));
+            return Around(corners);
         }
 
-        internal static void Grow(ref Vector3 lo, ref Vector3 hi, Vector3 p)
+        /// <summary>The axis-aligned box around the points.</summary>
+        internal static Bounds Around(Vector3[] points)
         {
-            lo = new Vector3(Math.Min(lo.x, p.x), Math.Min(lo.y, p.y), Math.Min(lo.z, p.z));
-            hi = new Vector3(Math.Max(hi.x, p.x), Math.Max(hi.y, p.y), Math.Max(hi.z, p.z));
+            Vector3 lo = Vector3.one * float.MaxValue, hi = Vector3.one * float.MinValue;
+            foreach (Vector3 p in points)
+            {
+                lo = Vector3.Min(lo, p);
+                hi = Vector3.Max(hi, p);
+            }
+            return new Bounds((lo + hi) * 0.5f, hi - lo);
         }
     }
 
@@ -392,9 +395,7 @@ namespace UnityEngine
         internal override Bounds ComputeBounds()
         {
             if (m_Positions.Length == 0) return base.ComputeBounds();
-            Vector3 lo = Vector3.one * float.MaxValue, hi = Vector3.one * float.MinValue;
-            foreach (Vector3 p in m_Positions) Grow(ref lo, ref hi, useWorldSpace ? p : transform.TransformPoint(p));
-            return new Bounds((lo + hi) * 0.5f, hi - lo);
+            return Around(useWorldSpace ? m_Positions : Array.ConvertAll(m_Positions, transform.TransformPoint));
         }
     }
 }
