@@ -38,11 +38,19 @@ namespace Example
         /// <summary>An item of the given size (metres) registered in the game's object dictionary.</summary>
         public static FVRObject AddItem(string itemId, string displayName, Vector3 size, FVRObject.ObjectCategory category)
         {
+            return AddItem<FVRPhysicalObject>(itemId, displayName, size, category).ObjectWrapper;
+        }
+
+        /// <summary>The same with an item component of type T, which is returned so its fields can be set.</summary>
+        public static T AddItem<T>(string itemId, string displayName, Vector3 size, FVRObject.ObjectCategory category) where T : FVRPhysicalObject
+        {
             GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
             go.name = itemId;
             go.transform.localScale = size;
             go.AddComponent<Rigidbody>();
-            return IM.Register(go.AddComponent<FVRPhysicalObject>(), itemId, displayName, category);
+            T item = go.AddComponent<T>();
+            IM.Register(item, itemId, displayName, category);
+            return item;
         }
 
         /// <summary>Loads the plug-in as BepInEx does: a component on a game object.</summary>

@@ -53,13 +53,9 @@ namespace StashBoard.Tests
 
         private static FVRFireArmMagazine Mag(FireArmRoundType type, int rounds)
         {
-            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.transform.localScale = new Vector3(0.03f, 0.1f, 0.02f);
-            go.AddComponent<Rigidbody>();
-            var m = go.AddComponent<FVRFireArmMagazine>();
+            var m = Host.AddItem<FVRFireArmMagazine>("Mag", "Mag", new Vector3(0.03f, 0.1f, 0.02f), FVRObject.ObjectCategory.Magazine);
             m.RoundType = type;
             m.m_capacity = 15;
-            IM.Register(m, "Mag", "Mag", FVRObject.ObjectCategory.Magazine);
             var mag = (FVRFireArmMagazine)Driver.Spawn("Mag");
             for (int i = 0; i < rounds; i++) mag.AddRound(FireArmRoundClass.FMJ);
             return mag;

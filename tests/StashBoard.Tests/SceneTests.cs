@@ -29,18 +29,6 @@ namespace StashBoard.Tests
                 .Where(o => o != null && Driver.Board != null && Driver.Board.IsShownItem(o.GetComponent<Collider>())).ToArray();
         }
 
-        /// <summary>Touches the board's lock button (it has no label) and pulls the trigger.</summary>
-        private static void PressLock(FVRViveHand hand)
-        {
-            Driver.MoveHand(hand, Driver.Field<Board.BoardButton>("_lockButton").LocalPos + new Vector3(0f, 0f, -0.01f));
-            Driver.Frames(1);
-            hand.Input.TriggerDown = true;
-            Driver.Frames(1);
-            hand.Input.TriggerDown = false;
-            Driver.MoveHandAway(hand);
-            Driver.Frames(2);
-        }
-
         private static VaultElement Marker(VaultFile f)
         {
             return f.Objects.Select(o => o.Elements[0]).SingleOrDefault(e => e.ObjectID == Board.SaveMarkerId);
@@ -58,7 +46,7 @@ namespace StashBoard.Tests
             using (var host = new TestHost(false))
             {
                 FVRPhysicalObject shown = StartWithStoredPistol(host);
-                PressLock(host.Hand(0));
+                Driver.Press(Driver.Field<Board.BoardButton>("_lockButton"), host.Hand(0));   // it has no label
                 Board board = Driver.Board;
                 board.transform.position = new Vector3(1f, 1.3f, 2f);
                 board.transform.rotation = Quaternion.Euler(0f, 40f, 0f);

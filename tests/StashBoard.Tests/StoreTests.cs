@@ -214,7 +214,7 @@ namespace StashBoard.Tests
             using (var host = new TestHost(false))
             {
                 Host.AddItem("Knife", "Camp Knife", KnifeSize, FVRObject.ObjectCategory.MeleeWeapon);
-                Add<FVRFireArmAttachment>("Scope", Box, FVRObject.ObjectCategory.Attachment);
+                Host.AddItem<FVRFireArmAttachment>("Scope", "Scope", Box, FVRObject.ObjectCategory.Attachment);
                 string unknownPart = Vault("Knife", "ModScope");   // the game does not know ModScope: dropped on spawning
                 string noMount = Vault("Knife", "Scope");          // spawns, but the knife has no mount for it
                 WriteStash(host, Entry("Knife", unknownPart, 0, 0), Entry("Knife", noMount, 0, 2), Entry("Knife", "{ not json", 0, 4));
@@ -246,8 +246,8 @@ namespace StashBoard.Tests
                 Host.AddItem("Long", "Long", new Vector3(1.22f, 0.05f, 0.05f), FVRObject.ObjectCategory.Tool);
                 Host.AddItem("Longer", "Longer", new Vector3(1.28f, 0.05f, 0.05f), FVRObject.ObjectCategory.Tool);
                 Host.AddItem("Wide", "Wide", new Vector3(0.3f, 0.17f, 0.05f), FVRObject.ObjectCategory.Tool);
-                Add<FVRFireArmMagazine>("Stick", new Vector3(0.1f, 0.05f, 0.03f), FVRObject.ObjectCategory.Magazine).m_capacity = 30;
-                Add<FVRFireArmMagazine>("Drum", new Vector3(0.1f, 0.05f, 0.03f), FVRObject.ObjectCategory.Magazine).m_capacity = 50;
+                Host.AddItem<FVRFireArmMagazine>("Stick", "Stick", new Vector3(0.1f, 0.05f, 0.03f), FVRObject.ObjectCategory.Magazine).m_capacity = 30;
+                Host.AddItem<FVRFireArmMagazine>("Drum", "Drum", new Vector3(0.1f, 0.05f, 0.03f), FVRObject.ObjectCategory.Magazine).m_capacity = 50;
                 host.Start();
                 Driver.Open();
 
@@ -347,27 +347,16 @@ namespace StashBoard.Tests
             return sub;
         }
 
-        /// <summary>A cube item prefab of the given component, registered in the game's object dictionary.</summary>
-        private static T Add<T>(string id, Vector3 size, FVRObject.ObjectCategory category) where T : FVRPhysicalObject
-        {
-            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.transform.localScale = size;
-            go.AddComponent<Rigidbody>();
-            T item = go.AddComponent<T>();
-            IM.Register(item, id, id, category);
-            return item;
-        }
-
         /// <summary>9 mm rounds, a 30-round magazine and a carbine (barrel along z) with a folding stock on its child "Stock".</summary>
         private static void AddAmmoAndGun()
         {
-            var round = Add<FVRFireArmRound>("R9", new Vector3(0.01f, 0.01f, 0.03f), FVRObject.ObjectCategory.Cartridge);
+            var round = Host.AddItem<FVRFireArmRound>("R9", "R9", new Vector3(0.01f, 0.01f, 0.03f), FVRObject.ObjectCategory.Cartridge);
             round.RoundType = FireArmRoundType.a9_19_Parabellum;
             AM.AddRoundData(FireArmRoundType.a9_19_Parabellum, "9x19mm Parabellum", FireArmRoundClass.FMJ, round.ObjectWrapper);
-            var mag = Add<FVRFireArmMagazine>("Mag", new Vector3(0.1f, 0.05f, 0.03f), FVRObject.ObjectCategory.Magazine);
+            var mag = Host.AddItem<FVRFireArmMagazine>("Mag", "Mag", new Vector3(0.1f, 0.05f, 0.03f), FVRObject.ObjectCategory.Magazine);
             mag.RoundType = FireArmRoundType.a9_19_Parabellum;
             mag.m_capacity = 30;
-            var gun = Add<FVRFireArm>("Gun", new Vector3(0.05f, 0.15f, 0.6f), FVRObject.ObjectCategory.Firearm);
+            var gun = Host.AddItem<FVRFireArm>("Gun", "Gun", new Vector3(0.05f, 0.15f, 0.6f), FVRObject.ObjectCategory.Firearm);
             gun.RoundType = FireArmRoundType.a9_19_Parabellum;
             var stock = new GameObject("Stock");
             stock.transform.SetParent(gun.transform, false);
