@@ -214,10 +214,6 @@ namespace StashBoard
 
         public class BoardButton
         {
-            /// <summary>
-            /// Starting at -1 means no frame counts as already pressed.
-            /// </summary>
-            public int LastPressFrame = -1;
             public string Name;
             public Vector3 LocalPos;
             public Vector2 Size;

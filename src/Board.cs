@@ -116,6 +116,7 @@ namespace StashBoard
         private StashEntry? _tooltipEntry;
         private Vector3 _tooltipLocal;
         private int _tooltipFrame = -10;
+        // Starting at -1 means no frame counts as already pressed.
         private int _lastPressFrame = -1;
         private readonly List<BoardButton> _buttons = new List<BoardButton>();
         private readonly List<BoardButton> _handles = new List<BoardButton>();

@@ -652,8 +652,8 @@ namespace StashBoard
         void Press(BoardButton b, FVRViveHand hand)
         {
             // Two hands, the touch and the pointer, or several pointables in the same frame give a single press.
-            if (b.LastPressFrame == Time.frameCount || _lastPressFrame == Time.frameCount) return;
-            b.LastPressFrame = _lastPressFrame = Time.frameCount;
+            if (_lastPressFrame == Time.frameCount) return;
+            _lastPressFrame = Time.frameCount;
             // The group button is left out so it can toggle the dropdown itself.
             if (_dropdownOpen && b.Layer == 0 && !ReferenceEquals(b, _groupButton)) CloseDropdown();
             // A failing handler is logged so the pointer update goes on.
