@@ -8,7 +8,8 @@ namespace StashBoard
     /// <summary>
     /// Backup-first stash.json handling: write to stash.json.tmp,
     /// copy the old file to stash.json.bak, then replace it.
-    /// A corrupt main file is renamed to *.corrupt and the .bak is tried.
+    /// A corrupt main file is renamed to *.corrupt and the .bak is tried, as it is when a failed
+    /// save left no main file.
     /// </summary>
     public class StashStore
     {
@@ -41,6 +42,13 @@ namespace StashBoard
                     StashBoardPlugin.Log.LogError("stash.json could not be read or moved: " + e);
                 }
                 // The .bak is tried even if the move failed.
+                Data = TryRead(_path + ".bak");
+                if (Data != null) StashBoardPlugin.Log.LogWarning("Loaded stash from stash.json.bak instead.");
+            }
+            // A save that failed after deleting stash.json leaves only its .tmp and the .bak, so
+            // the .bak is tried then as well.
+            else if (Data == null && File.Exists(_path + ".tmp"))
+            {
                 Data = TryRead(_path + ".bak");
                 if (Data != null) StashBoardPlugin.Log.LogWarning("Loaded stash from stash.json.bak instead.");
             }
@@ -166,7 +174,9 @@ namespace StashBoard
                     File.Move(tmp, sharedPath);
                 }
                 // The profile file is renamed even when nothing was added, so it is not merged
-                // again.
+                // again. A .merged from an earlier merge is replaced, since File.Move does not
+                // overwrite and its items are already in the shared file.
+                File.Delete(localPath + ".merged");
                 File.Move(localPath, localPath + ".merged");
                 StashBoardPlugin.Log.LogInfo("Stash of profile " + profile + ": " + addedSets + " set(s) with " + addedItems + " item(s) added to the shared stash.");
             }

@@ -63,6 +63,12 @@ namespace StashBoard.Tests
                 Assert.Single(Directory.GetFiles(host.DataDir, "stash.json.corrupt-*"));
                 Assert.Equal("Kept", host.Data.Groups.Single().Name);
                 Assert.True(host.Logged("Loaded stash from stash.json.bak instead."));
+
+                // A save cut off after deleting stash.json leaves its .tmp: the .bak is loaded again.
+                File.Delete(host.StashPath);
+                host.WriteData("stash.json.tmp", "{\"Version\":3,\"Groups\":[{\"Name\":\"New\"}]}");
+                StashBoardPlugin.Store.Load();
+                Assert.Equal("Kept", host.Data.Groups.Single().Name);
             }
         }
 
@@ -118,6 +124,12 @@ namespace StashBoard.Tests
                 Assert.True(File.Exists(host.StashPath + ".bak"));
                 StashData shared = host.Saved;
                 Assert.Equal(new[] { "Mine", "Set1 (p2)" }, shared.Groups.Select(g => g.Name));
+
+                // Merged again later: the earlier .merged is replaced and the file is not left to merge twice.
+                File.WriteAllText(other, "{\"Version\":3,\"Groups\":[{\"Name\":\"Later\",\"Pages\":[{\"Entries\":[{\"Id\":\"c\",\"ItemID\":\"Z\"}]}]}]}");
+                StashStore.BringInProfileStash(other, host.StashPath, "p2");
+                Assert.False(File.Exists(other));
+                Assert.Equal(new[] { "Mine", "Set1 (p2)", "Later (p2)" }, host.Saved.Groups.Select(g => g.Name));
             }
         }
 
