@@ -238,6 +238,7 @@ namespace StashBoard
             GameObject back = new GameObject("WindowBack");
             back.transform.SetParent(_modalRoot.transform, false);
             Mesh bm = new Mesh();
+            _modalMeshes.Add(bm);
             List<Vector3> vv = new List<Vector3>();
             List<Color> cc = new List<Color>();
             List<int> tt = new List<int>();
@@ -317,6 +318,9 @@ namespace StashBoard
             {
                 UnityEngine.Object.Destroy(_modalRoot);
             }
+            // The window's own meshes go with it; the cached button and icon meshes stay.
+            foreach (Mesh m in _modalMeshes) UnityEngine.Object.Destroy(m);
+            _modalMeshes.Clear();
             _modalRoot = null;
             // These labels belonged to the destroyed window. They are cleared so nothing writes to
             // them afterwards.

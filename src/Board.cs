@@ -246,6 +246,8 @@ namespace StashBoard
         // confirmation dialog
         private ModalKind _modal;
         private GameObject? _modalRoot;
+        // Meshes built for the open window alone. Destroying the window does not free them.
+        private readonly List<Mesh> _modalMeshes = new List<Mesh>();
         private Material? _matOverlay;
         private Material? _matDialog;
         private Material? _matDlgButton;

@@ -496,6 +496,8 @@ namespace StashBoard
             go.transform.SetParent(parent != null ? parent : transform, false);
             go.transform.localPosition = localPos;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            // Every mesh placed straight on a window is built for that window.
+            if (_modalRoot != null && parent == _modalRoot.transform) _modalMeshes.Add(mesh);
             var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = mat;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

@@ -197,7 +197,10 @@ namespace StashBoard.Tests
                 host.Start();
                 Driver.Open();
                 FVRViveHand hand = host.Hand(1);
-                Tap(hand, "OPTIONS", "TABLE");
+                Tap(hand, "OPTIONS");
+                Mesh back = Driver.Field<GameObject>("_modalRoot").transform.Find("WindowBack").GetComponent<MeshFilter>().sharedMesh;
+                Tap(hand, "TABLE");
+                Assert.True(back == null);           // the rebuilt window freed the meshes the last one built
                 Driver.Press(Find("-", 0), hand);    // length 35 < 40: back to fitting the board
                 Driver.Press(Find("+", 1), hand);    // depth stays at 100
                 Driver.Press(Find("-", 2), hand);    // height down: drop 2.03 -> 2
