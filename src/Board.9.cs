@@ -427,7 +427,9 @@ namespace StashBoard
                     // reaches the board's own. The laser margin is tighter than the touch margin.
                     target = FindTarget(new Vector3(hitLocal.x, hitLocal.y, _modal != ModalKind.None ? -0.24f : -0.002f), 0.004f * _ui);
                     ShowLaser(hs, hand.Input.OneEuroPointingPos, hitWorld, target != null);
-                    remotePointed = true;
+                    // Only a button the laser hits is pointed at remotely; a table control found
+                    // below is touched.
+                    remotePointed = target != null;
                     if (_modal == ModalKind.None) SlotHoverBuzz(i, hand, hitLocal);
                     // Over an item: its name and size in the header, and the
                     // trigger deletes it while trash mode is on.

@@ -388,6 +388,19 @@ namespace StashBoard.Tests
                 Assert.True(Driver.Board.transform.Find("LaserDot").gameObject.activeSelf);
                 Assert.True(hand.Buzzer.BuzzCount > buzzes);
 
+                // The hand on the table's height box, its laser up on the board: the box follows the hand.
+                hand.transform.position = Driver.Field<Board.BoardButton>("_tableKnob").Root.position;
+                hand.transform.rotation = Quaternion.AngleAxis(-60f, Driver.Board.transform.right) * hand.transform.rotation;
+                Driver.Frames(1);
+                hand.Input.GripDown = hand.Input.GripPressed = true;
+                Driver.Frames(1);
+                hand.Input.GripDown = false;
+                hand.transform.position += new Vector3(0f, 0.1f, 0f);
+                Driver.Frames(1);
+                hand.Input.GripPressed = false;
+                Driver.Frames(1);
+                Assert.Equal(-0.04f, host.Saved.Groups[0].TableHeight, 3);
+
                 PointAt(hand, Find("RESET TILT").LocalPos);
                 Driver.Frames(2);
                 Assert.Equal("RESET TILT", Host.BoardText("HeadTitle"));
