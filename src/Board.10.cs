@@ -437,7 +437,9 @@ namespace StashBoard
                 return 2;
             }
             held.ForceBreakInteraction();
-            StoreRoundAt(held, cx, cy);
+            // A round whose footprint does not fit there goes back into the hand instead of
+            // dropping loose.
+            if (!StoreRoundAt(held, cx, cy)) { hand.RetrieveObject(held); return 0; }
             return 2;
         }
 

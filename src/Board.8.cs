@@ -317,7 +317,7 @@ namespace StashBoard
         private IEnumerator RemoveSelfAddedParts(StashEntry e, FVRPhysicalObject root)
         {
             // The waits add up, so the second look comes 1.1 s after the first.
-            foreach (float wait in new float[] { OptResetX, 1.1f })
+            foreach (float wait in new float[] { 0.4f, 1.1f })
             {
                 float t = 0f;
                 while (t < wait) { t += Time.unscaledDeltaTime; yield return null; }
