@@ -60,6 +60,19 @@ namespace StashBoard.Tests
             hand.transform.rotation = t.rotation;
         }
 
+        /// <summary>Grips the table's height box with the hand on it, raises the hand 10 cm, lets go.</summary>
+        private static void RaiseTableBox(FVRViveHand hand)
+        {
+            Driver.Frames(1);
+            hand.Input.GripDown = hand.Input.GripPressed = true;
+            Driver.Frames(1);
+            hand.Input.GripDown = false;
+            hand.transform.position += new Vector3(0f, 0.1f, 0f);
+            Driver.Frames(1);
+            hand.Input.GripPressed = false;
+            Driver.Frames(1);
+        }
+
         private static string Modal() { return Driver.Field<object>("_modal").ToString(); }
 
         private static FVRPhysicalObject StoreCrate(FVRViveHand hand, int x, int y)
@@ -318,14 +331,7 @@ namespace StashBoard.Tests
                 // The table's height box: raising the hand 10 cm raises the table.
                 Board.BoardButton box = Driver.Field<Board.BoardButton>("_tableKnob");
                 hand.transform.position = box.Root.position;
-                Driver.Frames(1);
-                hand.Input.GripDown = hand.Input.GripPressed = true;
-                Driver.Frames(1);
-                hand.Input.GripDown = false;
-                hand.transform.position += new Vector3(0f, 0.1f, 0f);
-                Driver.Frames(1);
-                hand.Input.GripPressed = false;
-                Driver.Frames(1);
+                RaiseTableBox(hand);
                 Assert.Equal(-0.04f, host.Saved.Groups[0].TableHeight, 3);
 
                 Driver.MoveHandAway(hand);
@@ -391,14 +397,7 @@ namespace StashBoard.Tests
                 // The hand on the table's height box, its laser up on the board: the box follows the hand.
                 hand.transform.position = Driver.Field<Board.BoardButton>("_tableKnob").Root.position;
                 hand.transform.rotation = Quaternion.AngleAxis(-60f, Driver.Board.transform.right) * hand.transform.rotation;
-                Driver.Frames(1);
-                hand.Input.GripDown = hand.Input.GripPressed = true;
-                Driver.Frames(1);
-                hand.Input.GripDown = false;
-                hand.transform.position += new Vector3(0f, 0.1f, 0f);
-                Driver.Frames(1);
-                hand.Input.GripPressed = false;
-                Driver.Frames(1);
+                RaiseTableBox(hand);
                 Assert.Equal(-0.04f, host.Saved.Groups[0].TableHeight, 3);
 
                 PointAt(hand, Find("RESET TILT").LocalPos);
