@@ -8,8 +8,8 @@ namespace StashBoard
     /// <summary>
     /// Backup-first stash.json handling: write to stash.json.tmp,
     /// copy the old file to stash.json.bak, then replace it.
-    /// A corrupt main file is renamed to *.corrupt and the .bak is tried, as it is when a failed
-    /// save left no main file.
+    /// A corrupt main file is renamed to *.corrupt and the .bak is tried, as it is when there is no
+    /// main file.
     /// </summary>
     public class StashStore
     {
@@ -41,13 +41,11 @@ namespace StashBoard
                 {
                     StashBoardPlugin.Log.LogError("stash.json could not be read or moved: " + e);
                 }
-                // The .bak is tried even if the move failed.
-                Data = TryRead(_path + ".bak");
-                if (Data != null) StashBoardPlugin.Log.LogWarning("Loaded stash from stash.json.bak instead.");
             }
-            // A save that failed after deleting stash.json leaves only its .tmp and the .bak, so
-            // the .bak is tried then as well.
-            else if (Data == null && File.Exists(_path + ".tmp"))
+            // The .bak is tried even if the move failed, and also without a main file: a save that
+            // failed after deleting stash.json leaves only its .tmp and the .bak, and a .bak loaded
+            // instead of a corrupt file stays the only copy until the next save.
+            if (Data == null)
             {
                 Data = TryRead(_path + ".bak");
                 if (Data != null) StashBoardPlugin.Log.LogWarning("Loaded stash from stash.json.bak instead.");
