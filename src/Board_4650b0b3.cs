@@ -450,8 +450,9 @@ namespace StashBoard
                 StashBoardPlugin.Store.Save();
                 StashBoardPlugin.Log.LogWarning((object)("The rest of a stack (" + r.Rounds.Count +
                     " rounds) was kept as data; it shows the next time the page is shown."));
-                // Reloading the page shows the new entry right away.
-                if (ReferenceEquals(r.Page, Page)) ShowPage(_pageIndex);
+                // Reloading the page shows the new entry right away. The items on show are hidden
+                // first, as on a page change, so the reload does not show them twice.
+                if (ReferenceEquals(r.Page, Page)) { HidePage(); ShowPage(_pageIndex); }
             }
         }
 

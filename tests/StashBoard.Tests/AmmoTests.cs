@@ -294,6 +294,31 @@ namespace StashBoard.Tests
         }
 
         [Fact]
+        public void TakeOut_WhileThePageIsStillLoading_ShowsNoItemTwice()
+        {
+            using (var host = StartWithRounds())
+            {
+                host.Data.Groups[0].AmmoMode = 2;
+                FVRViveHand hand = host.Hand(1);
+                Driver.PutOnCells(hand, Stack("R45", 1), 4, 4);
+                Driver.PutOnCells(hand, Stack("R9", 15), 1, 1);
+                for (int x = 0; x < 4; x++) Driver.PutOnCells(hand, Stack("R45", 1), x, 3);
+                Host.ClickWristButton();
+                Driver.Frames(3);
+                int prefabs = GameObject.Live.Count(g => g && g.GetComponent<FVRFireArmRound>() != null);
+                Host.ClickWristButton();
+                for (int i = 0; i < 100 && (Driver.Board == null || Shown(Entries(host)[1]) == null); i++) Driver.Frames(1);
+                Assert.True(Driver.Field<bool>("_loading"));
+
+                // The rest of the stack becomes a new entry and the page is shown again.
+                hand.Grab(Shown(Entries(host)[1]));
+                for (int i = 0; i < 100 && (i == 0 || Driver.Field<bool>("_loading")); i++) Driver.Frames(1);
+                // Five .45 rounds and the rest of the stack on the board, a palmful in the hand.
+                Assert.Equal(prefabs + 5 + 1 + 1, GameObject.Live.Count(g => g && g.GetComponent<FVRFireArmRound>() != null));
+            }
+        }
+
+        [Fact]
         public void SlotCap_FollowsTheSetsAmmoMode_RoundsOverItFallOut()
         {
             using (var host = new TestHost(start: false))
