@@ -131,7 +131,6 @@ namespace StashBoard
                 }
             }
             if (grabbed != null) foreach (Displayed d in grabbed) Detach(d);
-            ProcessRemainders();
 
             // Objects that are gone: back to the shelf (never destroyed)
             if (missingIds != null)
@@ -148,6 +147,8 @@ namespace StashBoard
                     // The slot is reset only if the entry is still on the current page.
                     if (Page.Entries.Contains(d.Entry)) SetSlot(d.Entry, SlotState.NotShown);
                 }
+            // After the gone objects are let go, since a remainder may reload the page.
+            ProcessRemainders();
 
             HandState header = null;
             for (int i = 0; i < mm.Hands.Length && i < 2; i++)
