@@ -132,7 +132,9 @@ namespace StashBoard
                 // Full paths are compared, ignoring case, so a profile path that resolves to the
                 // shared file is left alone.
                 if (!File.Exists(localPath) || string.Equals(Path.GetFullPath(localPath), Path.GetFullPath(sharedPath), StringComparison.OrdinalIgnoreCase)) return;
-                if (!File.Exists(sharedPath))
+                // A shared file missing beside its .bak is loaded from the .bak, so it is not
+                // replaced by the profile's.
+                if (!File.Exists(sharedPath) && !File.Exists(sharedPath + ".bak"))
                 {
                     // Copy, then rename: the shared file exists before the profile's own file is
                     // moved aside.

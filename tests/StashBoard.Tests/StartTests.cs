@@ -130,6 +130,13 @@ namespace StashBoard.Tests
                 StashStore.BringInProfileStash(other, host.StashPath, "p2");
                 Assert.False(File.Exists(other));
                 Assert.Equal(new[] { "Mine", "Set1 (p2)", "Later (p2)" }, host.Saved.Groups.Select(g => g.Name));
+
+                // No shared file but its .bak: the profile's file does not take its place and is left.
+                File.Delete(host.StashPath);
+                File.WriteAllText(other, "{\"Version\":3}");
+                StashStore.BringInProfileStash(other, host.StashPath, "p3");
+                Assert.True(File.Exists(other));
+                Assert.False(File.Exists(host.StashPath));
             }
         }
 
