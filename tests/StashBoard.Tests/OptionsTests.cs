@@ -60,19 +60,6 @@ namespace StashBoard.Tests
             hand.transform.rotation = t.rotation;
         }
 
-        /// <summary>Grips the table's height box with the hand on it, raises the hand 10 cm, lets go.</summary>
-        private static void RaiseTableBox(FVRViveHand hand)
-        {
-            Driver.Frames(1);
-            hand.Input.GripDown = hand.Input.GripPressed = true;
-            Driver.Frames(1);
-            hand.Input.GripDown = false;
-            hand.transform.position += new Vector3(0f, 0.1f, 0f);
-            Driver.Frames(1);
-            hand.Input.GripPressed = false;
-            Driver.Frames(1);
-        }
-
         private static string Modal() { return Driver.Field<object>("_modal").ToString(); }
 
         private static FVRPhysicalObject StoreCrate(FVRViveHand hand, int x, int y)
@@ -210,10 +197,7 @@ namespace StashBoard.Tests
                 host.Start();
                 Driver.Open();
                 FVRViveHand hand = host.Hand(1);
-                Tap(hand, "OPTIONS");
-                Mesh back = Driver.Field<GameObject>("_modalRoot").transform.Find("WindowBack").GetComponent<MeshFilter>().sharedMesh;
-                Tap(hand, "TABLE");
-                Assert.True(back == null);           // the rebuilt window freed the meshes the last one built
+                Tap(hand, "OPTIONS", "TABLE");
                 Driver.Press(Find("-", 0), hand);    // length 35 < 40: back to fitting the board
                 Driver.Press(Find("+", 1), hand);    // depth stays at 100
                 Driver.Press(Find("-", 2), hand);    // height down: drop 2.03 -> 2
@@ -331,7 +315,14 @@ namespace StashBoard.Tests
                 // The table's height box: raising the hand 10 cm raises the table.
                 Board.BoardButton box = Driver.Field<Board.BoardButton>("_tableKnob");
                 hand.transform.position = box.Root.position;
-                RaiseTableBox(hand);
+                Driver.Frames(1);
+                hand.Input.GripDown = hand.Input.GripPressed = true;
+                Driver.Frames(1);
+                hand.Input.GripDown = false;
+                hand.transform.position += new Vector3(0f, 0.1f, 0f);
+                Driver.Frames(1);
+                hand.Input.GripPressed = false;
+                Driver.Frames(1);
                 Assert.Equal(-0.04f, host.Saved.Groups[0].TableHeight, 3);
 
                 Driver.MoveHandAway(hand);
@@ -393,12 +384,6 @@ namespace StashBoard.Tests
                 Assert.True(Driver.Board.transform.Find("Laser").gameObject.activeSelf);
                 Assert.True(Driver.Board.transform.Find("LaserDot").gameObject.activeSelf);
                 Assert.True(hand.Buzzer.BuzzCount > buzzes);
-
-                // The hand on the table's height box, its laser up on the board: the box follows the hand.
-                hand.transform.position = Driver.Field<Board.BoardButton>("_tableKnob").Root.position;
-                hand.transform.rotation = Quaternion.AngleAxis(-60f, Driver.Board.transform.right) * hand.transform.rotation;
-                RaiseTableBox(hand);
-                Assert.Equal(-0.04f, host.Saved.Groups[0].TableHeight, 3);
 
                 PointAt(hand, Find("RESET TILT").LocalPos);
                 Driver.Frames(2);

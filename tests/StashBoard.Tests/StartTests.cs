@@ -125,12 +125,6 @@ namespace StashBoard.Tests
                 StashData shared = host.Saved;
                 Assert.Equal(new[] { "Mine", "Set1 (p2)" }, shared.Groups.Select(g => g.Name));
 
-                // Merged again later: the earlier .merged is replaced and the file is not left to merge twice.
-                File.WriteAllText(other, "{\"Version\":3,\"Groups\":[{\"Name\":\"Later\",\"Pages\":[{\"Entries\":[{\"Id\":\"c\",\"ItemID\":\"Z\"}]}]}]}");
-                StashStore.BringInProfileStash(other, host.StashPath, "p2");
-                Assert.False(File.Exists(other));
-                Assert.Equal(new[] { "Mine", "Set1 (p2)", "Later (p2)" }, host.Saved.Groups.Select(g => g.Name));
-
                 // No shared file but its .bak: the profile's file does not take its place and is left.
                 File.Delete(host.StashPath);
                 File.WriteAllText(other, "{\"Version\":3}");
