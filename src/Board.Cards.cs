@@ -37,7 +37,7 @@ namespace StashBoard
             if (corner > 0f)
             {
                 Color tint = new Color(_pal.Accent.r, _pal.Accent.g, _pal.Accent.b, 0.85f);
-                float cSize = Mathf.Min(corner, Mathf.Min(w, h) * WellDepth);
+                float cSize = Mathf.Min(corner, Mathf.Min(w, h) * 0.2f);
                 float armT = 0.0028f * sc, inset = 0.004f * sc, f = inset;
                 float ix0 = x0 + f, ix1 = x1 - f, iy0 = y0 + f, iy1 = y1 - f;
                 AddQuad(verts, cols, tris, ix0, iy1 - armT, ix0 + cSize, iy1, tint, tint, tint, tint);          // TL arms
@@ -329,7 +329,7 @@ namespace StashBoard
                 mr.sharedMaterial = _matCards;
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 mr.receiveShadows = false;
-                AddPointable(s.Fill, BoardPointable.PointKind.Slot, e, new Vector3(s.W, s.H, DefaultTableForward));
+                AddPointable(s.Fill, BoardPointable.PointKind.Slot, e, new Vector3(s.W, s.H, 0.02f));
 
                 if (StashBoardPlugin.ShowItemNames.Value)
                 {
@@ -623,7 +623,7 @@ namespace StashBoard
                     // unit.
                     float u = bbW / (ink * t.Main.characterSize);
                     // Values outside this range are taken as unreliable; a later string is tried.
-                    if (u < DefaultTableForward || u > 0.5f) continue;
+                    if (u < 0.02f || u > 0.5f) continue;
 
                     _textUnit = u;
                     StashBoardPlugin.Detail("Text size: " + u.ToString("0.0000", CultureInfo.InvariantCulture)

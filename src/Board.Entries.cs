@@ -17,9 +17,9 @@ namespace StashBoard
             // never further back than -0.0025. With frontZ -0.01 this gives -0.00725; with frontZ
             // 0.01 it stays -0.0025.
             float z = Mathf.Min(-0.0025f, -0.0025f + (frontZ - 0.002f + 0.0025f) * 0.5f);
-            // TableThick is divided by the board scale to turn it into local units; the 0.01 floor
+            // 0.03 is divided by the board scale to turn it into local units; the 0.01 floor
             // keeps a zero scale from dividing by zero.
-            z -= TableThick / Mathf.Max(0.01f, _scale);
+            z -= 0.03f / Mathf.Max(0.01f, _scale);
             s.TextZ = z;
             foreach (SlotText t in s.Texts)
             {
@@ -543,7 +543,7 @@ namespace StashBoard
                     {
                         FVRFireArmRound.ProxyRound p = round.ProxyRounds[i];
                         if (p != null && p.ObjectWrapper != null)
-                            ItemState.SpawnLoose(p.ObjectWrapper, eject + UnityEngine.Random.insideUnitSphere * TableThick, transform.rotation);
+                            ItemState.SpawnLoose(p.ObjectWrapper, eject + UnityEngine.Random.insideUnitSphere * 0.03f, transform.rotation);
                     }
                     ItemState.TrimProxies(round, cap - 1);
                     Flash(round.ObjectWrapper != null

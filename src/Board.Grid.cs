@@ -79,12 +79,12 @@ namespace StashBoard
                 float tw = MeasuredWidth(tr);
                 if (tw > 1e-05f) textW = tw;
             }
-            float tipW = textW + DefaultTableForward * _ui;
+            float tipW = textW + 0.02f * _ui;
             // The root is the tooltip's top-left corner. The clamps keep the right edge within
-            // _bw/2 plus the fillet, and the bottom edge (top minus tipH) above -_bh/2.
+            // _bw/2 plus 0.05 * _ui, and the bottom edge (top minus tipH) above -_bh/2.
             Vector3 p = new Vector3(
-                Mathf.Clamp(_tooltipLocal.x + DefaultTableForward * _ui, -_bw / 2f, _bw / 2f + Fillet * _ui - tipW),
-                Mathf.Clamp(_tooltipLocal.y + DefaultTableForward * _ui + tipH, -_bh / 2f + tipH, _bh / 2f + Fillet * _ui),
+                Mathf.Clamp(_tooltipLocal.x + 0.02f * _ui, -_bw / 2f, _bw / 2f + 0.05f * _ui - tipW),
+                Mathf.Clamp(_tooltipLocal.y + 0.02f * _ui + tipH, -_bh / 2f + tipH, _bh / 2f + 0.05f * _ui),
                 -0.16f);
             // Smaller z is nearer the front. The tooltip is kept at least 0.04 / _scale in front
             // of the shown item's front face, with _scale floored at 0.01.
@@ -103,7 +103,7 @@ namespace StashBoard
                 List<Color> cols = new List<Color>();
                 List<int> tris = new List<int>();
                 Color fill = _trashMode ? new Color(0.55f, 0.06f, 0.04f, 0.95f) : _pal.WindowTop;
-                Color shade = _trashMode ? new Color(0.30f, TableThick, DefaultTableForward, 0.95f) : _pal.WindowBottom;
+                Color shade = _trashMode ? new Color(0.30f, 0.03f, 0.02f, 0.95f) : _pal.WindowBottom;
                 Color rim = _trashMode ? new Color(1f, 0.8f, 0.1f, 1f) : _pal.WindowLine;
                 AddRoundRect(verts, cols, tris, Vector2.zero, tipW, tipH, Mathf.Min(tipW, tipH) * 0.1f,
                              fill, shade, true, 0.002f * _ui, rim, 5);
@@ -341,7 +341,7 @@ namespace StashBoard
                     || t == FVRObject.OTagFirearmSize.FullSize || t == FVRObject.OTagFirearmSize.Bulky
                     || t == FVRObject.OTagFirearmSize.Oversize) return true;
             }
-            return Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z)) > OptResetX;
+            return Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z)) > 0.4f;
         }
 
         // A round carrying proxy rounds is measured without them, so it takes the size of

@@ -388,7 +388,7 @@ namespace StashBoard
             {
                 // Table controls are left out here; they are only reached by touch.
                 if (b.Mode == HandleMode.TableHeight || b.Mode == HandleMode.TableSlide) continue;
-                if (lp.z * _scale < -0.15f || lp.z * _scale > OptValX) continue;
+                if (lp.z * _scale < -0.15f || lp.z * _scale > 0.08f) continue;
                 // Handles get twice the button margin.
                 if (Mathf.Abs(lp.x - b.LocalPos.x) < b.Size.x / 2f + margin * 2f
                     && Mathf.Abs(lp.y - b.LocalPos.y) < b.Size.y / 2f + margin * 2f) return b;
@@ -403,7 +403,7 @@ namespace StashBoard
             // it is closed.
             float right = (_panelOpen ? _trayPanelR : _trayGridR) + 0.1f * _ui;
             return lp.x >= _trayL - 0.1f * _ui && lp.x <= right
-                && lp.y <= _trayTop + 0.06f * _ui && lp.y >= _trayBot - OptValX * _ui;
+                && lp.y <= _trayTop + 0.06f * _ui && lp.y >= _trayBot - 0.08f * _ui;
         }
 
         void UpdateEmptyHand(int i, FVRViveHand hand)

@@ -336,11 +336,11 @@ namespace StashBoard
                 () => { OptSet.TableDepthCm = DefaultTableDepthCm; TableSetChanged(OptSet); });
             y -= OptRowH * u;
             OptionRow("Height", lx, y, pm, out _optTblDrop,
-                () => StepTableDrop(Fillet), () => StepTableDrop(-0.05f),
+                () => StepTableDrop(0.05f), () => StepTableDrop(-0.05f),
                 () => SetTableDrop(OptSet, 0.14f));
             y -= OptRowH * u;
             OptionRow("Forward", lx, y, pm, out _optTblFwd,
-                () => StepTableOffset(-0.05f), () => StepTableOffset(Fillet),
+                () => StepTableOffset(-0.05f), () => StepTableOffset(0.05f),
                 () => SetTableForward(OptSet, DefaultTableForward));
             _optMsg.text = "Per set. Height + = above the board.";
             UpdateTableTexts();
@@ -393,11 +393,11 @@ namespace StashBoard
             if (cur <= 0)
             {
                 // Leaving AUTO starts from the live table width for the shown set, or from 100 for
-                // others, then takes one step of MinScale.
-                int ebase = g == Group ? Mathf.RoundToInt(TableWidth() * 10f) * MinScale : 100;
-                cur = ebase + dir * MinScale;
+                // others, then takes one step of 10 cm.
+                int ebase = g == Group ? Mathf.RoundToInt(TableWidth() * 10f) * 10 : 100;
+                cur = ebase + dir * 10;
             }
-            else cur += dir * MinScale;
+            else cur += dir * 10;
             // Stepping below 40 returns to AUTO, stored as -1. Lengths are capped at 600.
             if (cur < 40) cur = 0;
             cur = Mathf.Min(cur, 600);
@@ -436,7 +436,7 @@ namespace StashBoard
             // pages.
             int pages = (S + 7 - 1) / 7;
             _setPage = Mathf.Clamp(_setPage, 0, Mathf.Max(0, pages - 1));
-            float px = -w / 2f + TableThick * u;
+            float px = -w / 2f + 0.03f * u;
             float pw = 0.46f * u;
             DialogSetList(px + pw / 2f, top - 0.205f * u, pw - 0.016f * u, _setSel, _groupIndex, _setPage,
                 gi => { _setSel = gi; ShowOptions(1); },
@@ -444,7 +444,7 @@ namespace StashBoard
             float y = top - 0.255f * u;
             Vector2 mid = new Vector2(OptBtnH * u, OptBtnH * u);
             float cx = 0.10f * u;
-            float rx = cx + mid.x / 2f + DefaultTableForward * u + 0.13f * u;
+            float rx = cx + mid.x / 2f + 0.02f * u + 0.13f * u;
             float row = y;
             TriButton(new Vector3(cx, row, -0.003f), mid, true, _setSel > 0, () => MoveGroup(_setSel, -1));
             DialogButton("ADD SET", new Vector3(rx, row, -0.003f),
@@ -480,8 +480,8 @@ namespace StashBoard
                 Color w = new Color(0.94f, 0.95f, 0.92f, 1f);
                 _triUp = ArrowMesh(gr * 1.2f, gr, 0, w);
                 _triDown = ArrowMesh(gr * 1.2f, gr, 2, w);
-                _triUpDim = ArrowMesh(gr * 1.2f, gr, 0, new Color(OptResetX, 0.42f, OptResetX, 1f));
-                _triDownDim = ArrowMesh(gr * 1.2f, gr, 2, new Color(OptResetX, 0.42f, OptResetX, 1f));
+                _triUpDim = ArrowMesh(gr * 1.2f, gr, 0, new Color(0.4f, 0.42f, 0.4f, 1f));
+                _triDownDim = ArrowMesh(gr * 1.2f, gr, 2, new Color(0.4f, 0.42f, 0.4f, 1f));
             }
             AttachIcon(b, up ? (enabled ? _triUp : _triUpDim) : (enabled ? _triDown : _triDownDim));
             if (!enabled) b.HoverMat = b.Normal;

@@ -37,7 +37,7 @@ namespace StashBoard
             string name = o.ObjectWrapper != null ? o.ObjectWrapper.DisplayName : o.name;
             // Tolerance added around the bin rectangle so the hand counts as over it slightly past
             // its edges.
-            float m = TableThick * _ui;
+            float m = 0.03f * _ui;
 
             // Over the card bin: show an ADD ghost; releasing performs the add.
             if (_panelOpen && Mathf.Abs(lp.x - _binCenter.x) < _binSize.x / 2f + m
@@ -147,7 +147,7 @@ namespace StashBoard
                 var edge = hs.Valid ? new Color(0.85f, 1f, 0.9f, 0.95f) : new Color(1f, 0.3f, 0.3f, 0.95f);
                 // The red fill's alpha is tripled, with a floor of 0.12, so a refusal stays
                 // visible even when the footprint alpha is set near zero.
-                var fill = hs.Valid ? new Color(0.3f, 1f, 0.45f, ga) : new Color(1f, WellDepth, WellDepth, Mathf.Clamp01(Mathf.Max(ga * 3f, 0.12f)));
+                var fill = hs.Valid ? new Color(0.3f, 1f, 0.45f, ga) : new Color(1f, 0.2f, 0.2f, Mathf.Clamp01(Mathf.Max(ga * 3f, 0.12f)));
                 var gv = new List<Vector3>(); var gc = new List<Color>(); var gt = new List<int>();
                 AddRoundRect(gv, gc, gt, Vector2.zero, w * _cs - _cs * 0.06f, h * _cs - _cs * 0.06f, CardRadius, fill, fill, true,
                     Mathf.Min(_cs * 0.035f, 0.006f), edge);
@@ -446,10 +446,10 @@ namespace StashBoard
         private bool OverGrid(Vector3 lp)
         {
             // The margin is 0.1 world units on three sides. The x side extends by
-            // DefaultTableForward instead. The z window is the same as the bin's: from 0.35 units
+            // 0.02 instead. The z window is the same as the bin's: from 0.35 units
             // behind to 0.1 units in front of the board plane.
             float margin = 0.1f / _scale;
-            return lp.x > -_bw / 2f - margin && lp.x < _bw / 2f + DefaultTableForward / _scale
+            return lp.x > -_bw / 2f - margin && lp.x < _bw / 2f + 0.02f / _scale
                 && lp.y > -_bh / 2f - margin && lp.y < _bh / 2f + margin
                 && lp.z * _scale > -0.35f && lp.z * _scale < 0.1f;
         }

@@ -68,7 +68,7 @@ namespace StashBoard {
 				Color tick = new Color(0f, 0f, 0f, 0.45f);
 
 				// Three detent dashes just inside one end cap, only on bars long enough to hold them
-				for (int i = 0; i < (major > OptValX * u ? 3 : 0); i++) {
+				for (int i = 0; i < (major > 0.08f * u ? 3 : 0); i++) {
 					// Example: the dashes lie 0.012u, 0.020u and 0.028u in from the end.
 					float dashPos = capSign * (major / 2f - 0.012f * u - i * 0.008f * u);
 					float halfW = minor * 0.3f;
@@ -212,8 +212,8 @@ namespace StashBoard {
 		private static float TableDepth(StashGroup g) {
 			int s = g.TableDepthCm > 0 ? g.TableDepthCm : StashBoardPlugin.TableDepthCm.Value;
 			// A per-group depth above 0 wins over the BepInEx setting. The value is clamped
-			// between 15 and MaxScale cm.
-			return Mathf.Clamp(s, 15, MaxScale) / 100f;
+			// between 15 and 150 cm.
+			return Mathf.Clamp(s, 15, 150) / 100f;
 		}
 
 		private int ChooseTableLayer() {
@@ -326,8 +326,8 @@ namespace StashBoard {
 			List<Vector3> verts = new List<Vector3>();
 			List<Color> cols = new List<Color>();
 			List<int> tris = new List<int>();
-			float handleThick = TableThick * _ui * _scale;
-			Vector3 hSize = new Vector3(handleThick, TableThick * _scale, _barSeg * _scale);
+			float handleThick = 0.03f * _ui * _scale;
+			Vector3 hSize = new Vector3(handleThick, 0.03f * _scale, _barSeg * _scale);
 			GameObject holder = new GameObject("BoardMoveBar");
 			holder.transform.SetParent(t, false);
 			// The bar hangs off the table's left edge with a 1 cm gap, level with the top's
@@ -343,7 +343,7 @@ namespace StashBoard {
 			float brL = hSize.x * 0.55f;
 			float brW = hSize.x * 0.42f;
 			// The two arrows sit at ±off along the bar's length and point in opposite directions.
-			float off = hSize.z * HousingDepth;
+			float off = hSize.z * 0.22f;
 			AddArrow(verts, cols, tris, new Vector2(0f, off), brL, brW, 0, cCol);
 			AddArrow(verts, cols, tris, new Vector2(0f, -off), brL, brW, 2, cCol);
 			for (int side = -1; side <= 1; side += 2) {
@@ -458,7 +458,7 @@ namespace StashBoard {
 			}
 		}
 
-		/// <summary>The table control whose box, grown by TableThick on every axis, holds the point.
+		/// <summary>The table control whose box, grown by 0.03 on every axis, holds the point.
 		/// Where several do, the one the point is relatively nearest the centre of wins.</summary>
 		private BoardButton TouchedTableControl(Vector3 world) {
 			BoardButton best = null;
@@ -468,7 +468,7 @@ namespace StashBoard {
 				// the result is null.
 				if (b == null || b.Root == null || !b.Root.gameObject.activeInHierarchy) continue;
 				Vector3 local = b.Root.InverseTransformPoint(world);
-				Vector3 zone = b.Extent + Vector3.one * TableThick;
+				Vector3 zone = b.Extent + Vector3.one * 0.03f;
 				if (Mathf.Abs(local.x) > zone.x || Mathf.Abs(local.y) > zone.y || Mathf.Abs(local.z) > zone.z) {
 					continue;
 				}
@@ -489,7 +489,7 @@ namespace StashBoard {
 			float u = _ui;
 			float x = _panelOpen ? _trayPanelR : _trayGridR;
 			// The right handles stand just outside the tray's right edge
-			float rightX = x + TableThick * u / 2f + 0.006f * u;
+			float rightX = x + 0.03f * u / 2f + 0.006f * u;
 			foreach (BoardButton b in _rightHandle) SetHandleX(b, rightX);
 			// The bottom handles keep their offsets from the tray's centre
 			float cx = (_trayL + x) / 2f;
@@ -592,9 +592,9 @@ namespace StashBoard {
 			List<Vector3> verts = new List<Vector3>();
 			List<Color> cols = new List<Color>();
 			List<int> tris = new List<int>();
-			// The glow band is at most Fillet * _ui wide, and never more than half the board's
+			// The glow band is at most 0.05 * _ui wide, and never more than half the board's
 			// smaller half-extent.
-			float rd = Mathf.Min(Fillet * _ui, Mathf.Min(sx, (syTop - syBot) / 2f) * 0.5f);
+			float rd = Mathf.Min(0.05f * _ui, Mathf.Min(sx, (syTop - syBot) / 2f) * 0.5f);
 			Color red = new Color(1f, 0.1f, 0.06f, 0.3f);
 			Color clear = new Color(1f, 0.1f, 0.06f, 0f);
 			// Each band is red at the outer edge and fades to clear inward.

@@ -97,9 +97,9 @@ namespace StashBoard
             if (StashBoardPlugin.GhostStyle.Value != "Textured")
             {
                 Color tint = StashBoardPlugin.GhostColor.Value;
-                // Alpha is held between Fillet and 1, so a bad config value can neither hide the
+                // Alpha is held between 0.05 and 1, so a bad config value can neither hide the
                 // ghost nor make it opaque.
-                tint.a = Mathf.Clamp(StashBoardPlugin.GhostAlpha.Value, Fillet, 1f);
+                tint.a = Mathf.Clamp(StashBoardPlugin.GhostAlpha.Value, 0.05f, 1f);
                 m.color = tint;
                 m.renderQueue = QGhost;
                 return m;
@@ -124,7 +124,7 @@ namespace StashBoard
                 {
                 }
             }
-            col.a = Mathf.Clamp(StashBoardPlugin.GhostAlpha.Value, Fillet, 1f);
+            col.a = Mathf.Clamp(StashBoardPlugin.GhostAlpha.Value, 0.05f, 1f);
             m.color = col;
             if (tex != null)
             {

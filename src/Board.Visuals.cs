@@ -142,11 +142,11 @@ namespace StashBoard
 
         private void AddPointable(GameObject go, BoardPointable.PointKind kind, object target)
         {
-            // The default depth is divided by the object's world z scale, so the box is
-            // DefaultTableForward deep in world units whatever the scale. For example, a lossy z
+            // A depth of 0.02 is divided by the object's world z scale, so the box is
+            // 0.02 deep in world units whatever the scale. For example, a lossy z
             // of 0.5 gives a local depth of twice that. The 0.001 floor avoids dividing by a zero
             // scale. An x and y of 1 span the object's own local unit square.
-            AddPointable(go, kind, target, new Vector3(1f, 1f, DefaultTableForward / Mathf.Max(0.001f, go.transform.lossyScale.z)));
+            AddPointable(go, kind, target, new Vector3(1f, 1f, 0.02f / Mathf.Max(0.001f, go.transform.lossyScale.z)));
         }
 
         private void AddPointable(GameObject go, BoardPointable.PointKind kind, object target, Vector3 size)
@@ -181,7 +181,7 @@ namespace StashBoard
             _matScreen = MakeSolidMat(_pal.Screen);
             _matHandle = MakeSolidMat(Color.Lerp(_pal.Frame, Color.black, 0.45f));
             _matHandleHover = MakeSolidMat(_pal.Accent);
-            _matHandleKnob = MakeSolidMat(Color.Lerp(_pal.Frame, Color.white, HousingDepth));
+            _matHandleKnob = MakeSolidMat(Color.Lerp(_pal.Frame, Color.white, 0.22f));
             _matHandleKnobHover = MakeSolidMat(Color.Lerp(_pal.Accent, Color.white, 0.15f));
             _matBolt = MakeSolidMat(_pal.Bolt);
             _matButton = MakeMat(Tint(_pal.Button), QButton);
@@ -192,7 +192,7 @@ namespace StashBoard
             _matScreenFx = MakeMat(Color.white, QScreenFx);
             _matIcon = MakeMat(Color.white, QTextShadow);
             _matLaser = MakeMat(new Color(0.6f, 0.8f, 1f, 0.35f), QLaser);
-            _matLaserOn = MakeMat(new Color(OptResetX, 0.9f, 1f, 0.9f), QLaser);
+            _matLaserOn = MakeMat(new Color(0.4f, 0.9f, 1f, 0.9f), QLaser);
             _matLaserDot = MakeMat(new Color(0.6f, 0.95f, 1f, 1f), 3111);
             _matLaserDot.mainTexture = DotTexture();
             _matBin = MakeMat(Tint(new Color(0.28f, 0.07f, 0.06f)), QButton);
@@ -227,28 +227,28 @@ namespace StashBoard
             float halfW = _bw / 2f + 0.006f * s;
             float baseTop = _bh / 2f + 0.006f * s;
             float baseBot = -_bh / 2f - 0.006f * s;
-            float trayrX = Mathf.Max(halfW, OptResetX * s);
+            float trayrX = Mathf.Max(halfW, 0.4f * s);
             float frameW = 0.012f * s;
             float frameMid = FrameMidZ;
-            _headH = OptRowH * s;
+            _headH = 0.075f * s;
             float headB = baseTop + frameW + 0.014f * s;
             float headT = headB + _headH;
             _headMidY = (headB + headT) / 2f;
             _panelW = 0.56f * s;
-            float panelL = trayrX + frameW + TableThick * s;
+            float panelL = trayrX + frameW + 0.03f * s;
             _panelCx = panelL + _panelW / 2f;
             // The side panel reaches at least 0.44 s below the grid top. For example, with s = 1
             // and a grid 0.3 tall, baseTop 0.156 and baseBot -0.156 give a listEnd of -0.284.
             float listEnd = Mathf.Min(baseBot, baseTop - 0.44f * s);
-            _trayTop = headT + frameW + DefaultTableForward * s;
+            _trayTop = headT + frameW + 0.02f * s;
             // The tray bottom follows whichever of the grid bottom or panel bottom is lower, so
             // one tray covers both.
-            _trayBot = Mathf.Min(baseBot - frameW - DefaultTableForward * s, listEnd - frameW - DefaultTableForward * s);
+            _trayBot = Mathf.Min(baseBot - frameW - 0.02f * s, listEnd - frameW - 0.02f * s);
             // trayrX is never less than halfW, so tl lies left of -halfW and the TrayLeft width
             // below stays positive.
             _trayL = -trayrX - 0.029f * s;
-            _trayGridR = trayrX + frameW + DefaultTableForward * s;
-            _trayPanelR = panelL + _panelW + frameW + DefaultTableForward * s;
+            _trayGridR = trayrX + frameW + 0.02f * s;
+            _trayPanelR = panelL + _panelW + frameW + 0.02f * s;
             float boltOff = 0.009f * s;
             AddBolt(new Vector3(_trayL + boltOff, _trayTop - boltOff, 0f), null, 0);                 // tray left side bolts
             AddBolt(new Vector3(_trayL + boltOff, _trayBot + boltOff, 0f), null, 1);
@@ -313,7 +313,7 @@ namespace StashBoard
             _groupButton.Label.characterSize = 0.003f * s;
             // The label is pushed right so the arrow at 0.032 s and the separator at 0.058 s sit
             // to its left.
-            _groupButton.Label.transform.localPosition = new Vector3(panelL + OptRowH * s, _headMidY, -0.004f);
+            _groupButton.Label.transform.localPosition = new Vector3(panelL + 0.075f * s, _headMidY, -0.004f);
             MakeMeshObject("SetV", panel, new Vector3(panelL + 0.032f * s, _headMidY, -0.004f), ArrowMesh(0.024f * s, 0.016f * s, 2, new Color(0.92f, 0.93f, 0.9f, 1f)), _matIcon);
             ToParent(MakeQuad("SetSeparator", new Vector3(panelL + 0.058f * s, _headMidY, -0.0035f), new Vector2(0.003f * s, _headH * 0.62f), _matIcon), panel);
             BoardButton gear = AddButton(string.Empty, new Vector3(panelL + _panelW - btn / 2f, _headMidY, -0.002f), new Vector2(btn, btn), OpenOptionsFresh, 0, panel);
@@ -333,7 +333,7 @@ namespace StashBoard
             GameObject panelScreen = MakeQuad("PanelScreen", new Vector3(_panelCx, (baseTop + listEnd) / 2f, 0.0005f), new Vector2(_panelW, baseTop - listEnd), _matScreen);
             ToParent(panelScreen, panel);
             AddPointable(panelScreen, BoardPointable.PointKind.Surface, null);
-            BuildScreenFx("PanelFx", panel, panelL, listEnd, panelL + _panelW, baseTop, TableThick * s, null);
+            BuildScreenFx("PanelFx", panel, panelL, listEnd, panelL + _panelW, baseTop, 0.03f * s, null);
             AddBolt(new Vector3(_trayPanelR - boltOff, _trayTop - boltOff, 0f), panel, 4);                 // panel's right side bolts
             AddBolt(new Vector3(_trayPanelR - boltOff, _trayBot + boltOff, 0f), panel, 5);
             float btnW = 0.17f * s;
@@ -346,7 +346,7 @@ namespace StashBoard
             GameObject bin = MakeButtonBody("Bin", _binCenter, _binSize, _matBin);
             ToParent(bin, panel);
             _binRenderer = bin.GetComponent<MeshRenderer>();
-            MakeMeshObject("BinIcon", panel, _binCenter + new Vector3(0f, 0.027f * s, -0.003f), TrashIconMesh(0.042f * s, new Color(1f, 0.88f, 0.85f, 0.95f), new Color(0.35f, Fillet, 0.04f, 0.9f)), _matIcon);
+            MakeMeshObject("BinIcon", panel, _binCenter + new Vector3(0f, 0.027f * s, -0.003f), TrashIconMesh(0.042f * s, new Color(1f, 0.88f, 0.85f, 0.95f), new Color(0.35f, 0.05f, 0.04f, 0.9f)), _matIcon);
             TextMesh binText = MakeText("BinLabel", _binCenter + new Vector3(0f, -0.014f * s, -0.003f), 0.0026f * s, TextAnchor.MiddleCenter);
             binText.text = "TRASH";
             binText.fontStyle = FontStyle.Bold;
@@ -380,13 +380,13 @@ namespace StashBoard
             float barH = 0.078f * s;
             // The bar's bottom edge sits on the tray's top edge.
             float barMid = _trayTop + barH / 2f;
-            ToParent(MakeCube("PageBarTray", new Vector3(0f, barMid, 0.111f), new Vector3(trayrX * 2f + Fillet * s, barH, HousingDepth), _matTray), pageBar);
+            ToParent(MakeCube("PageBarTray", new Vector3(0f, barMid, 0.111f), new Vector3(trayrX * 2f + 0.05f * s, barH, HousingDepth), _matTray), pageBar);
             List<Vector3> pbVerts = new List<Vector3>();
             List<Color> pbColors = new List<Color>();
             List<int> pbTris = new List<int>();
             float channelW = trayrX * 2f + 0.012f * s;
             float channelH = 0.062f * s;
-            AddRoundRect(pbVerts, pbColors, pbTris, Vector2.zero, channelW, channelH, 0.012f * s, new Color(0f, 0f, 0f, 0.42f), new Color(0f, 0f, 0f, HousingDepth), true, 0.0018f * s, new Color(1f, 1f, 1f, 0.06f), 5);
+            AddRoundRect(pbVerts, pbColors, pbTris, Vector2.zero, channelW, channelH, 0.012f * s, new Color(0f, 0f, 0f, 0.42f), new Color(0f, 0f, 0f, 0.22f), true, 0.0018f * s, new Color(1f, 1f, 1f, 0.06f), 5);
             Mesh pbMesh = new Mesh();
             ApplyMesh(pbMesh, pbVerts, pbColors, pbTris);
             MakeMeshObject("ButtonChannel", pageBar, new Vector3(0f, barMid, -0.0005f), pbMesh, _matScreenFx);
@@ -409,19 +409,19 @@ namespace StashBoard
             _pageText = MakeText("PageText", new Vector3(0f, barMid, -0.003f), 0.003f * s, TextAnchor.MiddleCenter);
             _pageText.fontStyle = FontStyle.Bold;
             ToParent(_pageText.gameObject, pageBar);
-            _panelButton = AddButton(string.Empty, Vector3.zero, new Vector2(OptBtnH * s, OptBtnH * s), TogglePanel);
+            _panelButton = AddButton(string.Empty, Vector3.zero, new Vector2(0.065f * s, 0.065f * s), TogglePanel);
             _panelIcon = AttachIcon(_panelButton, _arrowLeft);
-            SetHitPad(_panelButton, TableThick * s);
+            SetHitPad(_panelButton, 0.03f * s);
             _panelButton.Hint = "FOLD|side panel";
-            _resetButton = AddButton(string.Empty, Vector3.zero, new Vector2(OptBtnH * s, OptBtnH * s), ResetAngle);
+            _resetButton = AddButton(string.Empty, Vector3.zero, new Vector2(0.065f * s, 0.065f * s), ResetAngle);
             AttachIcon(_resetButton, ResetIconMesh(0.019f * s, 0.0045f * s, new Color(0.93f, 0.94f, 0.91f, 1f)));
-            SetHitPad(_resetButton, DefaultTableForward * s);
+            SetHitPad(_resetButton, 0.02f * s);
             _resetButton.Hint = "RESET TILT|stand upright";
-            _lockButton = AddButton(string.Empty, Vector3.zero, new Vector2(OptBtnH * s, OptBtnH * s), ToggleControlLock);
+            _lockButton = AddButton(string.Empty, Vector3.zero, new Vector2(0.065f * s, 0.065f * s), ToggleControlLock);
             _lockClosed = PadlockMesh(0.042f * s, true, new Color(0.93f, 0.94f, 0.91f, 1f));
             _lockOpen = PadlockMesh(0.042f * s, false, new Color(0.93f, 0.94f, 0.91f, 1f));
             _lockIcon = AttachIcon(_lockButton, _lockOpen);
-            SetHitPad(_lockButton, DefaultTableForward * s);
+            SetHitPad(_lockButton, 0.02f * s);
             _matHandleLocked = MakeSolidMat(Color.Lerp(_pal.Frame, Color.black, 0.65f));
             _matTableKnobLocked = MakeMat(new Color(0.5f, 0.5f, 0.5f, 0.1f), 3007);
             BuildHandles();
@@ -464,19 +464,19 @@ namespace StashBoard
         private void BuildHandles()
         {
             float s = _ui;
-            float barT = TableThick * s;
-            float barL = Fillet * s;
+            float barT = 0.03f * s;
+            float barL = 0.05f * s;
             float foot = 0.008f * s;
             float leftMid = (_trayTop + _trayBot) / 2f;
             // Leave room for the button rows under the header.
             float span = Mathf.Min(Mathf.Max(_trayTop - _trayBot, 0.3f * s) * 0.6f, 0.44f * s);
-            float rowTop = _headMidY - OptBtnH * s * 2.5f - 0.014f * s * 2f - DefaultTableForward * s;
+            float rowTop = _headMidY - 0.065f * s * 2.5f - 0.014f * s * 2f - 0.02f * s;
             // The stack is centred on leftMid, so a span of twice (rowTop - leftMid) puts its top
-            // at rowTop. WellDepth * s is the shortest span allowed, even if that crosses rowTop.
-            span = Mathf.Max(WellDepth * s, Mathf.Min(span, 2f * (rowTop - leftMid)));
+            // at rowTop. 0.2 * s is the shortest span allowed, even if that crosses rowTop.
+            span = Mathf.Max(0.2f * s, Mathf.Min(span, 2f * (rowTop - leftMid)));
             // Two move bars, one tilt grip and two foot gaps add up to span, so bar = (span - barL
-            // - 2 * foot) / 2. The bar never gets shorter than Fillet * s.
-            float bar = Mathf.Max(Fillet * s, (span - barL - foot * 2f) / 2f);
+            // - 2 * foot) / 2. The bar never gets shorter than 0.05 * s.
+            float bar = Mathf.Max(0.05f * s, (span - barL - foot * 2f) / 2f);
             float barOff = barL / 2f + foot + bar / 2f;
             _barSeg = bar;
             for (int side = 0; side < 2; side++)
@@ -485,19 +485,19 @@ namespace StashBoard
                 // _rightHandle, and its x is not set in this method.
                 float x = side == 0 ? _trayL - barT / 2f - 0.006f * s : 0f;
                 List<BoardButton> pts = side == 1 ? _rightHandle : null;
-                AddHandlePart("HandleUp", new Vector3(x, leftMid + barOff, 0.012f), new Vector3(barT, bar, TableThick), HandleMode.MoveY, 0, pts, 0f);
-                AddHandlePart("HandleTilt", new Vector3(x, leftMid, 0.012f), new Vector3(barT, barL, TableThick), HandleMode.Pitch, 0, pts, 0f);
-                AddHandlePart("HandleDown", new Vector3(x, leftMid - barOff, 0.012f), new Vector3(barT, bar, TableThick), HandleMode.MoveY, 2, pts, 0f);
+                AddHandlePart("HandleUp", new Vector3(x, leftMid + barOff, 0.012f), new Vector3(barT, bar, 0.03f), HandleMode.MoveY, 0, pts, 0f);
+                AddHandlePart("HandleTilt", new Vector3(x, leftMid, 0.012f), new Vector3(barT, barL, 0.03f), HandleMode.Pitch, 0, pts, 0f);
+                AddHandlePart("HandleDown", new Vector3(x, leftMid - barOff, 0.012f), new Vector3(barT, bar, 0.03f), HandleMode.MoveY, 2, pts, 0f);
             }
             // The same rule as the vertical span, on the tray width, with a 0.6 s floor and a 0.58
             // s cap.
             float botSpan = Mathf.Min(Mathf.Max(_trayGridR - _trayL, 0.6f * s) * 0.6f, 0.58f * s);
-            float yawBar = Mathf.Max(Fillet * s, (botSpan - barL - foot * 2f) / 2f);
+            float yawBar = Mathf.Max(0.05f * s, (botSpan - barL - foot * 2f) / 2f);
             float yawOff = barL / 2f + foot + yawBar / 2f;
             float botMid = _trayBot - barT / 2f - 0.006f * s;
-            AddHandlePart("HandleLeft", new Vector3(-yawOff, botMid, 0.012f), new Vector3(yawBar, barT, TableThick), HandleMode.MoveX, 3, _bottomHandle, -yawOff);
-            AddHandlePart("HandleTurn", new Vector3(0f, botMid, 0.012f), new Vector3(barL, barT, TableThick), HandleMode.Yaw, 0, _bottomHandle, 0f);
-            AddHandlePart("HandleRight", new Vector3(yawOff, botMid, 0.012f), new Vector3(yawBar, barT, TableThick), HandleMode.MoveX, 1, _bottomHandle, yawOff);
+            AddHandlePart("HandleLeft", new Vector3(-yawOff, botMid, 0.012f), new Vector3(yawBar, barT, 0.03f), HandleMode.MoveX, 3, _bottomHandle, -yawOff);
+            AddHandlePart("HandleTurn", new Vector3(0f, botMid, 0.012f), new Vector3(barL, barT, 0.03f), HandleMode.Yaw, 0, _bottomHandle, 0f);
+            AddHandlePart("HandleRight", new Vector3(yawOff, botMid, 0.012f), new Vector3(yawBar, barT, 0.03f), HandleMode.MoveX, 1, _bottomHandle, yawOff);
         }
     }
 }

@@ -44,10 +44,10 @@ namespace StashBoard
                 var t = new List<int>();
                 Color accent = _pal.Accent;
                 Color fill = _trashMode
-                    ? new Color(1f, 0.12f, OptValX, 0.16f)
+                    ? new Color(1f, 0.12f, 0.08f, 0.16f)
                     : new Color(accent.r, accent.g, accent.b, 0.10f);
                 Color ring = _trashMode
-                    ? new Color(1f, HousingDepth, 0.15f, 1f)
+                    ? new Color(1f, 0.22f, 0.15f, 1f)
                     : Color.Lerp(new Color(accent.r, accent.g, accent.b, 1f), Color.white, 0.35f);
                 // Inset by 6% of a cell so rings on neighbouring items do not touch; e.g. _cs 0.05
                 // and W 2 give width 0.097 and line width min(0.00175, 0.006) = 0.00175.
@@ -283,7 +283,7 @@ namespace StashBoard
             float lw = Mathf.Min(_cs * 0.022f, 0.0035f);
             Color line = _pal.CellLine;
             Color occupiedLine = new Color(line.r, line.g, line.b, line.a * 0.35f);
-            Color wall = new Color(line.r, line.g, line.b, line.a * WellDepth);
+            Color wall = new Color(line.r, line.g, line.b, line.a * 0.2f);
             Color floor = new Color(line.r, line.g, line.b, line.a * 0.06f);
             // Large grids draw one segment per corner; the threshold is crossed at 822 cells (822
             // * 73 = 60006).
@@ -331,7 +331,7 @@ namespace StashBoard
             line = card.Line;
             tl.a *= 0.095f;
             br.a *= 0.095f;
-            line.a *= OptResetX;
+            line.a *= 0.4f;
         }
 
         private static Material MakeMat(Color c, int queue)
@@ -430,7 +430,7 @@ namespace StashBoard
                 return shared;
             float w = Mathf.Max(size.x, 1e-5f), h = Mathf.Max(size.y, 1e-5f);
             float r = Mathf.Min(w, h) * 0.18f;
-            float lw = Mathf.Min(0.0024f * _ui, Mathf.Min(w, h) * OptValX);
+            float lw = Mathf.Min(0.0024f * _ui, Mathf.Min(w, h) * 0.08f);
             var v = new List<Vector3>();
             var c = new List<Color>();
             var t = new List<int>();
@@ -545,10 +545,10 @@ namespace StashBoard
             // Dark keyhole slot.
             AddQuad(v, c, t, -0.05f * s, -0.36f * s, 0.05f * s, -0.16f * s, body, body, body, body);
             // Shackle arc.
-            float hr = HousingDepth * s, arm = 0.085f * s;
+            float hr = 0.22f * s, arm = 0.085f * s;
             // Open, the shackle rises by 0.12 * s and the right leg is left out.
             float lift = closed ? 0f : 0.12f * s;
-            float armTop = WellDepth * s + lift;
+            float armTop = 0.2f * s + lift;
             // 15 points trace a half circle from right to left over the top.
             for (int i = 0; i <= 14; i++)
             {
@@ -657,8 +657,8 @@ namespace StashBoard
             t.Add(trap + 3);
             // Slots stay fully inside the can body.
             for (int i = -1; i <= 1; i++)
-                AddQuad(v, c, t, i * 0.15f * s - TableThick * s, -0.36f * s,
-                    i * 0.15f * s + TableThick * s, 0.14f * s, slot, slot, slot, slot);
+                AddQuad(v, c, t, i * 0.15f * s - 0.03f * s, -0.36f * s,
+                    i * 0.15f * s + 0.03f * s, 0.14f * s, slot, slot, slot, slot);
             var m = new Mesh();
             ApplyMesh(m, v, c, t);
             return m;
