@@ -699,7 +699,7 @@ namespace StashBoard
             {
                 // TrimEnd drops a trailing space, so the ellipsis follows the last visible
                 // character.
-                string candidate = full.Substring(0, max).TrimEnd() + "\u2026";
+                string candidate = full.Substring(0, max).TrimEnd() + Cut;
                 float w = InkWidth(tm, candidate);
                 // A glyph missing from a shorter candidate sends the whole string back to the
                 // estimate.
@@ -709,7 +709,7 @@ namespace StashBoard
             }
             // This is reached when even one character plus the ellipsis is too wide. It is
             // returned anyway, so the label is never empty.
-            return full.Substring(0, 1) + "\u2026";
+            return full.Substring(0, 1) + Cut;
         }
 
         /// <summary>The first guess for a string that has never been measured: about 5·characterSize
@@ -722,7 +722,7 @@ namespace StashBoard
             // for 4 characters. A 10-character name becomes its first 3 characters plus the
             // ellipsis, 4 in all.
             int guess = Mathf.Max(2, Mathf.FloorToInt(maxW / cadence));
-            if (n.Length > guess) n = n.Substring(0, Mathf.Max(1, guess - 1)).TrimEnd() + "\u2026";
+            if (n.Length > guess) n = n.Substring(0, Mathf.Max(1, guess - 1)).TrimEnd() + Cut;
             return n;
         }
 

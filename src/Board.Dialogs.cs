@@ -21,12 +21,12 @@ namespace StashBoard
             int n = Data.Groups.Count;
 
             // 7 rows per page; with more than 7 sets the arrows and the page bar sit in a column of their own
-            int pages = Mathf.Max(1, (n + 7 - 1) / 7);
+            int pages = Mathf.Max(1, (n + SetRowsVisible - 1) / SetRowsVisible);
             // The stored page may lie past the last page when there are fewer sets now, so it is
             // pulled back into range.
             _ddPage = Mathf.Clamp(_ddPage, 0, pages - 1);
-            bool paging = n > 7;
-            int shown = paging ? 7 : n;
+            bool paging = n > SetRowsVisible;
+            int shown = paging ? SetRowsVisible : n;
 
             // panel geometry, hung under the set button
             float rowH = 0.05f * ui;
@@ -45,7 +45,7 @@ namespace StashBoard
             // The panel is lifted by pad so that the first row's top sits at topY, just under the
             // set button.
             MakeMeshObject("ListBack", _dropdownRoot.transform, new Vector3(blocked, topY + pad - panelH / 2f, -0.028f), panel, _matDlgInset);
-            int first = _ddPage * 7;
+            int first = _ddPage * SetRowsVisible;
             float firstC = topY - rowH / 2f;
             for (int r = 0; r < shown; r++)
             {
@@ -96,7 +96,7 @@ namespace StashBoard
             TextMesh cnt = MakeText("ListCount", new Vector3(listCx + listW / 2f, cy, -0.032f), 0.0022f * ui, TextAnchor.MiddleRight);
             cnt.GetComponent<MeshRenderer>().sharedMaterial = _dlgTextMat;
             // Example: with 15 sets, the third page has first = 14 and reads "15 - 15 of 15".
-            cnt.text = (first + 1) + " - " + Mathf.Min(n, first + 7) + " of " + n;
+            cnt.text = (first + 1) + " - " + Mathf.Min(n, first + SetRowsVisible) + " of " + n;
             cnt.color = _pal.Muted;
             ToParent(cnt.gameObject, _dropdownRoot.transform);
         }
@@ -365,7 +365,7 @@ namespace StashBoard
             _sizeSel = _groupIndex;
             _setSel = _groupIndex;
             // open the page holding the shown set (7 lines a page)
-            _setPage = _setSel / 7;
+            _setPage = _setSel / SetRowsVisible;
             OpenOptions();
         }
 
@@ -413,14 +413,14 @@ namespace StashBoard
             }
             float ui = _ui;
             float w = OptW * ui;
-            float h = 1.0f * ui;
+            float h = OptH * ui;
             // Each call rebuilds the whole window through BeginModal. State lives in the _opt and
             // _set fields, not in the objects.
             BeginModal(ModalKind.Options, w, h, "OPTIONS", Color.white);
             float top = h / 2f;
 
             // TOP
-            Vector2 tabSize = new Vector2(0.4f * ui, 0.065f * ui);
+            Vector2 tabSize = new Vector2(0.4f * ui, OptBtnH * ui);
             BoardButton stab = DialogButton("SETTINGS", new Vector3(-0.205f * ui, top - 0.135f * ui, -0.003f), tabSize,
                 delegate
                 {
@@ -459,7 +459,7 @@ namespace StashBoard
             // close button - hidden while the name keyboard is up
             if (!kb)
             {
-                DialogButton("CLOSE", new Vector3(0f, -h / 2f + 0.06f * ui, -0.003f), new Vector2(0.26f * ui, 0.065f * ui),
+                DialogButton("CLOSE", new Vector3(0f, -h / 2f + 0.06f * ui, -0.003f), new Vector2(0.26f * ui, OptBtnH * ui),
                     delegate { CloseModal(); }, false);
             }
 
@@ -514,8 +514,8 @@ namespace StashBoard
             if (_optDdOpen)
             {
                 // the set list, drawn over the tab's fields
-                _optDdPage = Mathf.Clamp(_optDdPage, 0, Mathf.Max(0, (Data.Groups.Count - 1) / 7));
-                DialogSetList((skl + skr) / 2f, sy - 0.065f * ui / 2f - 0.008f * ui, skr - skl - 0.016f * ui,
+                _optDdPage = Mathf.Clamp(_optDdPage, 0, Mathf.Max(0, (Data.Groups.Count - 1) / SetRowsVisible));
+                DialogSetList((skl + skr) / 2f, sy - OptBtnH * ui / 2f - 0.008f * ui, skr - skl - 0.016f * ui,
                     _sizeSel, _groupIndex, _optDdPage,
                     delegate (int gi) { _sizeSel = gi; _optDdOpen = false; LoadSizeEdit(); ShowOptions(_optTab); },
                     delegate (int p) { _optDdPage = p; ShowOptions(_optTab); });
@@ -545,9 +545,9 @@ namespace StashBoard
         private void DialogSetSelector(float x0, float x1, float y)
         {
             float ui = _ui;
-            float h = 0.065f * ui;
+            float h = OptBtnH * ui;
             BoardButton b = DialogButton(Data.Groups[_sizeSel].Name, new Vector3((x0 + x1) / 2f, y, -0.003f),
-                new Vector2(x1 - x0, h), delegate { _optDdOpen = !_optDdOpen;if (_optDdOpen) {_optDdPage = _sizeSel / 7;} ShowOptions(_optTab); },
+                new Vector2(x1 - x0, h), delegate { _optDdOpen = !_optDdOpen;if (_optDdOpen) {_optDdPage = _sizeSel / SetRowsVisible;} ShowOptions(_optTab); },
                 false);
             b.Lit = _optDdOpen;
             b.Label.anchor = TextAnchor.MiddleLeft;
@@ -611,7 +611,7 @@ namespace StashBoard
             float track = Mathf.Max(0.010f * ui, t0 - t1);
             // The thumb's length is the share of sets one page shows, never under 0.02*ui.
             // Example: with a track of 0.3 and 20 sets, the thumb is 0.3*7/20 = 0.105.
-            float thumb = Mathf.Max(0.02f * ui, track * 7f / Mathf.Max(1, n));
+            float thumb = Mathf.Max(0.02f * ui, track * SetRowsVisible / Mathf.Max(1, n));
             // The thumb's top slides from t0 on the first page to t1 + thumb on the last. Example:
             // with 3 pages, on page 1 mid = t0 - (0.3 - 0.105)*1/2 = t0 - 0.0975. With a single
             // page it stays at t0.
@@ -635,10 +635,10 @@ namespace StashBoard
         {
             float ui = _ui;
             int n = Data.Groups.Count;
-            int pages = Mathf.Max(1, (n + 7 - 1) / 7);
+            int pages = Mathf.Max(1, (n + SetRowsVisible - 1) / SetRowsVisible);
             page = Mathf.Clamp(page, 0, pages - 1);
-            bool paging = n > 7;
-            int shown2 = paging ? 7 : n;
+            bool paging = n > SetRowsVisible;
+            int shown2 = paging ? SetRowsVisible : n;
             float rowH = 0.055f * ui;
             float gap = 0.006f * ui;
             float pad = 0.008f * ui;
@@ -652,7 +652,7 @@ namespace StashBoard
             // Here the rows start below the top padding, whereas the board dropdown lifts its
             // panel by pad instead.
             float firstC = top - pad - rowH / 2f;
-            int first = page * 7;
+            int first = page * SetRowsVisible;
             for (int r = 0; r < shown2; r++)
             {
                 int i = first + r;
@@ -696,7 +696,7 @@ namespace StashBoard
             MakeMeshObject("PageBar", _modalRoot.transform, new Vector3(panelX, 0f, -0.0035f), PageBarMesh(barTop, barBot, pg, pages, n), _matDlgIcon);
             float cy = top - pad - shown2 * rowH - (shown2 - 1) * gap - arrRowH / 2f;
             TextMesh cnt = DialogText("ListCount", new Vector3(listCx + listW / 2f, cy, -0.0025f), 0.0024f * ui, TextAnchor.MiddleRight);
-            cnt.text = (first + 1) + " - " + Mathf.Min(n, first + 7) + " of " + n;
+            cnt.text = (first + 1) + " - " + Mathf.Min(n, first + SetRowsVisible) + " of " + n;
             cnt.color = _pal.Muted;
         }
     }

@@ -696,7 +696,7 @@ namespace StashBoard
             else
             {
                 // Seven groups per dropdown page. Example: group 15 opens page 2.
-                _ddPage = _groupIndex / 7;
+                _ddPage = _groupIndex / SetRowsVisible;
                 OpenDropdown();
             }
         }

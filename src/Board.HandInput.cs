@@ -511,7 +511,7 @@ namespace StashBoard
                 float y = _dragRemote ? PointerPlaneY(hand, _dragTablePlane, _dragTableStartY) : HandPoint(hand).y;
                 // Raising the hand lowers the drop: a 0.3 rise turns a drop of 0.5 into 0.2. The
                 // result is kept within -2 to 2.
-                _tableDrop = Mathf.Clamp(_dragTableStartDrop - (y - _dragTableStartY), -2f, 2f);
+                _tableDrop = Mathf.Clamp(_dragTableStartDrop - (y - _dragTableStartY), TableDropMin, TableDropMax);
                 UpdateTablePose();
                 HideLaser(hs);
                 return;

@@ -172,8 +172,8 @@ namespace StashBoard
         private int SlotMaxRounds(FVRFireArmRound shown)
         {
             // Any mode other than 1 or 2 uses the game's stack size, capped at 999.
-            if (Group.AmmoMode == 2) return 999;
-            if (Group.AmmoMode != 1) return Mathf.Min(999, ItemState.StackMax(shown));
+            if (Group.AmmoMode == 2) return AmmoStacks.MaxPerSlot;
+            if (Group.AmmoMode != 1) return Mathf.Min(AmmoStacks.MaxPerSlot, ItemState.StackMax(shown));
             Displayed d;
             float rs = 1f;
             // In per-calibre mode the cap depends on the round's size relative to its original
@@ -182,7 +182,7 @@ namespace StashBoard
             if (shown != null && _displayedByObj.TryGetValue(shown, out d) && d.OrigScale.x > 0.0001f)
                 rs = shown.transform.lossyScale.x / d.OrigScale.x;
             else if (shown != null) rs = shown.transform.lossyScale.x;
-            return Mathf.Min(999, AmmoStacks.For(shown, rs, shown != null ? RoundName(shown.RoundType) : null));
+            return Mathf.Min(AmmoStacks.MaxPerSlot, AmmoStacks.For(shown, rs, shown != null ? RoundName(shown.RoundType) : null));
         }
 
         private static int DataCount(StashEntry e)
@@ -210,7 +210,7 @@ namespace StashBoard
 
         private static int ShownProxyCap(FVRFireArmRound r)
         {
-            int dz = AmmoStacks.DiameterMm(r) >= BigRoundMm ? 3 : 5;
+            int dz = AmmoStacks.DiameterMm(r) >= BigRoundMm ? ShownBigRoundsMax : ShownRoundsMax;
             // The visible stack is at most 3 rounds for big calibres and 5 for others, never above
             // StackMax. The shown round counts as one, hence the minus 1. For example, StackMax 10
             // on a small round gives 4 proxies, and StackMax 1 gives 0.
@@ -263,7 +263,7 @@ namespace StashBoard
             // Out-of-range stored modes light the nearest button. Button index equals the AmmoMode
             // value.
             int cur = Mathf.Clamp(OptSet.AmmoMode, 0, 2);
-            string[] AMn = new string[] { "H3VR", "EFT LIKE", "ALL " + 999 };
+            string[] AMn = new string[] { "H3VR", "EFT LIKE", "ALL " + AmmoStacks.MaxPerSlot };
             float bw = 0.19f * u;
             for (int i = 0; i < 3; i++)
             {
@@ -280,7 +280,7 @@ namespace StashBoard
             info.text = "H3VR: as many as you can palm.\n"
                 + "EFT like: per caliber (.22LR 200, 9x19 100, 5.56 80"
                 + ", 12ga 25, rockets 1).\n"
-                + "ALL " + 999 + ": any round, " + 999 + " per slot.\nTaking out gives a palmful; the rest stays.";
+                + "ALL " + AmmoStacks.MaxPerSlot + ": any round, " + AmmoStacks.MaxPerSlot + " per slot.\nTaking out gives a palmful; the rest stays.";
             _optMsg.text = "Per set.";
         }
 
@@ -337,7 +337,7 @@ namespace StashBoard
             y -= OptRowH * u;
             OptionRow("Height", lx, y, pm, out _optTblDrop,
                 () => StepTableDrop(0.05f), () => StepTableDrop(-0.05f),
-                () => SetTableDrop(OptSet, 0.14f));
+                () => SetTableDrop(OptSet, DefaultTableDrop));
             y -= OptRowH * u;
             OptionRow("Forward", lx, y, pm, out _optTblFwd,
                 () => StepTableOffset(-0.05f), () => StepTableOffset(0.05f),
@@ -357,7 +357,7 @@ namespace StashBoard
         {
             // Drop is measured downwards and shown as height = -drop. A set that is not shown
             // stores the height itself, with the Set flag marking it as chosen.
-            drop = Mathf.Clamp(drop, -2f, 2f);
+            drop = Mathf.Clamp(drop, TableDropMin, TableDropMax);
             if (g == Group) { _tableDrop = drop; SaveTable(); UpdateTablePose(); }
             else { g.TableHeightSet = true; g.TableHeight = -drop; StashBoardPlugin.Store.Save(); }
             UpdateTableTexts();
@@ -365,7 +365,7 @@ namespace StashBoard
 
         private void SetTableForward(StashGroup g, float fwd)
         {
-            fwd = Mathf.Clamp(fwd, TableOffsetMin, 2f);
+            fwd = Mathf.Clamp(fwd, TableOffsetMin, TableOffsetMax);
             if (g == Group) { _tableOffset = fwd; SaveTable(); UpdateTablePose(); }
             else { g.TableForwardSet = true; g.TableForward = fwd; StashBoardPlugin.Store.Save(); }
             UpdateTableTexts();
@@ -434,7 +434,7 @@ namespace StashBoard
             _setSel = Mathf.Clamp(_setSel, 0, S - 1);
             // Seven sets fit on one list page, and this rounds up. For example, 15 sets makes 3
             // pages.
-            int pages = (S + 7 - 1) / 7;
+            int pages = (S + SetRowsVisible - 1) / SetRowsVisible;
             _setPage = Mathf.Clamp(_setPage, 0, Mathf.Max(0, pages - 1));
             float px = -w / 2f + 0.03f * u;
             float pw = 0.46f * u;
@@ -448,7 +448,7 @@ namespace StashBoard
             float row = y;
             TriButton(new Vector3(cx, row, -0.003f), mid, true, _setSel > 0, () => MoveGroup(_setSel, -1));
             DialogButton("ADD SET", new Vector3(rx, row, -0.003f),
-                new Vector2(0.26f * u, OptBtnH * u), () => { _setSel = AddGroup(); _setPage = _setSel / 7; ShowOptions(1); }, false);
+                new Vector2(0.26f * u, OptBtnH * u), () => { _setSel = AddGroup(); _setPage = _setSel / SetRowsVisible; ShowOptions(1); }, false);
             row -= OptRowH * u;
             TriButton(new Vector3(cx, row, -0.003f), mid, false, _setSel < S - 1, () => MoveGroup(_setSel, 1));
             DialogButton("RENAME", new Vector3(rx, row, -0.003f),
@@ -501,7 +501,7 @@ namespace StashBoard
             _groupIndex = Data.Groups.IndexOf(cur);
             Data.CurrentGroup = _groupIndex;
             _setSel = j;
-            _setPage = j / 7;
+            _setPage = j / SetRowsVisible;
             _sizeSel = _groupIndex;
             StashBoardPlugin.Store.Save();
             ShowOptions(1);
@@ -531,7 +531,7 @@ namespace StashBoard
             Data.Groups.RemoveAt(i);
             StashBoardPlugin.Log.LogInfo("Deleted page set " + g.Name + ".");
             _setSel = Mathf.Clamp(i, 0, Data.Groups.Count - 1);
-            _setPage = _setSel / 7;
+            _setPage = _setSel / SetRowsVisible;
             if (wasShown)
             {
                 DiscardShownItems();

@@ -534,7 +534,7 @@ namespace StashBoard
                 bp.Owner = this;
                 bp.Kind = BoardPointable.PointKind.Slot;
                 bp.Target = d.Entry;
-                bp.MaxPointingRange = 25f;
+                bp.MaxPointingRange = FarReach;
                 d.Pointables.Add(bp);
             }
         }
@@ -608,7 +608,7 @@ namespace StashBoard
                 bp.Owner = this;
                 bp.Kind = BoardPointable.PointKind.Slot;
                 bp.Target = d.Entry;
-                bp.MaxPointingRange = 25f;
+                bp.MaxPointingRange = FarReach;
             }
             Transform t = d.CardHit.transform;
             // The hit area is placed in board space first and then reparented with world position

@@ -155,21 +155,21 @@ namespace StashBoard {
 			// The current group uses the live fields, so adjustments not yet saved are seen.
 			if (g == Group) return _tableDrop;
 			return Mathf.Clamp(g.TableHeightSet ? -g.TableHeight
-				: StashBoardPlugin.TableDrop.Value, -2f, 2f);
+				: StashBoardPlugin.TableDrop.Value, TableDropMin, TableDropMax);
 		}
 
 		private float SetForward(StashGroup g) {
 			if (g == Group) return _tableOffset;
 			return Mathf.Clamp(g.TableForwardSet ? g.TableForward
-				: StashBoardPlugin.TableOffset.Value, TableOffsetMin, 2f);
+				: StashBoardPlugin.TableOffset.Value, TableOffsetMin, TableOffsetMax);
 		}
 
 		private void LoadTableSettings() {
 			StashGroup g = Group;
 			_tableDrop = Mathf.Clamp(g.TableHeightSet ? -g.TableHeight
-				: StashBoardPlugin.TableDrop.Value, -2f, 2f);
+				: StashBoardPlugin.TableDrop.Value, TableDropMin, TableDropMax);
 			_tableOffset = Mathf.Clamp(g.TableForwardSet ? g.TableForward
-				: StashBoardPlugin.TableOffset.Value, TableOffsetMin, 2f);
+				: StashBoardPlugin.TableOffset.Value, TableOffsetMin, TableOffsetMax);
 		}
 
 		private void SaveTable() {
@@ -392,7 +392,7 @@ namespace StashBoard {
 			GameObject housing = new GameObject(name);
 			housing.transform.SetParent(table, false);
 			housing.transform.localPosition = pos;
-			const float side = 0.14f;
+			const float side = TableKnobSize;
 			GameObject go = TablePart("Box", housing.transform, Vector3.zero,
 				new Vector3(side, side, side), _matTableKnob, false);
 

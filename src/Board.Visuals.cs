@@ -32,10 +32,10 @@ namespace StashBoard
                 }
                 // This only ever raises the reach. A scene already at 25 or more is left alone,
                 // and its own value is what gets written back on restore.
-                if (scene.MaxPointingDistance < 25f)
+                if (scene.MaxPointingDistance < FarReach)
                 {
-                    StashBoardPlugin.Detail("Pointer reach " + _reachOrig.ToString("0.0") + " m -> " + 25f.ToString() + " m while the board is open.");
-                    scene.MaxPointingDistance = 25f;
+                    StashBoardPlugin.Detail("Pointer reach " + _reachOrig.ToString("0.0") + " m -> " + FarReach + " m while the board is open.");
+                    scene.MaxPointingDistance = FarReach;
                 }
             }
             catch (Exception ex)
@@ -167,7 +167,7 @@ namespace StashBoard
             pkt.Kind = kind;
             pkt.Target = target;
             // Matches the 25 m reach set in ExtendPointerReach.
-            pkt.MaxPointingRange = 25f;
+            pkt.MaxPointingRange = FarReach;
         }
 
         private void BuildVisuals()
@@ -266,7 +266,7 @@ namespace StashBoard
             MakeCube("TrayLeft", new Vector3((tl - halfW) / 2f, (baseTop + baseBot) / 2f, z), new Vector3(-halfW - tl, baseTop - baseBot, HousingDepth), _matTray);
             MakeCube("TrayRight", new Vector3((halfW + tr) / 2f, (baseTop + baseBot) / 2f, z), new Vector3(tr - halfW, baseTop - baseBot, HousingDepth), _matTray);
             // The well behind the grid.
-            MakeCube("WellBack", new Vector3(0f, (baseTop + baseBot) / 2f, 0.211f), new Vector3(halfW * 2f, baseTop - baseBot, 0.019999996f), _matScreen);
+            MakeCube("WellBack", new Vector3(0f, (baseTop + baseBot) / 2f, 0.211f), new Vector3(halfW * 2f, baseTop - baseBot, HousingDepth - WellDepth), _matScreen);
             MakeFrame("Frame", 0f, halfW, baseTop, baseBot, frameW, 0.014f, frameMid, null);
             GameObject screen = MakeQuad("Screen", new Vector3(0f, (baseTop + baseBot) / 2f, 0.0005f), new Vector2(halfW * 2f, baseTop - baseBot), _matScreen);
             screen.GetComponent<MeshRenderer>().enabled = false;     // the tray's own back wall draws the same material
