@@ -244,7 +244,7 @@ namespace StashBoard
                 if (!any) return 1;
 
                 float[] e = { b.size.x, b.size.y, b.size.z };
-                System.Array.Sort(e);
+                Array.Sort(e);
                 // The middle span is the diameter, the longest the length.
                 // Metres -> millimetres, undoing the round's scale.
                 float toMm = realScale > 0.0001f ? 1000f / realScale : 1000f;

@@ -38,8 +38,8 @@ namespace StashBoard
             {
                 Color tint = new Color(_pal.Accent.r, _pal.Accent.g, _pal.Accent.b, 0.85f);
                 float cSize = Mathf.Min(corner, Mathf.Min(w, h) * 0.2f);
-                float armT = 0.0028f * sc, inset = 0.004f * sc, f = inset;
-                float ix0 = x0 + f, ix1 = x1 - f, iy0 = y0 + f, iy1 = y1 - f;
+                float armT = 0.0028f * sc, inset = 0.004f * sc;
+                float ix0 = x0 + inset, ix1 = x1 - inset, iy0 = y0 + inset, iy1 = y1 - inset;
                 AddQuad(verts, cols, tris, ix0, iy1 - armT, ix0 + cSize, iy1, tint, tint, tint, tint);          // TL arms
                 // Each vertical arm starts armT below the horizontal one, so the corner square is
                 // drawn once. Drawn twice at 0.85 alpha, it would show as a darker spot.
@@ -161,7 +161,7 @@ namespace StashBoard
         /// once they are in front; the renderers are only touched when that side changes.</summary>
         private void UpdateTextVisibility()
         {
-            var player = FistVR.GM.CurrentPlayerBody;
+            var player = GM.CurrentPlayerBody;
             if (player == null || player.Head == null) return;
             // All board content sits at negative local z, so a head at positive local z is behind
             // the board.

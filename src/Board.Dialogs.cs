@@ -54,9 +54,8 @@ namespace StashBoard
                 {
                     break;
                 }
-                int idx = i;
                 BoardButton b = AddButton(Data.Groups[i].Name, new Vector3(listCx, firstC - r * (rowH + gap), -0.03f),
-                    new Vector2(listW, rowH), delegate { SelectGroup(idx); },
+                    new Vector2(listW, rowH), delegate { SelectGroup(i); },
                     1, _dropdownRoot.transform);
                 b.Lit = i == _groupIndex;
             }
@@ -660,9 +659,8 @@ namespace StashBoard
                 {
                     break;
                 }
-                int idx = i;
                 BoardButton b = DialogButton(Data.Groups[i].Name, new Vector3(listCx, firstC - r * (rowH + gap), -0.003f),
-                    new Vector2(listW, rowH), delegate { pick(idx); }, false);
+                    new Vector2(listW, rowH), delegate { pick(i); }, false);
                 // sel lights the picked row, while shown only colours the row of the set on the
                 // board. Both can be the same row.
                 b.Lit = i == sel;
@@ -680,20 +678,19 @@ namespace StashBoard
             float downC = top - pad - shown2 * rowH - (shown2 - 1) * gap + rowH / 2f;
             bool canUp = page > 0;
             bool canDown = page < pages - 1;
-            int pg = page;
             BoardButton ub = DialogButton(string.Empty, new Vector3(panelX, upC, -0.003f), new Vector2(barW, rowH),
-                delegate { if (canUp) { setPage(pg - 1); } }, false);
+                delegate { if (canUp) { setPage(page - 1); } }, false);
             AttachIcon(ub, canUp ? _ddUp : _ddUpDim);
             if (!canUp) { ub.HoverMat = ub.Normal; }
             BoardButton db = DialogButton(string.Empty, new Vector3(panelX, downC, -0.003f), new Vector2(barW, rowH),
-                delegate { if (canDown) { setPage(pg + 1); } }, false);
+                delegate { if (canDown) { setPage(page + 1); } }, false);
             AttachIcon(db, canDown ? _ddDown : _ddDownDim);
             if (!canDown) { db.HoverMat = db.Normal; }
             float barTop = upC - rowH / 2f - gap * 1.5f;
             float barBot = downC + rowH / 2f + gap * 1.5f;
             // As in the board dropdown, the bar's y values are baked into the mesh, so the object
             // sits at y 0.
-            MakeMeshObject("PageBar", _modalRoot.transform, new Vector3(panelX, 0f, -0.0035f), PageBarMesh(barTop, barBot, pg, pages, n), _matDlgIcon);
+            MakeMeshObject("PageBar", _modalRoot.transform, new Vector3(panelX, 0f, -0.0035f), PageBarMesh(barTop, barBot, page, pages, n), _matDlgIcon);
             float cy = top - pad - shown2 * rowH - (shown2 - 1) * gap - arrRowH / 2f;
             TextMesh cnt = DialogText("ListCount", new Vector3(listCx + listW / 2f, cy, -0.0025f), 0.0024f * ui, TextAnchor.MiddleRight);
             cnt.text = (first + 1) + " - " + Mathf.Min(n, first + SetRowsVisible) + " of " + n;

@@ -375,7 +375,7 @@ namespace StashBoard
                 if (d.Entry.Proxies.Count > have)
                     _remainders.Add(new Remainder { Page = Page, From = d.Entry, Rounds = d.Entry.Proxies.GetRange(have, d.Entry.Proxies.Count - have) });
             }
-            if (d.Lossy) StashBoardPlugin.Log.LogWarning((object)(d.Entry.DisplayName + " was taken out with parts missing (mod missing?)."));
+            if (d.Lossy) StashBoardPlugin.Log.LogWarning(d.Entry.DisplayName + " was taken out with parts missing (mod missing?).");
             // The entry leaves the page and the store is saved before the item is let go.
             Page.Entries.Remove(d.Entry);
             StashBoardPlugin.Store.Save();
@@ -487,7 +487,7 @@ namespace StashBoard
                     ok = true;
                 }
             }
-            catch (Exception e) { StashBoardPlugin.Log.LogWarning((object)("Re-scan failed for " + d.Entry.DisplayName + ", keeping previous data: " + e.Message)); }
+            catch (Exception e) { StashBoardPlugin.Log.LogWarning("Re-scan failed for " + d.Entry.DisplayName + ", keeping previous data: " + e.Message); }
             finally
             {
                 // Reparented with the world pose kept, then the saved local pose and scale are set
@@ -554,10 +554,10 @@ namespace StashBoard
             VaultFile file = new VaultFile();
             bool ok = false;
             try { ok = ScanItem(file, o); }
-            catch (Exception e) { StashBoardPlugin.Log.LogError((object)("Scan failed: " + e)); }
+            catch (Exception e) { StashBoardPlugin.Log.LogError("Scan failed: " + e); }
             if (!ok || file.Objects == null || file.Objects.Count < 1)
             {
-                StashBoardPlugin.Log.LogWarning((object)("Could not store " + o.name + " (scan failed)."));
+                StashBoardPlugin.Log.LogWarning("Could not store " + o.name + " (scan failed).");
                 return;
             }
             StashEntry e2 = new StashEntry
@@ -659,7 +659,7 @@ namespace StashBoard
             if (_dropdownOpen && b.Layer == 0 && !ReferenceEquals(b, _groupButton)) CloseDropdown();
             // A failing handler is logged so the pointer update goes on.
             try { b.OnPress.Invoke(); }
-            catch (Exception ex) { StashBoardPlugin.Log.LogError((object)("Button " + b.Name + " failed: " + ex)); }
+            catch (Exception ex) { StashBoardPlugin.Log.LogError("Button " + b.Name + " failed: " + ex); }
         }
 
         static void Buzz(FVRViveHand hand, bool grab)

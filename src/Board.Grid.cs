@@ -173,8 +173,7 @@ namespace StashBoard
                 if (!sk.enabled || !sk.gameObject.activeInHierarchy) continue;
                 // Skinned renderers give a world axis-aligned box, so the result is the box around
                 // that box and can be larger than the mesh.
-                Bounds wb = sk.bounds;
-                Bounds b = TransformBounds(w2l, wb);
+                Bounds b = TransformBounds(w2l, sk.bounds);
                 if (b.size.magnitude > 4f) continue;
                 if (!any) { total = b; any = true; }
                 else total.Encapsulate(b);

@@ -144,7 +144,7 @@ namespace StashBoard
             return ids;
         }
 
-        private System.Collections.IEnumerator LoadPage(int token)
+        private IEnumerator LoadPage(int token)
         {
             _loading = true;
             UpdateTexts();
@@ -626,7 +626,7 @@ namespace StashBoard
             t.SetParent(d.Obj.transform, true);
         }
 
-        private System.Collections.IEnumerator RefitLater(Displayed d, float delay, bool checkFit)
+        private IEnumerator RefitLater(Displayed d, float delay, bool checkFit)
         {
             float t = 0f;
             while (t < delay) { t += Time.unscaledDeltaTime; yield return null; }
@@ -646,7 +646,7 @@ namespace StashBoard
             }
         }
 
-        private System.Collections.IEnumerator ReapplyParts(Displayed d)
+        private IEnumerator ReapplyParts(Displayed d)
         {
             for (int attempt = 0; attempt < 3; attempt++)
             {

@@ -53,8 +53,7 @@ namespace StashBoard
                 return null;
             }
 
-            bool overGrid = OverGrid(lp);
-            if (!overGrid) { HideGhost(hs); return null; }
+            if (!OverGrid(lp)) { HideGhost(hs); return null; }
 
             if (hs.GhostFor != o || hs.GhostRoot == null)
                 BuildGhost(hs, o);

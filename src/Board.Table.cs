@@ -18,7 +18,6 @@ namespace StashBoard {
 			housing.transform.localPosition = pos;
 
 			GameObject go;
-			Vector3 pointScale;
 			Mesh faceMesh;
 			if (knob) {
 				// Knob: a cube with a dark square inset at the centre of its face
@@ -30,7 +29,6 @@ namespace StashBoard {
 				go.transform.SetParent(housing.transform, false);
 				go.transform.localPosition = Vector3.zero;
 				go.transform.localScale = size;
-				pointScale = Vector3.one;
 				// The inset square spans half the smaller side of the knob.
 				float half = Mathf.Min(size.x, size.y) * 0.25f;
 				Color engBody = new Color(0.1f, 0.11f, 0.1f, 0.92f);
@@ -50,7 +48,6 @@ namespace StashBoard {
 				go.transform.SetParent(housing.transform, false);
 				go.transform.localPosition = Vector3.zero;
 				go.transform.localScale = size;
-				pointScale = Vector3.one;
 				List<Vector3> verts = new List<Vector3>();
 				List<Color> cols = new List<Color>();
 				List<int> tris = new List<int>();
@@ -109,7 +106,7 @@ namespace StashBoard {
 			// index. Add to both together or neither.
 			if (group == _bottomHandle) _bottomHandleOff.Add(offX);
 
-			AddPointable(go, BoardPointable.PointKind.Handle, b, pointScale);
+			AddPointable(go, BoardPointable.PointKind.Handle, b, Vector3.one);
 		}
 
 		private Vector3 FlatForward() {
@@ -335,9 +332,6 @@ namespace StashBoard {
 			holder.transform.localPosition = new Vector3(-w / 2f - hSize.x / 2f - 0.010f, -TableThick / 2f, 0f);
 			GameObject barGo = TablePart("Bar", holder.transform, Vector3.zero, hSize, _matHandle, false);
 
-			verts.Clear();
-			cols.Clear();
-			tris.Clear();
 			Color cCol = new Color(0.9f, 0.91f, 0.88f, 0.95f);
 			Color tick = new Color(0f, 0f, 0f, 0.45f);
 			float brL = hSize.x * 0.55f;

@@ -333,7 +333,7 @@ namespace StashBoard
         public List<string> Values = new List<string>();
     }
 
-    public class BoardPointable : FistVR.FVRPointable
+    public class BoardPointable : FVRPointable
     {
         public enum PointKind { Surface, Button, Handle, Slot }
         public Board Owner;
@@ -344,13 +344,13 @@ namespace StashBoard
         /// The base class is called first so its own pointing state runs before the board's
         /// handler. Without an Owner, the object acts as a plain pointable.
         /// </summary>
-        public override void OnPoint(FistVR.FVRViveHand hand)
+        public override void OnPoint(FVRViveHand hand)
         {
             base.OnPoint(hand);
             if (Owner != null) { Owner.OnPointed(this, hand); }
         }
 
-        public override void EndPoint(FistVR.FVRViveHand hand)
+        public override void EndPoint(FVRViveHand hand)
         {
             base.EndPoint(hand);
             if (Owner != null) { Owner.OnPointEnded(this, hand); }

@@ -229,7 +229,6 @@ namespace StashBoard
             float baseBot = -_bh / 2f - 0.006f * s;
             float trayrX = Mathf.Max(halfW, 0.4f * s);
             float frameW = 0.012f * s;
-            float frameMid = FrameMidZ;
             _headH = 0.075f * s;
             float headB = baseTop + frameW + 0.014f * s;
             float headT = headB + _headH;
@@ -267,7 +266,7 @@ namespace StashBoard
             MakeCube("TrayRight", new Vector3((halfW + tr) / 2f, (baseTop + baseBot) / 2f, z), new Vector3(tr - halfW, baseTop - baseBot, HousingDepth), _matTray);
             // The well behind the grid.
             MakeCube("WellBack", new Vector3(0f, (baseTop + baseBot) / 2f, 0.211f), new Vector3(halfW * 2f, baseTop - baseBot, HousingDepth - WellDepth), _matScreen);
-            MakeFrame("Frame", 0f, halfW, baseTop, baseBot, frameW, 0.014f, frameMid, null);
+            MakeFrame("Frame", 0f, halfW, baseTop, baseBot, frameW, 0.014f, FrameMidZ, null);
             GameObject screen = MakeQuad("Screen", new Vector3(0f, (baseTop + baseBot) / 2f, 0.0005f), new Vector2(halfW * 2f, baseTop - baseBot), _matScreen);
             screen.GetComponent<MeshRenderer>().enabled = false;     // the tray's own back wall draws the same material
             // The renderer is off but the collider added here still catches the pointer over the
@@ -277,7 +276,7 @@ namespace StashBoard
             // WellBack is 0.02 deep at z 0.211, so its front face is near 0.201. Placing the
             // effect at 0.2006 keeps it just in front of that face.
             trayFx.transform.localPosition = new Vector3(0f, 0f, 0.2006f);
-            MakeFrame("HeadFrame", 0f, trayrX, headT, headB, frameW, 0.014f, frameMid, null);
+            MakeFrame("HeadFrame", 0f, trayrX, headT, headB, frameW, 0.014f, FrameMidZ, null);
             MakeQuad("HeadScreen", new Vector3(0f, _headMidY, 0.0005f), new Vector2(trayrX * 2f, _headH), _matScreen);
             {
                 float ax0 = -trayrX + 0.01f * s;
@@ -306,7 +305,7 @@ namespace StashBoard
             ToParent(MakeCube("TrayPanel", new Vector3((_trayGridR + _trayPanelR) / 2f, (_trayTop + _trayBot) / 2f, 0.111f), new Vector3(_trayPanelR - _trayGridR, _trayTop - _trayBot, HousingDepth), _matTray), panel);
             float btn = _headH;
             float setW = _panelW - btn - 0.012f * s;
-            MakeFrame("SetFrame", _panelCx, _panelW / 2f, headT, headB, frameW, 0.014f, frameMid, panel);
+            MakeFrame("SetFrame", _panelCx, _panelW / 2f, headT, headB, frameW, 0.014f, FrameMidZ, panel);
             _groupButton = AddButton(GroupLabel(), new Vector3(panelL + setW / 2f, _headMidY, -0.002f), new Vector2(setW, _headH), ToggleDropdown, 0, panel);
             SetHitPad(_groupButton, frameW + 0.006f * s);
             _groupButton.Label.anchor = TextAnchor.MiddleLeft;
@@ -329,7 +328,7 @@ namespace StashBoard
             gearMr.sharedMaterial = _matIcon;
             gearMr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             gearMr.receiveShadows = false;
-            MakeFrame("PanelFrame", _panelCx, _panelW / 2f, baseTop, listEnd, frameW, 0.014f, frameMid, panel);
+            MakeFrame("PanelFrame", _panelCx, _panelW / 2f, baseTop, listEnd, frameW, 0.014f, FrameMidZ, panel);
             GameObject panelScreen = MakeQuad("PanelScreen", new Vector3(_panelCx, (baseTop + listEnd) / 2f, 0.0005f), new Vector2(_panelW, baseTop - listEnd), _matScreen);
             ToParent(panelScreen, panel);
             AddPointable(panelScreen, BoardPointable.PointKind.Surface, null);

@@ -63,8 +63,7 @@ namespace StashBoard
                     try { File.Copy(_path, _path + ".v1.bak", true); }
                     catch (Exception) { /* the .bak from before is enough */ }
                 }
-                StashGroup first = new StashGroup { Name = "Set1", Pages = new List<StashPage>(Data.Pages) };
-                Data.Groups.Add(first);
+                Data.Groups.Add(new StashGroup { Name = "Set1", Pages = new List<StashPage>(Data.Pages) });
                 foreach (string name in DefaultGroupNames)
                 {
                     if (name != "Set1") Data.Groups.Add(new StashGroup { Name = name });

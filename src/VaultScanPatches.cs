@@ -12,12 +12,12 @@ namespace StashBoard
         /// This prefix and the finalizer below always come as a pair, so hiding is always followed
         /// by showing again.
         /// </summary>
-        [HarmonyPatch(typeof(FistVR.VaultSystem), "FindAndScanObjectsInScene")]
+        [HarmonyPatch(typeof(VaultSystem), "FindAndScanObjectsInScene")]
         [HarmonyPrefix]
         private static void ScanScenePrefix() { Board.SetDisplayedActive(false); }
 
         // The finalizer shows the displayed items again whether the scan finished or threw, and passes any exception on unchanged.
-        [HarmonyPatch(typeof(FistVR.VaultSystem), "FindAndScanObjectsInScene")]
+        [HarmonyPatch(typeof(VaultSystem), "FindAndScanObjectsInScene")]
         [HarmonyFinalizer]
         private static Exception ScanSceneFinalizer(Exception __exception) { Board.SetDisplayedActive(true); return __exception; }
 
