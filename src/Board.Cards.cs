@@ -274,12 +274,12 @@ namespace StashBoard
             int end = at + bare.Length;
             // Only a run that stands on its own — a match with a letter or digit on either side is
             // part of a longer token and stays as it is.
-            bool glued = (at == 0 || !char.IsLetterOrDigit(name[at - 1]))
+            bool standsAlone = (at == 0 || !char.IsLetterOrDigit(name[at - 1]))
                       && (end >= name.Length || !char.IsLetterOrDigit(name[end]));
             // Worked example: caliber ".45 ACP" strips to "45 ACP". In "M1911 45 ACP" that run
             // stands alone, so the name becomes "M1911 .45 ACP"; in "X45 ACP" the X beside it
             // leaves the name as it is.
-            return glued ? name.Substring(0, at) + cal.Trim() + name.Substring(end) : name;
+            return standsAlone ? name.Substring(0, at) + cal.Trim() + name.Substring(end) : name;
         }
 
         /// <summary>The corner's round count: 0 = nothing to show. A lone cartridge counts as one.</summary>
@@ -427,10 +427,10 @@ namespace StashBoard
                 // A single displayed round whose slot holds at most one shows no count — a constant
                 // "1" says nothing.
                 Displayed disp;
-                var chambered = _displayed.TryGetValue(e.Id, out disp) ? disp.Obj as FVRFireArmRound : null;
+                var shownRound = _displayed.TryGetValue(e.Id, out disp) ? disp.Obj as FVRFireArmRound : null;
                 // rounds is 1 only for a lone cartridge with no proxies, since any proxy makes it
                 // at least 2.
-                if (chambered != null && rounds <= 1 && SlotMaxRounds(chambered) <= 1) return null;
+                if (shownRound != null && rounds <= 1 && SlotMaxRounds(shownRound) <= 1) return null;
                 return rounds.ToString();
             }
             if (e.Capacity > 0) { color = CapacityColor; return e.Capacity.ToString(); }
@@ -516,10 +516,10 @@ namespace StashBoard
             Vector3 b = r.bounds.size;
             // Worked example: an unrotated board at unit scale gives a=(1,0,0) and c=(0,1,0), so
             // aa=cc=1, ac=0 and det=1, and the result is simply (b.x, b.y).
-            Vector3 colY = transform.TransformVector(Vector3.right);
-            Vector3 colZ = transform.TransformVector(Vector3.up);
-            Vector3 a = new Vector3(Mathf.Abs(colY.x), Mathf.Abs(colY.y), Mathf.Abs(colY.z));
-            Vector3 c = new Vector3(Mathf.Abs(colZ.x), Mathf.Abs(colZ.y), Mathf.Abs(colZ.z));
+            Vector3 rightCol = transform.TransformVector(Vector3.right);
+            Vector3 upCol = transform.TransformVector(Vector3.up);
+            Vector3 a = new Vector3(Mathf.Abs(rightCol.x), Mathf.Abs(rightCol.y), Mathf.Abs(rightCol.z));
+            Vector3 c = new Vector3(Mathf.Abs(upCol.x), Mathf.Abs(upCol.y), Mathf.Abs(upCol.z));
             float aa = Vector3.Dot(a, a), ac = Vector3.Dot(a, c), cc = Vector3.Dot(c, c);
             float det = aa * cc - ac * ac;
             // det/(aa·cc) is the squared sine of the angle between the two columns. This branch
@@ -686,14 +686,14 @@ namespace StashBoard
         {
             if (full.Length == 0) return full;
             // A string's board width is its ink · characterSize · unit.
-            float fontWidth = tm.characterSize * unit; // board units per font unit at this size
+            float boardPerFontUnit = tm.characterSize * unit; // board units per font unit at this size
             float ink = InkWidth(tm, full);
             if (ink < 0f) // unresolved font: fall back to the analytic estimate
             {
                 return FirstGuess(full, maxW, tm.characterSize);
             }
             // A string that fits whole is returned unchanged, with no ellipsis.
-            if (ink * fontWidth <= maxW) return full;
+            if (ink * boardPerFontUnit <= maxW) return full;
             // Shorten one character at a time, with an ellipsis, until the measured width fits.
             for (int max = full.Length - 1; max >= 1; max--)
             {
@@ -704,7 +704,7 @@ namespace StashBoard
                 // A glyph missing from a shorter candidate sends the whole string back to the
                 // estimate.
                 if (w < 0f) return FirstGuess(full, maxW, tm.characterSize);
-                if (w * fontWidth <= maxW)
+                if (w * boardPerFontUnit <= maxW)
                     return candidate;
             }
             // This is reached when even one character plus the ellipsis is too wide. It is
@@ -715,15 +715,15 @@ namespace StashBoard
         /// <summary>The first guess for a string that has never been measured: about 5·characterSize
         /// per character, so at most floor(maxW/(5·characterSize)) characters, and never fewer
         /// than two. Longer strings are cropped with an ellipsis.</summary>
-        private static string FirstGuess(string n, float maxW, float charSize)
+        private static string FirstGuess(string text, float maxW, float charSize)
         {
-            float cadence = 5f * charSize;
-            // Worked example: maxW 0.1 and characterSize 0.005 give a cadence of 0.025 and room
+            float charW = 5f * charSize;
+            // Worked example: maxW 0.1 and characterSize 0.005 give a charW of 0.025 and room
             // for 4 characters. A 10-character name becomes its first 3 characters plus the
             // ellipsis, 4 in all.
-            int guess = Mathf.Max(2, Mathf.FloorToInt(maxW / cadence));
-            if (n.Length > guess) n = n.Substring(0, Mathf.Max(1, guess - 1)).TrimEnd() + Cut;
-            return n;
+            int guess = Mathf.Max(2, Mathf.FloorToInt(maxW / charW));
+            if (text.Length > guess) text = text.Substring(0, Mathf.Max(1, guess - 1)).TrimEnd() + Cut;
+            return text;
         }
 
         /// <summary>The card's own object if it has one, else the board itself.</summary>

@@ -34,17 +34,17 @@ namespace StashBoard
             float pad = 0.008f * ui;
             float barW = 0.05f * ui;
             float arrRowH = paging ? 0.034f * ui : 0f;
-            float blocked = _groupButton.LocalPos.x;
-            float blockedW = _groupButton.Size.x;
-            float listW = paging ? blockedW - barW - gap * 2f : blockedW;
-            float listCx = blocked - blockedW / 2f + listW / 2f;
-            float panelX = blocked + blockedW / 2f - barW / 2f;
+            float anchorX = _groupButton.LocalPos.x;
+            float anchorW = _groupButton.Size.x;
+            float listW = paging ? anchorW - barW - gap * 2f : anchorW;
+            float listCx = anchorX - anchorW / 2f + listW / 2f;
+            float panelX = anchorX + anchorW / 2f - barW / 2f;
             float topY = _groupButton.LocalPos.y - _groupButton.Size.y / 2f - 0.006f * ui;
             float panelH = shown * rowH + (shown - 1) * gap + arrRowH + pad * 2f;
-            Mesh panel = ListBackMesh(blockedW + pad * 2f, panelH);
+            Mesh panel = ListBackMesh(anchorW + pad * 2f, panelH);
             // The panel is lifted by pad so that the first row's top sits at topY, just under the
             // set button.
-            MakeMeshObject("ListBack", _dropdownRoot.transform, new Vector3(blocked, topY + pad - panelH / 2f, -0.028f), panel, _matDlgInset);
+            MakeMeshObject("ListBack", _dropdownRoot.transform, new Vector3(anchorX, topY + pad - panelH / 2f, -0.028f), panel, _matDlgInset);
             int first = _ddPage * SetRowsVisible;
             float firstC = topY - rowH / 2f;
             for (int r = 0; r < shown; r++)
@@ -158,11 +158,11 @@ namespace StashBoard
             {
                 n++;
             }
-            StashGroup g2 = new StashGroup();
-            g2.Name = "Set" + n;
+            StashGroup group = new StashGroup();
+            group.Name = "Set" + n;
             // A new set starts with one empty page, so it has a page to show from the start.
-            g2.Pages.Add(new StashPage());
-            Data.Groups.Add(g2);
+            group.Pages.Add(new StashPage());
+            Data.Groups.Add(group);
             StashBoardPlugin.Store.Save();
             // The new set is appended, so its index is the last one.
             return Data.Groups.Count - 1;
@@ -266,10 +266,10 @@ namespace StashBoard
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
 
-            TextMesh tt2 = DialogText("Title", new Vector3(0f, h / 2f - 0.045f * ui, -0.002f), 0.0045f * ui, TextAnchor.MiddleCenter);
-            tt2.text = title;
-            tt2.fontStyle = FontStyle.Bold;
-            tt2.color = titleColor;
+            TextMesh titleText = DialogText("Title", new Vector3(0f, h / 2f - 0.045f * ui, -0.002f), 0.0045f * ui, TextAnchor.MiddleCenter);
+            titleText.text = title;
+            titleText.fontStyle = FontStyle.Bold;
+            titleText.color = titleColor;
             if (confirm)
             {
                 TextMesh warnMark = DialogText("WarnMark", new Vector3(-w / 2f + 0.06f * ui, h / 2f - hdr / 2f - 0.004f * ui, -0.003f), 0.0034f * ui, TextAnchor.MiddleCenter);
@@ -296,12 +296,12 @@ namespace StashBoard
         {
             float s = _modalScale;
             // buttons are placed in board space: position and size them as the scaled window shows them
-            Vector3 world = _modalRoot.transform.localPosition + pos * s;
-            Vector2 size2 = size * s;
+            Vector3 boardPos = _modalRoot.transform.localPosition + pos * s;
+            Vector2 boardSize = size * s;
             // Layer 2 marks window buttons, and CloseModal removes exactly these.
-            BoardButton b = AddButton(label, world, size2, onPress, 2, _modalRoot.transform);
+            BoardButton b = AddButton(label, boardPos, boardSize, onPress, 2, _modalRoot.transform);
             // red material only for the destructive button
-            b.Label.characterSize = size2.y * 0.062f;
+            b.Label.characterSize = boardSize.y * 0.062f;
             if (danger)
             {
                 b.Normal = _matDlgDanger;
@@ -346,9 +346,9 @@ namespace StashBoard
             float w = 0.72f * ui;
             float h = 0.4f * ui;
             BeginModal(ModalKind.Confirm, w, h, title, new Color(1f, 0.55f, 0.45f, 1f));
-            TextMesh b = DialogText("Body", new Vector3(0f, 0.02f * ui, -0.002f), 0.0032f * ui, TextAnchor.MiddleCenter);
-            b.alignment = TextAlignment.Center;
-            b.text = body;
+            TextMesh bodyText = DialogText("Body", new Vector3(0f, 0.02f * ui, -0.002f), 0.0032f * ui, TextAnchor.MiddleCenter);
+            bodyText.alignment = TextAlignment.Center;
+            bodyText.text = body;
             Vector2 bsize = new Vector2(0.22f * ui, 0.065f * ui);
             // The confirm action sits on the left with the red danger material, and CANCEL sits on
             // the right.
@@ -507,14 +507,14 @@ namespace StashBoard
             // the set selector; its list opens as an overlay over the tab
             TextMesh setLabel = DialogText("SetLabel", new Vector3(lx, sy, -0.002f), 0.0034f * ui, TextAnchor.MiddleLeft);
             setLabel.text = "Set";
-            float skl = -0.1225f * ui;
-            float skr = 0.4325f * ui;
-            DialogSetSelector(skl, skr, sy);
+            float selL = -0.1225f * ui;
+            float selR = 0.4325f * ui;
+            DialogSetSelector(selL, selR, sy);
             if (_optDdOpen)
             {
                 // the set list, drawn over the tab's fields
                 _optDdPage = Mathf.Clamp(_optDdPage, 0, Mathf.Max(0, (Data.Groups.Count - 1) / SetRowsVisible));
-                DialogSetList((skl + skr) / 2f, sy - OptBtnH * ui / 2f - 0.008f * ui, skr - skl - 0.016f * ui,
+                DialogSetList((selL + selR) / 2f, sy - OptBtnH * ui / 2f - 0.008f * ui, selR - selL - 0.016f * ui,
                     _sizeSel, _groupIndex, _optDdPage,
                     delegate (int gi) { _sizeSel = gi; _optDdOpen = false; LoadSizeEdit(); ShowOptions(_optTab); },
                     delegate (int p) { _optDdPage = p; ShowOptions(_optTab); });
@@ -612,24 +612,24 @@ namespace StashBoard
             // Example: with a track of 0.3 and 20 sets, the thumb is 0.3*7/20 = 0.105.
             float thumb = Mathf.Max(0.02f * ui, track * SetRowsVisible / Mathf.Max(1, n));
             // The thumb's top slides from t0 on the first page to t1 + thumb on the last. Example:
-            // with 3 pages, on page 1 mid = t0 - (0.3 - 0.105)*1/2 = t0 - 0.0975. With a single
+            // with 3 pages, on page 1 thumbTop = t0 - (0.3 - 0.105)*1/2 = t0 - 0.0975. With a single
             // page it stays at t0.
-            float mid = t0 - (pages > 1 ? (track - thumb) * page / (pages - 1) : 0f);
+            float thumbTop = t0 - (pages > 1 ? (track - thumb) * page / (pages - 1) : 0f);
             List<Vector3> v = new List<Vector3>();
             List<Color> c = new List<Color>();
             List<int> t = new List<int>();
-            Color track0 = new Color(1f, 1f, 1f, 0.18f);
-            Color thumb0 = _pal.Accent;
+            Color trackColor = new Color(1f, 1f, 1f, 0.18f);
+            Color thumbColor = _pal.Accent;
             float trackW = 0.004f * ui;
             float thumbW = 0.012f * ui;
-            AddQuad(v, c, t, -trackW / 2f, t1, trackW / 2f, t0, track0, track0, track0, track0);
-            AddQuad(v, c, t, -thumbW / 2f, mid - thumb, thumbW / 2f, mid, thumb0, thumb0, thumb0, thumb0);
+            AddQuad(v, c, t, -trackW / 2f, t1, trackW / 2f, t0, trackColor, trackColor, trackColor, trackColor);
+            AddQuad(v, c, t, -thumbW / 2f, thumbTop - thumb, thumbW / 2f, thumbTop, thumbColor, thumbColor, thumbColor, thumbColor);
             Mesh m = new Mesh();
             ApplyMesh(m, v, c, t);
             return m;
         }
 
-        private void DialogSetList(float cx, float top, float W, int sel, int shown, int page,
+        private void DialogSetList(float cx, float top, float width, int sel, int shown, int page,
             Action<int> pick, Action<int> setPage)
         {
             float ui = _ui;
@@ -637,22 +637,22 @@ namespace StashBoard
             int pages = Mathf.Max(1, (n + SetRowsVisible - 1) / SetRowsVisible);
             page = Mathf.Clamp(page, 0, pages - 1);
             bool paging = n > SetRowsVisible;
-            int shown2 = paging ? SetRowsVisible : n;
+            int rowCount = paging ? SetRowsVisible : n;
             float rowH = 0.055f * ui;
             float gap = 0.006f * ui;
             float pad = 0.008f * ui;
             float barW = 0.055f * ui;
             float arrRowH = paging ? 0.036f * ui : 0f;
-            float listW = paging ? W - barW - gap * 2f : W;
-            float listCx = cx - W / 2f + listW / 2f;
-            float panelX = cx + W / 2f - barW / 2f;
-            float panelH = shown2 * rowH + (shown2 - 1) * gap + arrRowH + pad * 2f;
-            MakeMeshObject("ListBack", _modalRoot.transform, new Vector3(cx, top - panelH / 2f, -0.0015f), ListBackMesh(W + pad * 2f, panelH), _matDlgInset);
+            float listW = paging ? width - barW - gap * 2f : width;
+            float listCx = cx - width / 2f + listW / 2f;
+            float panelX = cx + width / 2f - barW / 2f;
+            float panelH = rowCount * rowH + (rowCount - 1) * gap + arrRowH + pad * 2f;
+            MakeMeshObject("ListBack", _modalRoot.transform, new Vector3(cx, top - panelH / 2f, -0.0015f), ListBackMesh(width + pad * 2f, panelH), _matDlgInset);
             // Here the rows start below the top padding, whereas the board dropdown lifts its
             // panel by pad instead.
             float firstC = top - pad - rowH / 2f;
             int first = page * SetRowsVisible;
-            for (int r = 0; r < shown2; r++)
+            for (int r = 0; r < rowCount; r++)
             {
                 int i = first + r;
                 if (i >= n)
@@ -675,7 +675,7 @@ namespace StashBoard
             }
             EnsureListArrows();
             float upC = firstC;
-            float downC = top - pad - shown2 * rowH - (shown2 - 1) * gap + rowH / 2f;
+            float downC = top - pad - rowCount * rowH - (rowCount - 1) * gap + rowH / 2f;
             bool canUp = page > 0;
             bool canDown = page < pages - 1;
             BoardButton ub = DialogButton(string.Empty, new Vector3(panelX, upC, -0.003f), new Vector2(barW, rowH),
@@ -691,7 +691,7 @@ namespace StashBoard
             // As in the board dropdown, the bar's y values are baked into the mesh, so the object
             // sits at y 0.
             MakeMeshObject("PageBar", _modalRoot.transform, new Vector3(panelX, 0f, -0.0035f), PageBarMesh(barTop, barBot, page, pages, n), _matDlgIcon);
-            float cy = top - pad - shown2 * rowH - (shown2 - 1) * gap - arrRowH / 2f;
+            float cy = top - pad - rowCount * rowH - (rowCount - 1) * gap - arrRowH / 2f;
             TextMesh cnt = DialogText("ListCount", new Vector3(listCx + listW / 2f, cy, -0.0025f), 0.0024f * ui, TextAnchor.MiddleRight);
             cnt.text = (first + 1) + " - " + Mathf.Min(n, first + SetRowsVisible) + " of " + n;
             cnt.color = _pal.Muted;

@@ -560,7 +560,7 @@ namespace StashBoard
                 StashBoardPlugin.Log.LogWarning("Could not store " + o.name + " (scan failed).");
                 return;
             }
-            StashEntry e2 = new StashEntry
+            StashEntry entry = new StashEntry
             {
                 Id = Guid.NewGuid().ToString("N"),
                 X = hs.X, Y = hs.Y, W = hs.W, H = hs.H, LocalRot = hs.LocalRot,
@@ -572,25 +572,25 @@ namespace StashBoard
                 Parts = ItemState.CaptureParts(o),
                 Proxies = ItemState.CaptureProxies(o)
             };
-            ItemState.LogScripts(o, e2.Parts.Count);
-            List<string> kept = ElementIds(file);
-            StashBoardPlugin.Detail("Stored " + e2.DisplayName + ": " + kept.Count + " part(s)"
+            ItemState.LogScripts(o, entry.Parts.Count);
+            List<string> partIds = ElementIds(file);
+            StashBoardPlugin.Detail("Stored " + entry.DisplayName + ": " + partIds.Count + " part(s)"
                 + (file.Objects.Count > 1 ? ", " + (file.Objects.Count - 1) + " item(s) inside" : string.Empty)
-                + " (" + string.Join(", ", kept.ToArray()) + ").");
-            Page.Entries.Add(e2);
+                + " (" + string.Join(", ", partIds.ToArray()) + ").");
+            Page.Entries.Add(entry);
             // If saving fails the entry is taken off the page again and the item is not attached.
-            if (!StashBoardPlugin.Store.Save()) { Page.Entries.Remove(e2); return; }
+            if (!StashBoardPlugin.Store.Save()) { Page.Entries.Remove(entry); return; }
             round = o as FVRFireArmRound;
             // The entry's Proxies already hold every round; the stack on the board is cut to what
             // it shows.
             if (round != null) ItemState.TrimProxies(round, ShownProxyCap(round));
-            AttachDisplay(o, e2, false);
+            AttachDisplay(o, entry, false);
             Displayed fresh;
             // The size came from the hand when placing, so FitChecked is set and the size is
             // logged once here.
-            if (_displayed.TryGetValue(e2.Id, out fresh)) fresh.FitChecked = true;
-            _loggedSizes.Add(e2.Id);
-            LogSize(e2, hs.SizeSource, hs.DepthM, e2.W, e2.H, true);
+            if (_displayed.TryGetValue(entry.Id, out fresh)) fresh.FitChecked = true;
+            _loggedSizes.Add(entry.Id);
+            LogSize(entry, hs.SizeSource, hs.DepthM, entry.W, entry.H, true);
         }
 
         // A hand's pointer is on a slot, the surface or a button. While a dialog is open only its

@@ -64,13 +64,13 @@ namespace StashBoard
                 _tooltipText.text = text;
                 _tooltipTextFrame = Time.frameCount;
             }
-            float charCm = _tooltipText.characterSize;
+            float charSize = _tooltipText.characterSize;
             // Example: characterSize 0.01 and fontSize 40 give 0.01 * 40 * 0.1 * 1.2 = 0.048, plus
             // 0.012 * _ui padding.
-            float tipH = charCm * _tooltipText.fontSize * 0.1f * 1.2f + 0.012f * _ui;
+            float tipH = charSize * _tooltipText.fontSize * 0.1f * 1.2f + 0.012f * _ui;
             // Estimated from the character count until the text mesh has had a frame to
             // update; measured from then on.
-            float textW = text.Length * charCm * 4.5f;
+            float textW = text.Length * charSize * 4.5f;
             Renderer tr = _tooltipText.GetComponent<Renderer>();
             // Measurement waits at least one frame after a text change and needs a visible
             // renderer. A measured width under 1e-5 is ignored and the estimate kept.
@@ -330,9 +330,9 @@ namespace StashBoard
         private static bool IsLongGun(FVRPhysicalObject o, Bounds b)
         {
             FVRObject w = o != null ? o.ObjectWrapper : null;
-            bool lot = o is FVRFireArm
+            bool isFirearm = o is FVRFireArm
                        || (w != null && w.Category == FVRObject.ObjectCategory.Firearm);
-            if (!lot) return false;
+            if (!isFirearm) return false;
             if (w != null)
             {
                 FVRObject.OTagFirearmSize t = w.TagFirearmSize;
@@ -437,11 +437,11 @@ namespace StashBoard
             if (o == null) return registered;
             try
             {
-                List<FVRFireArmAttachment> loaded = o.Attachments;
-                if (loaded == null) return registered;
+                List<FVRFireArmAttachment> attached = o.Attachments;
+                if (attached == null) return registered;
                 HashSet<FVRPhysicalObject> onItem = new HashSet<FVRPhysicalObject>();
                 onItem.Add(o);
-                foreach (FVRFireArmAttachment a in loaded)
+                foreach (FVRFireArmAttachment a in attached)
                     if (a != null) onItem.Add(a);
                 // Mounted attachments under the item that it does not already hold.
                 List<FVRFireArmAttachment> pending = new List<FVRFireArmAttachment>();
@@ -451,7 +451,7 @@ namespace StashBoard
                     // considered.
                     if (c == null || ReferenceEquals(c, o) || c.curMount == null) continue;
                     if (c.ObjectWrapper == null) continue;
-                    if (loaded.Contains(c)) continue;
+                    if (attached.Contains(c)) continue;
                     pending.Add(c);
                 }
                 // A pass can register an attachment only after its host was registered, either in
@@ -466,10 +466,10 @@ namespace StashBoard
                         FVRFireArmAttachment c = pending[i];
                         FVRPhysicalObject host = c.curMount.MyObject;
                         bool hostOnItem = host != null && onItem.Contains(host);
-                        bool hostsItSelf = host != null && host.AttachmentMounts != null
+                        bool hostOwnsMount = host != null && host.AttachmentMounts != null
                                            && host.AttachmentMounts.Contains(c.curMount);
                         // The host must be on the item and must own the mount itself.
-                        if (!hostOnItem || !hostsItSelf) continue;
+                        if (!hostOnItem || !hostOwnsMount) continue;
                         o.RegisterAttachment(c);
                         registered.Add(c);
                         onItem.Add(c);
@@ -602,9 +602,9 @@ namespace StashBoard
         // only page its items are deleted and the page stays.
         private void DeletePage()
         {
-            int held = Page.Entries.Count;
+            int itemCount = Page.Entries.Count;
             bool last = Group.Pages.Count <= 1;
-            if (held == 0)
+            if (itemCount == 0)
             {
                 if (last) { Flash("The last page cannot be deleted"); return; }
                 // The index is taken before hiding. Example: with 3 pages, removing index 2 shows
@@ -619,9 +619,9 @@ namespace StashBoard
             }
             if (!_trashMode) { Flash("Page not empty (TRASH MODE deletes it with its items)"); return; }
             int page = _pageIndex;
-            string word = last ? "Delete the " + held + " item(s) on this page?\n(only page: the page stays)"
-                               : "Delete page " + (page + 1) + " and its " + held + " item(s)?";
-            OpenConfirm("DELETE", word + "\nCannot be undone.", "DELETE",
+            string question = last ? "Delete the " + itemCount + " item(s) on this page?\n(only page: the page stays)"
+                               : "Delete page " + (page + 1) + " and its " + itemCount + " item(s)?";
+            OpenConfirm("DELETE", question + "\nCannot be undone.", "DELETE",
                         () => DeletePageWithItems(page, last));
         }
 
@@ -630,7 +630,7 @@ namespace StashBoard
             // The prompt captured the page index. If the board shows another page now, the
             // confirmation does nothing.
             if (page != _pageIndex) return; // the page changed while the prompt was up
-            int held = Page.Entries.Count;
+            int itemCount = Page.Entries.Count;
             // Shown objects are destroyed before the entries go, while _displayed still lists
             // them.
             DiscardShownItems();
@@ -638,9 +638,9 @@ namespace StashBoard
             else Group.Pages.RemoveAt(page);
             StashBoardPlugin.Store.Save();
             StashBoardPlugin.Log.LogInfo("Trash: deleted " + (keepPage ? string.Empty
-                : "page " + (page + 1) + " of " + Group.Name + " with ") + held + " item(s).");
+                : "page " + (page + 1) + " of " + Group.Name + " with ") + itemCount + " item(s).");
             ShowPage(Mathf.Min(page, Group.Pages.Count - 1));
-            Flash(held + " item(s) deleted");
+            Flash(itemCount + " item(s) deleted");
         }
 
         // Pending loads are cancelled, and hands holding a shown item release it before it

@@ -375,8 +375,8 @@ namespace StashBoard
                 if (!Usable(b)) continue;
                 // Depth window in scaled units: from 0.13 in front of the button to 0.10 behind it
                 // (negative z is the front side).
-                float local = (lp.z - b.LocalPos.z) * _scale;
-                if (local < -0.13f || local > 0.10f) continue;
+                float depth = (lp.z - b.LocalPos.z) * _scale;
+                if (depth < -0.13f || depth > 0.10f) continue;
                 if (Mathf.Abs(lp.x - b.LocalPos.x) < b.Size.x / 2f + margin + b.Pad
                     && Mathf.Abs(lp.y - b.LocalPos.y) < b.Size.y / 2f + margin + b.Pad)
                     if (best == null || b.LocalPos.z < best.LocalPos.z) best = b;

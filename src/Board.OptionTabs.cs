@@ -46,8 +46,8 @@ namespace StashBoard
                 var rv = new List<Vector3>();
                 var rc = new List<Color>();
                 var ri = new List<int>();
-                Color kmid = new Color(_pal.Muted.r, _pal.Muted.g, _pal.Muted.b, 0.6f);
-                AddQuad(rv, rc, ri, -0.0012f * u, -pm.y * 0.45f, 0.0012f * u, pm.y * 0.45f, kmid, kmid, kmid, kmid);
+                Color sepColor = new Color(_pal.Muted.r, _pal.Muted.g, _pal.Muted.b, 0.6f);
+                AddQuad(rv, rc, ri, -0.0012f * u, -pm.y * 0.45f, 0.0012f * u, pm.y * 0.45f, sepColor, sepColor, sepColor, sepColor);
                 var rm = new Mesh();
                 ApplyMesh(rm, rv, rc, ri);
                 MakeMeshObject("OptSep_" + label, _modalRoot.transform, new Vector3(OptSepX * u, y, -0.003f), rm, _matDlgIcon);
@@ -210,11 +210,11 @@ namespace StashBoard
 
         private static int ShownProxyCap(FVRFireArmRound r)
         {
-            int dz = AmmoStacks.DiameterMm(r) >= BigRoundMm ? ShownBigRoundsMax : ShownRoundsMax;
+            int visibleMax = AmmoStacks.DiameterMm(r) >= BigRoundMm ? ShownBigRoundsMax : ShownRoundsMax;
             // The visible stack is at most 3 rounds for big calibres and 5 for others, never above
             // StackMax. The shown round counts as one, hence the minus 1. For example, StackMax 10
             // on a small round gives 4 proxies, and StackMax 1 gives 0.
-            return Mathf.Max(0, Mathf.Min(ItemState.StackMax(r), dz) - 1);
+            return Mathf.Max(0, Mathf.Min(ItemState.StackMax(r), visibleMax) - 1);
         }
 
         private bool CanMergeInto(StashEntry t, FVRFireArmRound tr, FVRFireArmRound held, out string reason)
@@ -263,14 +263,14 @@ namespace StashBoard
             // Out-of-range stored modes light the nearest button. Button index equals the AmmoMode
             // value.
             int cur = Mathf.Clamp(OptSet.AmmoMode, 0, 2);
-            string[] AMn = new string[] { "H3VR", "EFT LIKE", "ALL " + AmmoStacks.MaxPerSlot };
+            string[] modeNames = new string[] { "H3VR", "EFT LIKE", "ALL " + AmmoStacks.MaxPerSlot };
             float bw = 0.19f * u;
             for (int i = 0; i < 3; i++)
             {
                 // Copy the loop value so each button's closure keeps its own index. Without the
                 // copy, older C# compilers share one variable across all iterations.
                 int mi = i;
-                BoardButton b = DialogButton(AMn[i], new Vector3((-0.07f + 0.205f * i) * u, y, -0.003f),
+                BoardButton b = DialogButton(modeNames[i], new Vector3((-0.07f + 0.205f * i) * u, y, -0.003f),
                     new Vector2(bw, OptBtnH * u), () => SetAmmoMode(mi), false);
                 b.Lit = (cur == i);
             }
@@ -394,8 +394,8 @@ namespace StashBoard
             {
                 // Leaving AUTO starts from the live table width for the shown set, or from 100 for
                 // others, then takes one step of 10 cm.
-                int ebase = g == Group ? Mathf.RoundToInt(TableWidth() * 10f) * 10 : 100;
-                cur = ebase + dir * 10;
+                int startCm = g == Group ? Mathf.RoundToInt(TableWidth() * 10f) * 10 : 100;
+                cur = startCm + dir * 10;
             }
             else cur += dir * 10;
             // Stepping below 40 returns to AUTO, stored as -1. Lengths are capped at 600.
@@ -430,11 +430,11 @@ namespace StashBoard
         private void BuildSetsTab(float w, float top)
         {
             float u = _ui;
-            int S = Data.Groups.Count;
-            _setSel = Mathf.Clamp(_setSel, 0, S - 1);
+            int setCount = Data.Groups.Count;
+            _setSel = Mathf.Clamp(_setSel, 0, setCount - 1);
             // Seven sets fit on one list page, and this rounds up. For example, 15 sets makes 3
             // pages.
-            int pages = (S + SetRowsVisible - 1) / SetRowsVisible;
+            int pages = (setCount + SetRowsVisible - 1) / SetRowsVisible;
             _setPage = Mathf.Clamp(_setPage, 0, Mathf.Max(0, pages - 1));
             float px = -w / 2f + 0.03f * u;
             float pw = 0.46f * u;
@@ -442,19 +442,19 @@ namespace StashBoard
                 gi => { _setSel = gi; ShowOptions(1); },
                 p => { _setPage = p; ShowOptions(1); });
             float y = top - 0.255f * u;
-            Vector2 mid = new Vector2(OptBtnH * u, OptBtnH * u);
+            Vector2 arrowBtnSize = new Vector2(OptBtnH * u, OptBtnH * u);
             float cx = 0.10f * u;
-            float rx = cx + mid.x / 2f + 0.02f * u + 0.13f * u;
+            float rx = cx + arrowBtnSize.x / 2f + 0.02f * u + 0.13f * u;
             float row = y;
-            TriButton(new Vector3(cx, row, -0.003f), mid, true, _setSel > 0, () => MoveGroup(_setSel, -1));
+            TriButton(new Vector3(cx, row, -0.003f), arrowBtnSize, true, _setSel > 0, () => MoveGroup(_setSel, -1));
             DialogButton("ADD SET", new Vector3(rx, row, -0.003f),
                 new Vector2(0.26f * u, OptBtnH * u), () => { _setSel = AddGroup(); _setPage = _setSel / SetRowsVisible; ShowOptions(1); }, false);
             row -= OptRowH * u;
-            TriButton(new Vector3(cx, row, -0.003f), mid, false, _setSel < S - 1, () => MoveGroup(_setSel, 1));
+            TriButton(new Vector3(cx, row, -0.003f), arrowBtnSize, false, _setSel < setCount - 1, () => MoveGroup(_setSel, 1));
             DialogButton("RENAME", new Vector3(rx, row, -0.003f),
                 new Vector2(0.26f * u, OptBtnH * u), () => { _kbText = Data.Groups[_setSel].Name; _kbShift = false; _kbOpen = true; ShowOptions(1); }, false);
             row -= OptRowH * u * 1.35f;
-            float dl = cx - mid.x / 2f;
+            float dl = cx - arrowBtnSize.x / 2f;
             float dr = rx + 0.26f * u / 2f;
             DialogButton("DELETE", new Vector3((dl + dr) / 2f, row, -0.003f),
                 new Vector2(dr - dl, OptBtnH * u), () => AskDeleteGroup(_setSel), true);
@@ -476,12 +476,12 @@ namespace StashBoard
             b.Name = up ? "TriUp" : "TriDown";
             if (_triUp == null)
             {
-                float gr = 0.032f * _ui;
-                Color w = new Color(0.94f, 0.95f, 0.92f, 1f);
-                _triUp = ArrowMesh(gr * 1.2f, gr, 0, w);
-                _triDown = ArrowMesh(gr * 1.2f, gr, 2, w);
-                _triUpDim = ArrowMesh(gr * 1.2f, gr, 0, new Color(0.4f, 0.42f, 0.4f, 1f));
-                _triDownDim = ArrowMesh(gr * 1.2f, gr, 2, new Color(0.4f, 0.42f, 0.4f, 1f));
+                float arrowH = 0.032f * _ui;
+                Color white = new Color(0.94f, 0.95f, 0.92f, 1f);
+                _triUp = ArrowMesh(arrowH * 1.2f, arrowH, 0, white);
+                _triDown = ArrowMesh(arrowH * 1.2f, arrowH, 2, white);
+                _triUpDim = ArrowMesh(arrowH * 1.2f, arrowH, 0, new Color(0.4f, 0.42f, 0.4f, 1f));
+                _triDownDim = ArrowMesh(arrowH * 1.2f, arrowH, 2, new Color(0.4f, 0.42f, 0.4f, 1f));
             }
             AttachIcon(b, up ? (enabled ? _triUp : _triUpDim) : (enabled ? _triDown : _triDownDim));
             if (!enabled) b.HoverMat = b.Normal;
@@ -585,22 +585,22 @@ namespace StashBoard
                 }
                 y -= kh + gap;
             }
-            float[] kws = new float[] { 0.15f * u, 0.30f * u, 0.12f * u, 0.15f * u };
-            string[] knm = new string[] { "SHIFT", "SPACE", "DEL", "CLEAR" };
-            float total = gap * (kws.Length - 1);
-            foreach (float kw2 in kws) total += kw2;
+            float[] keyWidths = new float[] { 0.15f * u, 0.30f * u, 0.12f * u, 0.15f * u };
+            string[] keyLabels = new string[] { "SHIFT", "SPACE", "DEL", "CLEAR" };
+            float total = gap * (keyWidths.Length - 1);
+            foreach (float keyWidth in keyWidths) total += keyWidth;
             float x2 = -total / 2f;
-            for (int i = 0; i < kws.Length; i++)
+            for (int i = 0; i < keyWidths.Length; i++)
             {
-                float cx = x2 + kws[i] / 2f;
+                float cx = x2 + keyWidths[i] / 2f;
                 // Shift rebuilds the dialog so the key labels change case.
                 Action act = i == 0 ? (Action)(() => { _kbShift = !_kbShift; ShowOptions(1); })
                     : i == 1 ? (Action)(() => TypeKey(' '))
                     : i == 2 ? (Action)(() => { if (_kbText.Length > 0) _kbText = _kbText.Substring(0, _kbText.Length - 1); UpdateKbField(); })
                     : (Action)(() => { _kbText = ""; UpdateKbField(); });
-                BoardButton b = DialogButton(knm[i], new Vector3(cx, y, -0.003f), new Vector2(kws[i], kh), act, false);
+                BoardButton b = DialogButton(keyLabels[i], new Vector3(cx, y, -0.003f), new Vector2(keyWidths[i], kh), act, false);
                 if (i == 0) b.Lit = _kbShift;
-                x2 += kws[i] + gap;
+                x2 += keyWidths[i] + gap;
             }
             DialogButton("OK", new Vector3(-0.15f * u, -h / 2f + 0.06f * u, -0.003f),
                 new Vector2(0.26f * u, OptBtnH * u), ApplyRename, false);

@@ -81,9 +81,9 @@ namespace StashBoard
                     int before = DataCount(tEntry);
                     int add = ItemState.StackCount(mergeR);
                     int max = SlotMaxRounds(target);
-                    int span = Mathf.Min(max, before + add);
+                    int after = Mathf.Min(max, before + add);
                     int falls = Mathf.Max(0, before + add - max);
-                    hs.HeadSub = name + ":  " + before + " + " + add + " -> " + span + " / " + max + (falls > 0 ? "   (" + falls + " fall out)" : string.Empty);
+                    hs.HeadSub = name + ":  " + before + " + " + add + " -> " + after + " / " + max + (falls > 0 ? "   (" + falls + " fall out)" : string.Empty);
                     // A valid merge returns no reason and skips grid placement entirely, so the
                     // merge rect stands in for the footprint.
                     return null;
@@ -102,10 +102,10 @@ namespace StashBoard
             else
             {
                 // Sizes mode: swap the base footprint when the item lies vertically on the board.
-                Vector3 right = localRot * Vector3.forward;
+                Vector3 forward = localRot * Vector3.forward;
                 // The item's forward axis, taken in board space, decides orientation: when it
                 // points more along the board's y than its x, width and height swap.
-                bool vert = Mathf.Abs(right.y) > Mathf.Abs(right.x);
+                bool vert = Mathf.Abs(forward.y) > Mathf.Abs(forward.x);
                 w = vert ? hs.BaseH : hs.BaseW;
                 h = vert ? hs.BaseW : hs.BaseH;
             }
@@ -210,7 +210,7 @@ namespace StashBoard
             {
                 // The spill point sits over the card's centre, 0.12 world units off the board
                 // face. Dividing by _scale keeps that distance at any board scale.
-                Vector3 lp = transform.TransformPoint(new Vector3(FootprintCenter(t.X, t.Y, t.W, t.H).x, FootprintCenter(t.X, t.Y, t.W, t.H).y, -0.12f / _scale));
+                Vector3 spillAt = transform.TransformPoint(new Vector3(FootprintCenter(t.X, t.Y, t.W, t.H).x, FootprintCenter(t.X, t.Y, t.W, t.H).y, -0.12f / _scale));
                 var items = new List<KeyValuePair<FireArmRoundClass, FVRObject>>();
                 // The held round goes first and its proxies follow, so the room on the stack is
                 // filled in that order.
@@ -231,7 +231,7 @@ namespace StashBoard
                         eaten++;
                         continue;
                     }
-                    ItemState.SpawnLoose(it.Value, lp + UnityEngine.Random.insideUnitSphere * 0.03f, transform.rotation);
+                    ItemState.SpawnLoose(it.Value, spillAt + UnityEngine.Random.insideUnitSphere * 0.03f, transform.rotation);
                 }
                 target.UpdateProxyDisplay();
                 // The held round is destroyed only after all its rounds have been added or
@@ -471,12 +471,12 @@ namespace StashBoard
             hs.SizeBounds = SizeBounds(o, hs.GhostBounds);
             Vector3 bs = hs.GhostBounds.size;
             float longest = Mathf.Max(bs.x, Mathf.Max(bs.y, bs.z));
-            int bw = 1, bh = 1;
+            int baseW = 1, baseH = 1;
             string source = string.Empty;
             // In ModelMode the base stays 1x1, because Footprint measures the size every frame
             // instead.
-            if (!StashBoardPlugin.Sizes.ModelMode) StashBoardPlugin.Sizes.Get(o.ObjectWrapper, longest, _cols, _rows, out bw, out bh, out source);
-            hs.BaseW = bw; hs.BaseH = bh; hs.SizeSource = source;
+            if (!StashBoardPlugin.Sizes.ModelMode) StashBoardPlugin.Sizes.Get(o.ObjectWrapper, longest, _cols, _rows, out baseW, out baseH, out source);
+            hs.BaseW = baseW; hs.BaseH = baseH; hs.SizeSource = source;
 
             hs.GhostRoot = new GameObject("Ghost");
             hs.GhostRoot.transform.SetParent(transform, false);
@@ -484,10 +484,10 @@ namespace StashBoard
             hs.GhostRect.transform.SetParent(hs.GhostRoot.transform, false);
             hs.GhostRectMesh = new Mesh();
             hs.GhostRect.AddComponent<MeshFilter>().sharedMesh = hs.GhostRectMesh;
-            var rr = hs.GhostRect.AddComponent<MeshRenderer>();
-            rr.sharedMaterial = _matFootprint;
-            rr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            rr.receiveShadows = false;
+            var rectRenderer = hs.GhostRect.AddComponent<MeshRenderer>();
+            rectRenderer.sharedMaterial = _matFootprint;
+            rectRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            rectRenderer.receiveShadows = false;
             hs.RectW = -1; hs.RectH = -1;
 
             // Ghost copies of the item's meshes, measured in the object's own space so the ghost reproduces its shape and pose.
@@ -523,7 +523,7 @@ namespace StashBoard
                 hs.GhostMeshRoot.transform.SetParent(hs.GhostRoot.transform, false);
                 // One ghost material per source material, shared by every part that uses it.
                 var cache = new Dictionary<Material, Material>();
-                Material otMat = null;
+                Material plainMat = null;
                 foreach (var gm in copies)
                 {
                     var go = new GameObject("GhostPart");
@@ -545,8 +545,8 @@ namespace StashBoard
                         if (StashBoardPlugin.GhostStyle.Value != "Textured") s = null;
                         if (s == null)
                         {
-                            if (otMat == null) { otMat = MakeGhostMaterial(null); hs.GhostMaterials.Add(otMat); }
-                            mats[k] = otMat;
+                            if (plainMat == null) { plainMat = MakeGhostMaterial(null); hs.GhostMaterials.Add(plainMat); }
+                            mats[k] = plainMat;
                             continue;
                         }
                         if (!cache.TryGetValue(s, out Material gmat)) { gmat = MakeGhostMaterial(s); cache[s] = gmat; hs.GhostMaterials.Add(gmat); }

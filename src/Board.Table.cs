@@ -9,7 +9,7 @@ namespace StashBoard {
 	public partial class Board : MonoBehaviour {
 
 		private void AddHandlePart(string name, Vector3 pos, Vector3 size, HandleMode mode, int dir,
-									List<BoardButton> group, float offX) {
+									List<BoardButton> collector, float offX) {
 			float u = _ui;
 			bool knob = mode == HandleMode.Yaw || mode == HandleMode.Pitch;
 
@@ -31,12 +31,12 @@ namespace StashBoard {
 				go.transform.localScale = size;
 				// The inset square spans half the smaller side of the knob.
 				float half = Mathf.Min(size.x, size.y) * 0.25f;
-				Color engBody = new Color(0.1f, 0.11f, 0.1f, 0.92f);
+				Color insetColor = new Color(0.1f, 0.11f, 0.1f, 0.92f);
 				List<Vector3> kVerts = new List<Vector3>();
 				List<Color> kCols = new List<Color>();
 				List<int> kTris = new List<int>();
 				AddQuad(kVerts, kCols, kTris, -half, -half, half, half,
-					engBody, engBody, engBody, engBody);
+					insetColor, insetColor, insetColor, insetColor);
 				faceMesh = new Mesh();
 				ApplyMesh(faceMesh, kVerts, kCols, kTris);
 			} else {
@@ -101,10 +101,10 @@ namespace StashBoard {
 				LockedMat = _matHandleLocked
 			};
 			_handles.Add(b);
-			if (group != null) group.Add(b);
+			if (collector != null) collector.Add(b);
 			// _bottomHandleOff runs parallel to _bottomHandle, and ApplyPanelLayout pairs them by
 			// index. Add to both together or neither.
-			if (group == _bottomHandle) _bottomHandleOff.Add(offX);
+			if (collector == _bottomHandle) _bottomHandleOff.Add(offX);
 
 			AddPointable(go, BoardPointable.PointKind.Handle, b, Vector3.one);
 		}
@@ -301,16 +301,16 @@ namespace StashBoard {
 			TablePart("Top", t, new Vector3(0f, -TableThick / 2f, 0f), new Vector3(w, TableThick, d),
 				_matTableTop, true);
 			// Rims span y 0 to 0.016 and stand on the top.
-			float rt = 0.008f; // rim clear of the top's face
+			float rimHalfH = 0.008f; // rim clear of the top's face
 			const float rim = 0.012f;
-			TablePart("RimFront", t, new Vector3(0f, rt, -d / 2f + rim / 2f),
-				new Vector3(w, rt * 2f, rim), _matFrame, true);
-			TablePart("RimBack", t, new Vector3(0f, rt, d / 2f - rim / 2f),
-				new Vector3(w, rt * 2f, rim), _matFrame, true);
-			TablePart("RimLeft", t, new Vector3(-w / 2f + rim / 2f, rt, 0f),
-				new Vector3(rim, rt * 2f, d - rim * 2f), _matFrame, true);
-			TablePart("RimRight", t, new Vector3(w / 2f - rim / 2f, rt, 0f),
-				new Vector3(rim, rt * 2f, d - rim * 2f), _matFrame, true);
+			TablePart("RimFront", t, new Vector3(0f, rimHalfH, -d / 2f + rim / 2f),
+				new Vector3(w, rimHalfH * 2f, rim), _matFrame, true);
+			TablePart("RimBack", t, new Vector3(0f, rimHalfH, d / 2f - rim / 2f),
+				new Vector3(w, rimHalfH * 2f, rim), _matFrame, true);
+			TablePart("RimLeft", t, new Vector3(-w / 2f + rim / 2f, rimHalfH, 0f),
+				new Vector3(rim, rimHalfH * 2f, d - rim * 2f), _matFrame, true);
+			TablePart("RimRight", t, new Vector3(w / 2f - rim / 2f, rimHalfH, 0f),
+				new Vector3(rim, rimHalfH * 2f, d - rim * 2f), _matFrame, true);
 			// A strip in the handle hover colour along the front edge
 			TablePart("AccentStrip", t, new Vector3(0f, -TableThick / 2f - 0.0015f, -d / 2f - 0.0012f),
 				new Vector3(w - TableThick, 0.005f, 0.002f), _matHandleHover, false);
@@ -433,8 +433,8 @@ namespace StashBoard {
 			// the new width in _tableW and calls back here, so the difference is then zero and the
 			// rebuild cannot repeat.
 			if (TableLengthSetting() <= 0 && Mathf.Abs(TableWidth() - _tableW) > 0.005f) { BuildTable(); return; }
-			float depth = _panelOpen ? _trayPanelR : _trayGridR;
-			float cx = (_trayL + depth) / 2f;
+			float trayR = _panelOpen ? _trayPanelR : _trayGridR;
+			float cx = (_trayL + trayR) / 2f;
 			// From the centre of the tray's bottom edge: down by the drop, and along the board's flat
 			// facing by half the table's depth plus the chosen offset
 			Vector3 p = transform.TransformPoint(new Vector3(cx, _trayBot, 0f));

@@ -162,12 +162,12 @@ namespace StashBoard
             // The collider is a trigger, so it is hit by rays without pushing physical objects.
             box.isTrigger = true;
             box.size = size;       // local units of the collider's own object
-            BoardPointable pkt = go.AddComponent<BoardPointable>();
-            pkt.Owner = this;
-            pkt.Kind = kind;
-            pkt.Target = target;
+            BoardPointable pointable = go.AddComponent<BoardPointable>();
+            pointable.Owner = this;
+            pointable.Kind = kind;
+            pointable.Target = target;
             // Matches the 25 m reach set in ExtendPointerReach.
-            pkt.MaxPointingRange = FarReach;
+            pointable.MaxPointingRange = FarReach;
         }
 
         private void BuildVisuals()
@@ -483,10 +483,10 @@ namespace StashBoard
                 // Side 0 hangs just left of the tray. Side 1 is built at x 0 and collected in
                 // _rightHandle, and its x is not set in this method.
                 float x = side == 0 ? _trayL - barT / 2f - 0.006f * s : 0f;
-                List<BoardButton> pts = side == 1 ? _rightHandle : null;
-                AddHandlePart("HandleUp", new Vector3(x, leftMid + barOff, 0.012f), new Vector3(barT, bar, 0.03f), HandleMode.MoveY, 0, pts, 0f);
-                AddHandlePart("HandleTilt", new Vector3(x, leftMid, 0.012f), new Vector3(barT, barL, 0.03f), HandleMode.Pitch, 0, pts, 0f);
-                AddHandlePart("HandleDown", new Vector3(x, leftMid - barOff, 0.012f), new Vector3(barT, bar, 0.03f), HandleMode.MoveY, 2, pts, 0f);
+                List<BoardButton> collector = side == 1 ? _rightHandle : null;
+                AddHandlePart("HandleUp", new Vector3(x, leftMid + barOff, 0.012f), new Vector3(barT, bar, 0.03f), HandleMode.MoveY, 0, collector, 0f);
+                AddHandlePart("HandleTilt", new Vector3(x, leftMid, 0.012f), new Vector3(barT, barL, 0.03f), HandleMode.Pitch, 0, collector, 0f);
+                AddHandlePart("HandleDown", new Vector3(x, leftMid - barOff, 0.012f), new Vector3(barT, bar, 0.03f), HandleMode.MoveY, 2, collector, 0f);
             }
             // The same rule as the vertical span, on the tray width, with a 0.6 s floor and a 0.58
             // s cap.

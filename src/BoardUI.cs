@@ -63,16 +63,16 @@ namespace StashBoard
 
         // --- frame ---
 
-        private void MakeFrame(string name, float cx, float halfW, float top, float bottom, float ft, float fd,
-            float fz, Transform parent)
+        private void MakeFrame(string name, float cx, float halfW, float top, float bottom, float thick, float depth,
+            float z, Transform parent)
         {
             // Four members; top and bottom span the corners.
-            ToParent(MakeCube(name + "Top", new Vector3(cx, top + ft / 2f, fz), new Vector3(halfW * 2f + ft * 2f, ft, fd), _matFrame), parent);
-            // Top and bottom are widened by ft on each side to cover the corners; left and right
+            ToParent(MakeCube(name + "Top", new Vector3(cx, top + thick / 2f, z), new Vector3(halfW * 2f + thick * 2f, thick, depth), _matFrame), parent);
+            // Top and bottom are widened by thick on each side to cover the corners; left and right
             // span only top to bottom.
-            ToParent(MakeCube(name + "Bottom", new Vector3(cx, bottom - ft / 2f, fz), new Vector3(halfW * 2f + ft * 2f, ft, fd), _matFrame), parent);
-            ToParent(MakeCube(name + "Left", new Vector3(cx - halfW - ft / 2f, (top + bottom) / 2f, fz), new Vector3(ft, top - bottom, fd), _matFrame), parent);
-            ToParent(MakeCube(name + "Right", new Vector3(cx + halfW + ft / 2f, (top + bottom) / 2f, fz), new Vector3(ft, top - bottom, fd), _matFrame), parent);
+            ToParent(MakeCube(name + "Bottom", new Vector3(cx, bottom - thick / 2f, z), new Vector3(halfW * 2f + thick * 2f, thick, depth), _matFrame), parent);
+            ToParent(MakeCube(name + "Left", new Vector3(cx - halfW - thick / 2f, (top + bottom) / 2f, z), new Vector3(thick, top - bottom, depth), _matFrame), parent);
+            ToParent(MakeCube(name + "Right", new Vector3(cx + halfW + thick / 2f, (top + bottom) / 2f, z), new Vector3(thick, top - bottom, depth), _matFrame), parent);
         }
 
         private static Material MakeSolidMat(Color c)
@@ -171,10 +171,9 @@ namespace StashBoard
                 // corners, never below zero.
                 List<Vector2> inner = RoundRectPoints(x0 + lw, y0 + lw, x1 - lw, y1 - lw,
                     Mathf.Max(0f, r - lw), seg);
-                // outerStart is the point count of each ring, not a vertex index; innerStart is
-                // the first outer-ring vertex and innerBase the first inner one. Both rings share
-                // seg, so both have (seg + 1) * 4 points and index k matches across them.
-                int outerStart = ring.Count, innerStart = v.Count;
+                // Both rings share seg, so both have (seg + 1) * 4 points and index k matches
+                // across them.
+                int ringCount = ring.Count, outerBase = v.Count;
                 foreach (Vector2 p in ring)
                 {
                     v.Add(new Vector3(p.x, p.y, 0f));
@@ -190,13 +189,13 @@ namespace StashBoard
 
                 // Each step bridges outer points k and k2 to the same inner points with two
                 // triangles; the modulo closes the band.
-                for (int k = 0; k < outerStart; k++)
+                for (int k = 0; k < ringCount; k++)
                 {
-                    int k2 = (k + 1) % outerStart;
-                    t.Add(innerStart + k);
-                    t.Add(innerStart + k2);
+                    int k2 = (k + 1) % ringCount;
+                    t.Add(outerBase + k);
+                    t.Add(outerBase + k2);
                     t.Add(innerBase + k2);
-                    t.Add(innerStart + k);
+                    t.Add(outerBase + k);
                     t.Add(innerBase + k2);
                     t.Add(innerBase + k);
                 }
@@ -539,11 +538,11 @@ namespace StashBoard
             var v = new List<Vector3>();
             var c = new List<Color>();
             var t = new List<int>();
-            var body = new Color(0.1f, 0.1f, 0.1f, 0.95f);
+            var keyhole = new Color(0.1f, 0.1f, 0.1f, 0.95f);
             // Body.
             AddQuad(v, c, t, -0.34f * s, -0.50f * s, 0.34f * s, -0.02f * s, color, color, color, color);
             // Dark keyhole slot.
-            AddQuad(v, c, t, -0.05f * s, -0.36f * s, 0.05f * s, -0.16f * s, body, body, body, body);
+            AddQuad(v, c, t, -0.05f * s, -0.36f * s, 0.05f * s, -0.16f * s, keyhole, keyhole, keyhole, keyhole);
             // Shackle arc.
             float hr = 0.22f * s, arm = 0.085f * s;
             // Open, the shackle rises by 0.12 * s and the right leg is left out.
@@ -612,14 +611,14 @@ namespace StashBoard
             }
 
             float ea = startDeg * Mathf.Deg2Rad;
-            Vector2 center = new Vector2(Mathf.Cos(ea), Mathf.Sin(ea)) * r;
+            Vector2 head = new Vector2(Mathf.Cos(ea), Mathf.Sin(ea)) * r;
             // The arrowhead points clockwise along the tangent, away from the arc.
             Vector2 tangent = new Vector2(Mathf.Sin(ea), -Mathf.Cos(ea));
             Vector2 outward = new Vector2(Mathf.Cos(ea), Mathf.Sin(ea));
             int j = v.Count;
-            v.Add(center + tangent * lw * 2.4f);                 // tip
-            v.Add(center + outward * lw * 2f - tangent * lw * 0.5f);
-            v.Add(center - outward * lw * 2f - tangent * lw * 0.5f);
+            v.Add(head + tangent * lw * 2.4f);                 // tip
+            v.Add(head + outward * lw * 2f - tangent * lw * 0.5f);
+            v.Add(head - outward * lw * 2f - tangent * lw * 0.5f);
             c.Add(color);
             c.Add(color);
             c.Add(color);

@@ -234,8 +234,8 @@ namespace StashBoard
                                 break;
                             case 't': // Transform references: write the child's pose, keep the reference so it still points at the live object
                                 {
-                                    object target0 = fi.GetValue(mb);
-                                    GameObject go = target0 as GameObject; Transform target = go != null ? go.transform : target0 as Transform;
+                                    object referenced = fi.GetValue(mb);
+                                    GameObject go = referenced as GameObject; Transform target = go != null ? go.transform : referenced as Transform;
                                     var tc = val.Split(',');
                                     if (target == null || tc.Length != 7) break;
                                     target.localPosition = new Vector3(float.Parse(tc[0], Inv), float.Parse(tc[1], Inv), float.Parse(tc[2], Inv));
@@ -469,12 +469,12 @@ namespace StashBoard
         /// <summary>
         /// ItemIDs already logged. The set is static, so each ItemID is logged once per run.
         /// </summary>
-        readonly static HashSet<string> _loggedTypes = new HashSet<string>();
+        readonly static HashSet<string> _loggedItemIds = new HashSet<string>();
 
         public static void LogScripts(FVRPhysicalObject root, int partCount)
         {
             // HashSet.Add returns false for an ItemID already present, which skips repeat logging.
-            if (root == null || root.ObjectWrapper == null || !_loggedTypes.Add(root.ObjectWrapper.ItemID)) return;
+            if (root == null || root.ObjectWrapper == null || !_loggedItemIds.Add(root.ObjectWrapper.ItemID)) return;
             try
             {
                 var names = new HashSet<string>();

@@ -231,34 +231,34 @@ namespace StashBoard
         public void GetFootprint(FVRObject obj, float a, float b, bool longAlongX, int magCapacity, float cell, float edge,
                                  out int w, out int h, out string source)
         {
-            int tmp, capO;
+            int longCells, shortCells;
             SizeOverride o;
             // a and b are in metres. Everything below is in cm, which is why the cell and edge
             // sizes are multiplied by 100 too.
-            float long_ = Mathf.Max(a, b) * 100f, short_ = Mathf.Min(a, b) * 100f;
-            source = $"{Mathf.RoundToInt(long_)} x {Mathf.RoundToInt(short_)} cm";
+            float longCm = Mathf.Max(a, b) * 100f, shortCm = Mathf.Min(a, b) * 100f;
+            source = $"{Mathf.RoundToInt(longCm)} x {Mathf.RoundToInt(shortCm)} cm";
             if (obj != null && obj.ItemID != null && _overrides.TryGetValue(obj.ItemID, out o) && o.W > 0 && o.H > 0)
             {
                 // The order of W and H in the override does not matter: the larger value becomes
                 // the long side.
-                tmp = Mathf.Max(1, Mathf.Max(o.W, o.H));
-                capO = Mathf.Max(1, Mathf.Min(o.W, o.H));
+                longCells = Mathf.Max(1, Mathf.Max(o.W, o.H));
+                shortCells = Mathf.Max(1, Mathf.Min(o.W, o.H));
                 source += " (fixed)";
             }
             else
             {
-                tmp = CellsFor(long_, cell * 100f, edge * 100f, _file.MinLongCm);
+                longCells = CellsFor(longCm, cell * 100f, edge * 100f, _file.MinLongCm);
                 // above LongShrinkFromCells cells, an item that fits one cell less when shrunk by up to LongShrinkPercent (max 30) loses that cell
-                if (tmp > Mathf.Max(1, _file.LongShrinkFromCells) && _file.LongShrinkPercent > 0f)
+                if (longCells > Mathf.Max(1, _file.LongShrinkFromCells) && _file.LongShrinkPercent > 0f)
                 {
                     // Example: 7 cells of 10 cm with a 2 cm edge give room = 6 * 10 - 2 = 58 cm. A
                     // 62 cm item shrunk by 10% is 55.8 cm, which fits, so it gets 6 cells and the
                     // label reads "6% smaller".
-                    float room = (tmp - 1) * cell * 100f - edge * 100f;
-                    if (long_ * (1f - Mathf.Clamp(_file.LongShrinkPercent, 0f, 30f) / 100f) <= room)
+                    float room = (longCells - 1) * cell * 100f - edge * 100f;
+                    if (longCm * (1f - Mathf.Clamp(_file.LongShrinkPercent, 0f, 30f) / 100f) <= room)
                     {
-                        tmp--;
-                        source += $" ({Mathf.RoundToInt((1f - room / long_) * 100f)}% smaller)";
+                        longCells--;
+                        source += $" ({Mathf.RoundToInt((1f - room / longCm) * 100f)}% smaller)";
                     }
                 }
                 // This comes before the short side, so the short-side cap below sees the raised
@@ -266,15 +266,15 @@ namespace StashBoard
                 if (_file.DrumMinCapacity > 0 && magCapacity >= _file.DrumMinCapacity)
                 {
                     // drum magazines are at least two cells long
-                    tmp = Mathf.Max(tmp, 2);
+                    longCells = Mathf.Max(longCells, 2);
                 }
-                // Capping at tmp keeps the short side from ever exceeding the long one.
-                capO = Mathf.Min(tmp, CellsFor(short_, cell * 100f, edge * 100f, _file.MinShortCm));
+                // Capping at longCells keeps the short side from ever exceeding the long one.
+                shortCells = Mathf.Min(longCells, CellsFor(shortCm, cell * 100f, edge * 100f, _file.MinShortCm));
             }
             // longAlongX only decides which axis gets the long side; the cell counts themselves do
             // not change.
-            w = longAlongX ? tmp : capO;
-            h = longAlongX ? capO : tmp;
+            w = longAlongX ? longCells : shortCells;
+            h = longAlongX ? shortCells : longCells;
         }
 
         /// <summary>

@@ -76,17 +76,17 @@ namespace StashBoard
             if (Data.Version < 3)
             {
                 // an empty "Sandbox" set from an early version is removed, unless it is the only set
-                StashGroup beta = Data.Groups.Find(g => g.Name == "Sandbox");
+                StashGroup sandbox = Data.Groups.Find(g => g.Name == "Sandbox");
                 int items = 0;
-                if (beta != null && beta.Pages != null) foreach (StashPage p in beta.Pages) items += (p.Entries != null ? p.Entries.Count : 0);
-                if (beta != null && items == 0 && Data.Groups.Count > 1)
+                if (sandbox != null && sandbox.Pages != null) foreach (StashPage p in sandbox.Pages) items += (p.Entries != null ? p.Entries.Count : 0);
+                if (sandbox != null && items == 0 && Data.Groups.Count > 1)
                 {
                     // The selected index is shifted so the same set stays selected. If the removed
                     // set was the selected one, the first set is selected.
-                    int bi = Data.Groups.IndexOf(beta);
-                    Data.Groups.RemoveAt(bi);
-                    if (Data.CurrentGroup > bi) Data.CurrentGroup--;
-                    else if (Data.CurrentGroup == bi) Data.CurrentGroup = 0;
+                    int sandboxIndex = Data.Groups.IndexOf(sandbox);
+                    Data.Groups.RemoveAt(sandboxIndex);
+                    if (Data.CurrentGroup > sandboxIndex) Data.CurrentGroup--;
+                    else if (Data.CurrentGroup == sandboxIndex) Data.CurrentGroup = 0;
                     StashBoardPlugin.Log.LogInfo("Removed the empty default set \"Sandbox\".");
                 }
             }
