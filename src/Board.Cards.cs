@@ -178,7 +178,7 @@ namespace StashBoard
         private BoardButton AddButton(string label, Vector3 localPos, Vector2 size, Action onPress)
         { return AddButton(label, localPos, size, onPress, 0, null); }
 
-        /// <param name="layer">0 board, 1 a modal, 2 the confirm dialog stacked on it.</param>
+        /// <param name="layer">0 board, 1 the set dropdown, 2 a window (options or confirm).</param>
         /// <param name="parent">Parent for the button and its label; null keeps the default screen parent.</param>
         private BoardButton AddButton(string label, Vector3 localPos, Vector2 size, Action onPress, int layer, Transform parent)
         {

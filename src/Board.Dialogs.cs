@@ -226,7 +226,8 @@ namespace StashBoard
             float x0 = right + 0.08f * ui;
             float x1 = _trayL - 0.08f * ui;
             // The overlay is a child of the scaled root, so its board-space size and offset are
-            // divided by s to come out unscaled. It spans the tray plus 0.08*ui on each side.
+            // divided by s to come out unscaled. It spans the tray plus 0.08*ui left and right
+            // and 0.1*ui above and below.
             GameObject overlay = MakeQuad("Overlay", Vector3.zero, new Vector2((x0 - x1) / s, (_trayTop - _trayBot + 0.2f * ui) / s), _matOverlay);
             overlay.transform.SetParent(_modalRoot.transform, false);
             // It sits 0.004 board units behind the card's plane.
@@ -300,8 +301,8 @@ namespace StashBoard
             Vector2 boardSize = size * s;
             // Layer 2 marks window buttons, and CloseModal removes exactly these.
             BoardButton b = AddButton(label, boardPos, boardSize, onPress, 2, _modalRoot.transform);
-            // red material only for the destructive button
             b.Label.characterSize = boardSize.y * 0.062f;
+            // red material only for the destructive button
             if (danger)
             {
                 b.Normal = _matDlgDanger;
@@ -606,7 +607,6 @@ namespace StashBoard
         private Mesh PageBarMesh(float t0, float t1, int page, int pages, int n)
         {
             float ui = _ui;
-            // the thumb's length is the share of all sets one page shows
             float track = Mathf.Max(0.010f * ui, t0 - t1);
             // The thumb's length is the share of sets one page shows, never under 0.02*ui.
             // Example: with a track of 0.3 and 20 sets, the thumb is 0.3*7/20 = 0.105.

@@ -360,8 +360,8 @@ namespace StashBoard
         private static int MagCapacity(FVRPhysicalObject o)
         {
             FVRFireArmMagazine mag = o as FVRFireArmMagazine;
-            if (mag == null) return 0;
             // Anything that is not a magazine counts as capacity 0.
+            if (mag == null) return 0;
             int c = mag.m_capacity;
             if (mag.ObjectWrapper != null) c = Mathf.Max(c, mag.ObjectWrapper.MagazineCapacity);
             return c;

@@ -7,8 +7,8 @@ namespace StashBoard
 {
     public partial class Board : MonoBehaviour
     {
-        // Feel the rectangle under the laser: once when it changes between entries/rows, and a firm
-        // tap when it enters a button. Per hand, since both lasers work.
+        // Feel the rectangle under the laser: a light tap when it enters a button, a stronger one when
+        // it enters another item's slot. Per hand, since both lasers work.
         void HoverBuzz(int hi, FVRViveHand hand, BoardButton b)
         {
             if (hi < 0 || hi >= _hands.Length || b == null) return;

@@ -576,7 +576,7 @@ namespace StashBoard
                 float x = -(row.Length * kw + (row.Length - 1) * gap) / 2f + kw / 2f;
                 foreach (char ch in row)
                 {
-                    // Per-key copy, for the same reason: each key's closure must type its own
+                    // Per-key copy, as for the ammo buttons: each key's closure must type its own
                     // character.
                     char cc = ch;
                     DialogButton(KeyLabel(cc), new Vector3(x, y, -0.003f),

@@ -8,14 +8,13 @@ using UnityEngine;
 
 namespace StashBoard
 {
-    // ===== Scene components ==================================================
     public partial class Board : MonoBehaviour
     {
         // ===== Placement loop =========================================
 
         // ----- Ghost ------------------------------------------------------
 
-        // Recompute (or clear) the hand's placement ghost and status head for held item o over the table or bin.
+        // Recompute (or clear) the hand's placement ghost and status head for held item o over the grid or bin.
         private string UpdateGhost(HandState hs, FVRViveHand hand, FVRPhysicalObject o)
         {
             // Cleared every frame so a bin or merge state from an earlier frame never reaches
@@ -267,7 +266,7 @@ namespace StashBoard
             return false;
         }
 
-        // ----- Guns -------------------------------------------------------
+        // ----- Single rounds -------------------------------------------------------
 
         private static bool OneRoundPress(FVRViveHand hand)
         {
@@ -321,7 +320,7 @@ namespace StashBoard
             StartCoroutine(RefitLater(d, 0.1f, false));
         }
 
-        // Places a loose round on the table with its footprint's top-left cell at (or clamped near) cx/cy.
+        // Stores a single round on the board with its footprint's top-left cell at (or clamped near) cx/cy.
         // Fails when there is no free space for it.
         private bool StoreRoundAt(FVRFireArmRound round, int cx, int cy)
         {
@@ -444,9 +443,9 @@ namespace StashBoard
 
         private bool OverGrid(Vector3 lp)
         {
-            // The margin is 0.1 world units on three sides. The x side extends by
-            // 0.02 instead. The z window is the same as the bin's: from 0.35 units
-            // behind to 0.1 units in front of the board plane.
+            // The margin is 0.1 world units on three sides. The right (+x) side extends only
+            // 0.02. The z window is the same as the bin's: from 0.35 units in front
+            // of to 0.1 units behind the board plane.
             float margin = 0.1f / _scale;
             return lp.x > -_bw / 2f - margin && lp.x < _bw / 2f + 0.02f / _scale
                 && lp.y > -_bh / 2f - margin && lp.y < _bh / 2f + margin

@@ -301,7 +301,7 @@ namespace StashBoard {
 			TablePart("Top", t, new Vector3(0f, -TableThick / 2f, 0f), new Vector3(w, TableThick, d),
 				_matTableTop, true);
 			// Rims span y 0 to 0.016 and stand on the top.
-			float rimHalfH = 0.008f; // rim clear of the top's face
+			float rimHalfH = 0.008f;
 			const float rim = 0.012f;
 			TablePart("RimFront", t, new Vector3(0f, rimHalfH, -d / 2f + rim / 2f),
 				new Vector3(w, rimHalfH * 2f, rim), _matFrame, true);

@@ -253,8 +253,8 @@ namespace StashBoard
             AddBolt(new Vector3(_trayL + boltOff, _trayBot + boltOff, 0f), null, 1);
             _boltsGridRight = new GameObject("BoltsGridRight");
             _boltsGridRight.transform.SetParent(transform, false);
-            AddBolt(new Vector3(_trayGridR - boltOff, _trayTop - boltOff, 0f), _boltsGridRight.transform, 2);  // tray right side
-            AddBolt(new Vector3(_trayGridR - boltOff, _trayBot + boltOff, 0f), _boltsGridRight.transform, 3);  // bolts
+            AddBolt(new Vector3(_trayGridR - boltOff, _trayTop - boltOff, 0f), _boltsGridRight.transform, 2);  // tray right side bolts
+            AddBolt(new Vector3(_trayGridR - boltOff, _trayBot + boltOff, 0f), _boltsGridRight.transform, 3);
             float z = 0.111f;
             float tl = _trayL;
             float tr = _trayGridR;

@@ -32,8 +32,6 @@ namespace StashBoard
             // size or trash-mode colour actually changes.
             Vector2 c = FootprintCenter(onto.X, onto.Y, onto.W, onto.H);
             _trashHover.transform.localPosition = new Vector3(c.x, c.y, -0.0025f);
-            // Position is refreshed every call; the mesh rebuilds only when the footprint size or
-            // trash mode changes.
             if (_trashHoverW != onto.W || _trashHoverH != onto.H || _trashHoverRed != _trashMode)
             {
                 _trashHoverW = onto.W;
@@ -446,7 +444,7 @@ namespace StashBoard
                 c[i] = new Color(g, g, g, 1f);
                 // Because the mesh is in unit coordinates, a body that uses it must be scaled by
                 // its size.
-                v[i] = new Vector3(v[i].x / w, v[i].y / h, 0f); // unit coords; the body scales up
+                v[i] = new Vector3(v[i].x / w, v[i].y / h, 0f);
             }
 
             shared = new Mesh { name = "StashBoardButton" };

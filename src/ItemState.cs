@@ -91,7 +91,7 @@ namespace StashBoard
             try
             {
                 // Walk the whole hierarchy so parts on child objects are found too.
-                // Try/catch around the whole walk so a weird hierarchy degrades to "state not restored" instead of failing the load.
+                // Try/catch around the whole walk so a weird hierarchy degrades to "state not saved" instead of failing the store.
                 foreach (var mb in root.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     if (mb == null) continue;
@@ -173,7 +173,7 @@ namespace StashBoard
                     Transform at = string.IsNullOrEmpty(p.Path) ? root.transform : root.transform.Find(p.Path);
                     if (at == null) continue;
                     MonoBehaviour mb = null; int seen = 0;
-                    //Checking id if there are two scripts with the same name
+                    // Index picks one of several scripts with the same name
                     foreach (var c in at.GetComponents<MonoBehaviour>())
                     {
                         if (c == null || c.GetType().Name != p.Type) continue;
@@ -242,12 +242,12 @@ namespace StashBoard
                                     target.localRotation = new Quaternion(float.Parse(tc[3], Inv), float.Parse(tc[4], Inv), float.Parse(tc[5], Inv), float.Parse(tc[6], Inv));
                                 }
                                 break;
-                            // Kinds not listed here, like these three, are ignored, because the
+                            // Kinds r, s and u, and any kind not listed, are ignored; the
                             // switch has no default.
                             case 'r':
                             case 's':
                             case 'u':
-                                break; // these kinds are ignored
+                                break;
                         }
                     }
 

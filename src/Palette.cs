@@ -98,7 +98,7 @@ namespace StashBoard
                     p.Other = C("#353A48", "#20242D", "#8F97AA");
                     p.Accent = Hex("#5B8EF0", 1f); p.Button = Hex("#1F2433", 1f); p.Muted = Hex("#8A93AA", 1f); p.Bolt = Hex("#566078", 1f);
                     break;
-                default: // factory: warm neutral with a bright orange pop.
+                default: // Slate, also for unknown names: warm neutral with a bright orange pop.
                     p.Name = "Slate";
                     p.Tray = Hex("#4D4F53", 1f); p.Frame = Hex("#6B6E73", 1f); p.Screen = Hex("#070809", 1f);
                     p.CellLine = Hex("#8C9097", 0.42f);

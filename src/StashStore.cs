@@ -57,7 +57,6 @@ namespace StashBoard
             // and Set3 are added empty.
             if (Data.Groups.Count == 0)
             {
-                // stash v1 has only one page set: it becomes "Set1", the other names are added next to it
                 if (File.Exists(_path))
                 {
                     try { File.Copy(_path, _path + ".v1.bak", true); }
