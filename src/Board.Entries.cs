@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
 using FistVR;
-using Sodalite.Api;
 using UnityEngine;
 
 namespace StashBoard

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
 using FistVR;
-using HarmonyLib;
 using UnityEngine;
 
 namespace StashBoard

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using BepInEx;
-using BepInEx.Logging;
 using FistVR;
-using HarmonyLib;
 using UnityEngine;
 
 namespace StashBoard

@@ -1,14 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
 using FistVR;
-using HarmonyLib;
-using Sodalite.Api;
 using UnityEngine;
-using Random = System.Random;
 
 namespace StashBoard
 {

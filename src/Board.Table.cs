@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using FistVR;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace StashBoard {
 

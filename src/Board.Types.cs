@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Reflection;
 using FistVR;
-using Sodalite.Api;
 using UnityEngine;
 
 namespace StashBoard

@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
 using FistVR;
-using Sodalite.Api;
 using UnityEngine;
 
 namespace StashBoard

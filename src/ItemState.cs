@@ -1,14 +1,8 @@
-using BepInEx;
 using FistVR;
-using HarmonyLib;
 using UnityEngine;
 using System;
-using System.IO;
-using System.Collections;
 using System.Collections.Generic;
-using Debug = UnityEngine.Debug;
 using System.Reflection;
-using System.Linq;
 
 namespace StashBoard
 {

@@ -1,10 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using FistVR;
-using HarmonyLib;
-using Sodalite.Api;
-using System;
-using System.Reflection;
 using UnityEngine;
 
 namespace StashBoard

@@ -1,16 +1,12 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using FistVR;
 using HarmonyLib;
-using Sodalite;
 using Sodalite.Api;
 using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
 
 namespace StashBoard
 {

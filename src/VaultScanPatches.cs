@@ -1,7 +1,6 @@
 using HarmonyLib;
 using System;
 using FistVR;
-using UnityEngine;
 
 namespace StashBoard
 {
