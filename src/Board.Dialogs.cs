@@ -126,7 +126,7 @@ namespace StashBoard
             // Scale is stored per set as a whole percent, so _scale is compared at that precision.
             // Any change in columns, rows or scale needs a full rebuild, which receives the set
             // index and its last page.
-            if (SetCols(g) != _cols || SetRows(g) != _rows || SetScale(g) != Mathf.RoundToInt(_scale * 100f))
+            if (GroupCols(g) != _cols || GroupRows(g) != _rows || GroupScale(g) != Mathf.RoundToInt(_scale * 100f))
             {
                 HidePage();
                 _sizeSel = i;
@@ -390,9 +390,9 @@ namespace StashBoard
         private void LoadSizeEdit()
         {
             StashGroup g = Data.Groups[_sizeSel];
-            _optCols = SetCols(g);
-            _optRows = SetRows(g);
-            _optScale = SetScale(g);
+            _optCols = GroupCols(g);
+            _optRows = GroupRows(g);
+            _optScale = GroupScale(g);
         }
 
         /// <summary>

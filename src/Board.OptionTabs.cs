@@ -62,11 +62,11 @@ namespace StashBoard
             // that differs from the saved one.
             StashGroup g = _sizeSel >= 0 && _sizeSel < Data.Groups.Count ? Data.Groups[_sizeSel] : Group;
             if (_optColsText != null)
-                _optColsText.text = _optCols + (_optCols != SetCols(g) ? " *" : "");
+                _optColsText.text = _optCols + (_optCols != GroupCols(g) ? " *" : "");
             if (_optRowsText != null)
-                _optRowsText.text = _optRows + (_optRows != SetRows(g) ? " *" : "");
+                _optRowsText.text = _optRows + (_optRows != GroupRows(g) ? " *" : "");
             if (_optScaleText != null)
-                _optScaleText.text = _optScale + " %" + (_optScale != SetScale(g) ? " *" : "");
+                _optScaleText.text = _optScale + " %" + (_optScale != GroupScale(g) ? " *" : "");
         }
 
         private void StepSize(int dc, int dr, int ds)
@@ -378,9 +378,9 @@ namespace StashBoard
             if (_optTblDepth != null) _optTblDepth.text = Mathf.RoundToInt(TableDepth(g) * 100f) + " cm";
             // Displayed height is -drop in cm, with an explicit "+" above the board. For example,
             // a drop of 0.14 shows "-14 cm".
-            int dcm = -Mathf.RoundToInt(SetDrop(g) * 100f);
+            int dcm = -Mathf.RoundToInt(TableDropSetting(g) * 100f);
             if (_optTblDrop != null) _optTblDrop.text = (dcm > 0 ? "+" : "") + dcm + " cm";
-            if (_optTblFwd != null) _optTblFwd.text = Mathf.RoundToInt(SetForward(g) * 100f) + " cm";
+            if (_optTblFwd != null) _optTblFwd.text = Mathf.RoundToInt(TableForwardSetting(g) * 100f) + " cm";
         }
 
         private void StepTableLength(int dir)
@@ -415,13 +415,13 @@ namespace StashBoard
             StashGroup g = OptSet;
             // Rounded to whole centimetres so repeated steps do not build up float error. For
             // example, 0.14 + 0.05 is kept as 0.19.
-            SetTableForward(g, Mathf.Round((SetForward(g) + d) * 100f) / 100f);
+            SetTableForward(g, Mathf.Round((TableForwardSetting(g) + d) * 100f) / 100f);
         }
 
         private void StepTableDrop(float d)
         {
             StashGroup g = OptSet;
-            SetTableDrop(g, Mathf.Round((SetDrop(g) + d) * 100f) / 100f);
+            SetTableDrop(g, Mathf.Round((TableDropSetting(g) + d) * 100f) / 100f);
         }
 
         private void BuildSetsTab(float w, float top)
@@ -462,7 +462,7 @@ namespace StashBoard
             _optMsg.anchor = TextAnchor.UpperLeft;
             _optMsg.alignment = TextAlignment.Left;
             _optMsg.text = g.Name + "\n" + g.Pages.Count + " page(s), " + n + " item(s)\n"
-                + SetCols(g) + " x " + SetRows(g) + ", " + SetScale(g) + " %"
+                + GroupCols(g) + " x " + GroupRows(g) + ", " + GroupScale(g) + " %"
                 + (_setSel == _groupIndex ? "\nshown now" : "");
         }
 

@@ -147,14 +147,14 @@ namespace StashBoard {
 			return g.TableOn > 0 || (g.TableOn == 0 && StashBoardPlugin.TableEnabled.Value);
 		}
 
-		private float SetDrop(StashGroup g) {
+		private float TableDropSetting(StashGroup g) {
 			// The current group uses the live fields, so adjustments not yet saved are seen.
 			if (g == Group) return _tableDrop;
 			return Mathf.Clamp(g.TableHeightSet ? -g.TableHeight
 				: StashBoardPlugin.TableDrop.Value, TableDropMin, TableDropMax);
 		}
 
-		private float SetForward(StashGroup g) {
+		private float TableForwardSetting(StashGroup g) {
 			if (g == Group) return _tableOffset;
 			return Mathf.Clamp(g.TableForwardSet ? g.TableForward
 				: StashBoardPlugin.TableOffset.Value, TableOffsetMin, TableOffsetMax);
@@ -171,7 +171,7 @@ namespace StashBoard {
 		private void SaveTable() {
 			StashGroup g = Group;
 			g.TableHeightSet = true;
-			// The stored height is the negated drop. SetDrop and LoadTableSettings negate it back
+			// The stored height is the negated drop. TableDropSetting and LoadTableSettings negate it back
 			// and clamp it to ±2 m.
 			g.TableHeight = -_tableDrop;
 			g.TableForwardSet = true;

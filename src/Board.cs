@@ -624,8 +624,8 @@ namespace StashBoard
             // Group, Page and the size setters all index with _groupIndex, so it is clamped into
             // the group list first.
             _groupIndex = Mathf.Clamp(group, 0, Data.Groups.Count - 1);
-            _cols = SetCols(Group);
-            _rows = SetRows(Group);
+            _cols = GroupCols(Group);
+            _rows = GroupRows(Group);
             // The setting is in centimetres and is clamped to 1–50 before becoming metres. _edge
             // is the margin left around a fitted item: 6 cm cells at fit 0.9 give 0.006 m.
             _cs = Mathf.Clamp(StashBoardPlugin.CellSizeCm.Value, 1f, 50f) / 100f;
@@ -633,7 +633,7 @@ namespace StashBoard
             _edge = _cs * (1f - _fit);
             _bw = _cols * _cs;
             _bh = _rows * _cs;
-            _scale = SetScale(Group) / 100f;
+            _scale = GroupScale(Group) / 100f;
             transform.localScale = Vector3.one * _scale;
 
             // 6 cm cells give 1, and 3 cm cells give 0.5. The 0.14 cap stops growth past about
@@ -660,17 +660,17 @@ namespace StashBoard
         /// A per-group size is clamped to at least 4 columns and 3 rows. The global setting used
         /// when the group has none may go down to 1.
         /// </summary>
-        private static int SetCols(StashGroup? g) => g != null && g.Cols > 0
+        private static int GroupCols(StashGroup? g) => g != null && g.Cols > 0
             ? Mathf.Clamp(g.Cols, 4, MaxCols)
             : Mathf.Clamp(StashBoardPlugin.Columns.Value, 1, MaxCols);
-        private static int SetRows(StashGroup? g) => g != null && g.Rows > 0
+        private static int GroupRows(StashGroup? g) => g != null && g.Rows > 0
             ? Mathf.Clamp(g.Rows, 3, MaxRows)
             : Mathf.Clamp(StashBoardPlugin.Rows.Value, 1, MaxRows);
         /// <summary>
         /// A group percent of 0 or less falls back to the global scale. Either value ends up within
         /// 10–150 %.
         /// </summary>
-        private static int SetScale(StashGroup? g) => Mathf.Clamp(
+        private static int GroupScale(StashGroup? g) => Mathf.Clamp(
             g != null && g.ScalePercent > 0 ? g.ScalePercent : StashBoardPlugin.BoardScalePercent.Value,
             MinScale, MaxScale);
         private void Rebuild(bool reopenOptions) { Rebuild(reopenOptions, _groupIndex, _pageIndex); }
