@@ -345,8 +345,7 @@ namespace StashBoard
                 s.Pad = _edge / 2f + Mathf.Max(CardRadius * 0.45f, 0.012f);
                 s.CaliberMax = s.W - s.Pad * 1.5f;
                 if (!string.IsNullOrEmpty(e.Caliber)) AddCaliberText(s, e);
-                Color ignored;
-                if (CornerCount(e, out ignored) != null) AddCountText(s, e);
+                if (CornerCount(e, out _) != null) AddCountText(s, e);
 
                 _slots[e.Id] = s;
                 // Force the first paint to build the card mesh like every later change.

@@ -547,7 +547,7 @@ namespace StashBoard
             float ui = _ui;
             float h = OptBtnH * ui;
             BoardButton b = DialogButton(Data.Groups[_sizeSel].Name, new Vector3((x0 + x1) / 2f, y, -0.003f),
-                new Vector2(x1 - x0, h), delegate { _optDdOpen = !_optDdOpen;if (_optDdOpen) {_optDdPage = _sizeSel / SetRowsVisible;} ShowOptions(_optTab); },
+                new Vector2(x1 - x0, h), delegate { _optDdOpen = !_optDdOpen; if (_optDdOpen) { _optDdPage = _sizeSel / SetRowsVisible; } ShowOptions(_optTab); },
                 false);
             b.Lit = _optDdOpen;
             b.Label.anchor = TextAnchor.MiddleLeft;

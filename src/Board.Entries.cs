@@ -578,7 +578,6 @@ namespace StashBoard
             Page.Entries.Add(entry);
             // If saving fails the entry is taken off the page again and the item is not attached.
             if (!StashBoardPlugin.Store.Save()) { Page.Entries.Remove(entry); return; }
-            round = o as FVRFireArmRound;
             // The entry's Proxies already hold every round; the stack on the board is cut to what
             // it shows.
             if (round != null) ItemState.TrimProxies(round, ShownProxyCap(round));

@@ -182,7 +182,7 @@ namespace StashBoard
             return Mathf.Min(AmmoStacks.MaxPerSlot, AmmoStacks.For(shown, rs, shown != null ? RoundName(shown.RoundType) : null));
         }
 
-        private static int DataCount(StashEntry e)
+        private static int StoredRoundCount(StashEntry e)
         {
             // The entry itself is one round and each stored proxy is one more. For example, 2
             // proxies means 3 rounds.
@@ -192,7 +192,7 @@ namespace StashBoard
         /// <summary>
         /// Can be negative when the stack holds more than the current mode allows.
         /// </summary>
-        private int SlotFree(StashEntry e, FVRFireArmRound r) { return SlotMaxRounds(r) - DataCount(e); }
+        private int SlotFree(StashEntry e, FVRFireArmRound r) { return SlotMaxRounds(r) - StoredRoundCount(e); }
 
         private static List<string> ShownProxies(FVRPhysicalObject o, List<string> all)
         {
@@ -233,7 +233,7 @@ namespace StashBoard
             if (tr.IsSpent || held.IsSpent) { reason = "Spent rounds are not stacked"; return false; }
             if (SlotFree(t, tr) <= 0)
             {
-                reason = "Stack is full (" + DataCount(t) + "/" + SlotMaxRounds(tr) + ")";
+                reason = "Stack is full (" + StoredRoundCount(t) + "/" + SlotMaxRounds(tr) + ")";
                 return false;
             }
             return true;

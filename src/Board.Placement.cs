@@ -74,7 +74,7 @@ namespace StashBoard
                     hs.HeadTitle = "ADD TO STACK";
                     // Worked example: 20 on the stack, 15 held, room for 30 gives "20 + 15 -> 30 /
                     // 30   (5 fall out)".
-                    int before = DataCount(tEntry);
+                    int before = StoredRoundCount(tEntry);
                     int add = ItemState.StackCount(mergeR);
                     int max = SlotMaxRounds(target);
                     int after = Mathf.Min(max, before + add);
@@ -157,7 +157,7 @@ namespace StashBoard
                 hs.GhostMeshRoot.transform.localScale = Vector3.one * fit;
             }
 
-            hs.HeadTitle = o.ObjectWrapper != null ? o.ObjectWrapper.DisplayName : o.name;
+            hs.HeadTitle = name;
             hs.HeadSub = w + " x " + h + "   " + hs.SizeSource + (reason != null ? "   - " + reason : string.Empty);
             if (reason == null && o is FVRFireArmRound dr)
             {
@@ -245,7 +245,7 @@ namespace StashBoard
             RefreshCountText(t);
             StartCoroutine(RefitLater(disp, 0.1f, false));
             // Example: 5 held with room for 3 flashes "(2 over)".
-            Flash(NameOf(t) + ":  " + DataCount(t) + (eaten < add ? "  (" + (add - eaten) + " over)" : string.Empty));
+            Flash(NameOf(t) + ":  " + StoredRoundCount(t) + (eaten < add ? "  (" + (add - eaten) + " over)" : string.Empty));
         }
 
         // True when a released round is about to be taken by the board: a hand's ghost for it is over the bin,

@@ -36,7 +36,7 @@ namespace StashBoard
             }
             catch (Exception ex)
             {
-                StashBoardPlugin.Log.LogWarning ("Could not extend the pointer's reach: " + ex.Message);
+                StashBoardPlugin.Log.LogWarning("Could not extend the pointer's reach: " + ex.Message);
             }
         }
 
@@ -94,7 +94,7 @@ namespace StashBoard
                         continue;
                     }
                     string name = LayerMask.LayerToName(i) ?? string.Empty;
-                    seen.Add(i.ToString() + ":" + name);
+                    seen.Add(i + ":" + name);
                     string low = name.ToLowerInvariant();
                     // Scoring: layer 0 or "default" starts at 0 and any other layer at 1. Names
                     // containing "point" add 4, "ui" adds 3 and "interact" takes away 1, matched
@@ -127,7 +127,7 @@ namespace StashBoard
                 }
                 StashBoardPlugin.Detail("Game pointer layers: " + string.Join(", ", seen.ToArray()));
                 _pointLayer = chosen;
-                StashBoardPlugin.Detail(chosen >= 0 ? ("Using the game's pointer on layer " + chosen.ToString() + " (" + LayerMask.LayerToName(chosen) + ")") : "The game's pointer has no layers; using StashBoard's own laser.");
+                StashBoardPlugin.Detail(chosen >= 0 ? ("Using the game's pointer on layer " + chosen + " (" + LayerMask.LayerToName(chosen) + ")") : "The game's pointer has no layers; using StashBoard's own laser.");
             }
             catch (Exception ex)
             {

@@ -429,9 +429,9 @@ namespace StashBoard
             var c = new List<Color>();
             var t = new List<int>();
             AddRoundRect(v, c, t, Vector2.zero, w, h, r, Color.white, Color.white, true, 0f, Color.clear, 4);
-            int fillEnd = v.Count, i;
+            int fillEnd = v.Count;
             AddRoundRect(v, c, t, Vector2.zero, w, h, r, Color.clear, Color.clear, false, lw, Color.white, 4);
-            for (i = 0; i < v.Count; i++)
+            for (int i = 0; i < v.Count; i++)
             {
                 float ny = Mathf.Clamp01((v[i].y + h / 2f) / h);
                 // Vertex colours are overwritten here: the fill shades from 0.6 at the bottom to
