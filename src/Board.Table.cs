@@ -270,11 +270,11 @@ namespace StashBoard {
 		private void BuildTable() {
 			// Old handles are removed before the old table is destroyed, so _handles never keeps
 			// controls whose objects are gone.
-			if (_tableKnob != null) _handles.Remove(_tableKnob);
-			if (_tableKnob2 != null) _handles.Remove(_tableKnob2);
+			if (_tableHeightBoxL != null) _handles.Remove(_tableHeightBoxL);
+			if (_tableHeightBoxR != null) _handles.Remove(_tableHeightBoxR);
 			if (_tableSlide != null) _handles.Remove(_tableSlide);
-			_tableKnob = null;
-			_tableKnob2 = null;
+			_tableHeightBoxL = null;
+			_tableHeightBoxR = null;
 			_tableSlide = null;
 			if (_table != null) Destroy(_table);
 			_table = null;
@@ -315,9 +315,9 @@ namespace StashBoard {
 				new Vector3(w - TableThick, 0.005f, 0.002f), _matHandleHover, false);
 
 			// A height box under each front corner, so a hand on either side of the table can reach one
-			_tableKnob = TableHeightBox("TableHeightBoxL", t, new Vector3(-w / 2f + 0.07f, -0.1f, -d / 2f + 0.07f));
+			_tableHeightBoxL = TableHeightBox("TableHeightBoxL", t, new Vector3(-w / 2f + 0.07f, -0.1f, -d / 2f + 0.07f));
 			// Each box sits 7 cm in from its side and the front edge, 10 cm below the top face.
-			_tableKnob2 = TableHeightBox("TableHeightBoxR", t, new Vector3(w / 2f - 0.07f, -0.1f, -d / 2f + 0.07f));
+			_tableHeightBoxR = TableHeightBox("TableHeightBoxR", t, new Vector3(w / 2f - 0.07f, -0.1f, -d / 2f + 0.07f));
 
 			List<Vector3> verts = new List<Vector3>();
 			List<Color> cols = new List<Color>();
@@ -456,7 +456,7 @@ namespace StashBoard {
 		private BoardButton TouchedTableControl(Vector3 world) {
 			BoardButton best = null;
 			float bestFrac = float.MaxValue;
-			foreach (BoardButton b in new[] { _tableKnob, _tableKnob2, _tableSlide }) {
+			foreach (BoardButton b in new[] { _tableHeightBoxL, _tableHeightBoxR, _tableSlide }) {
 				// Controls that are missing, destroyed or inactive are skipped. If none remain,
 				// the result is null.
 				if (b == null || b.Root == null || !b.Root.gameObject.activeInHierarchy) continue;

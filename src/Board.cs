@@ -181,8 +181,8 @@ namespace StashBoard
         private Vector3 _dragTableStartPos;
 
         private GameObject? _table;
-        private BoardButton? _tableKnob;
-        private BoardButton? _tableKnob2;
+        private BoardButton? _tableHeightBoxL;
+        private BoardButton? _tableHeightBoxR;
         private float _tableDrop;
         private const float TableThick = 0.03f;
         private float _tableW;

@@ -313,7 +313,7 @@ namespace StashBoard.Tests
                 Assert.True(host.Saved.Groups[0].TableHeightSet);
 
                 // The table's height box: raising the hand 10 cm raises the table.
-                Board.BoardButton box = Driver.Field<Board.BoardButton>("_tableKnob");
+                Board.BoardButton box = Driver.Field<Board.BoardButton>("_tableHeightBoxL");
                 hand.transform.position = box.Root.position;
                 Driver.Frames(1);
                 hand.Input.GripDown = hand.Input.GripPressed = true;
