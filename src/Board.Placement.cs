@@ -206,7 +206,8 @@ namespace StashBoard
             {
                 // The spill point sits over the card's centre, 0.12 world units off the board
                 // face. Dividing by _scale keeps that distance at any board scale.
-                Vector3 spillAt = transform.TransformPoint(new Vector3(FootprintCenter(t.X, t.Y, t.W, t.H).x, FootprintCenter(t.X, t.Y, t.W, t.H).y, -0.12f / _scale));
+                Vector2 c = FootprintCenter(t.X, t.Y, t.W, t.H);
+                Vector3 spillAt = transform.TransformPoint(new Vector3(c.x, c.y, -0.12f / _scale));
                 var items = new List<KeyValuePair<FireArmRoundClass, FVRObject>>();
                 // The held round goes first and its proxies follow, so the room on the stack is
                 // filled in that order.

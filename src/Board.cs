@@ -621,7 +621,7 @@ namespace StashBoard
         private void Setup(int group, int page)
         {
             Current = this;
-            // Group, Page and the size setters all index with _groupIndex, so it is clamped into
+            // Group, Page and the size lookups all index with _groupIndex, so it is clamped into
             // the group list first.
             _groupIndex = Mathf.Clamp(group, 0, Data.Groups.Count - 1);
             _cols = GroupCols(Group);
